@@ -1,0 +1,10 @@
+namespace ModuleShared;
+
+/// <summary>
+/// Event data that a handler can veto by setting Cancel.
+/// </summary>
+public class CancelableEventArgs<T> : System.EventArgs {
+    public bool Cancel { get; set; }
+
+    public T Data { get; private set; }
+}

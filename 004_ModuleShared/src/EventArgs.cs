@@ -1,0 +1,10 @@
+using System;
+namespace ModuleShared;
+
+/// <summary>
+/// A plain event payload with a settable Data value.
+/// </summary>
+public class EventArgs<T> : EventArgs
+{
+	public T Data { get; set; }
+}
