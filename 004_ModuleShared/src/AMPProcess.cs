@@ -460,7 +460,7 @@ public partial class AMPProcess : Process
 			if (StartInfo.EnvironmentVariables.Count > 0)
 			{
 				logger.Debug("Custom environment variables:");
-				foreach (var key in StartInfo.EnvironmentVariables.Keys)
+				foreach (string key in StartInfo.EnvironmentVariables.Keys)
 				{
 					logger.Debug($"{key} : {StartInfo.EnvironmentVariables[key]}");
 				}

@@ -332,6 +332,17 @@ namespace ModuleShared
 	[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 	public sealed class MessageHandlerAttribute : Attribute
 	{
+		public MessageHandlerAttribute(string Expression, int Priority = 0, RegexOptions Options = RegexOptions.None, bool AllowOtherHandlers = false)
+		{
+			this.Expression = new Regex(Expression, Options);
+			this.Priority = Priority;
+			this.AllowOtherHandlers = AllowOtherHandlers;
+		}
+
+		public MessageHandlerAttribute(string Expression, RegexOptions Options) : this(Expression, 0, Options)
+		{
+		}
+
 		public Regex Expression { get; private set; }
 
 		public int Priority { get; private set; }

@@ -6,5 +6,11 @@ namespace ModuleShared;
 /// </summary>
 public class EventArgs<T> : EventArgs
 {
+	public EventArgs()
+	{
+	}
+
+	public EventArgs(T Data) => this.Data = Data;
+
 	public T Data { get; set; }
 }

@@ -124,7 +124,7 @@ public static class ExtNetworkInfo
         if (exePath == null)
             return false;
 
-        string? output = await Utilities.GetUtilityOutputAsync(exeName, args, "", FailOut: false, Timeout_ms: 5000);
+        string? output = await Utilities.GetUtilityOutputAsync(exeName, args, "", timeoutMs: 5000);
 
         if (string.IsNullOrWhiteSpace(output))
             return false;

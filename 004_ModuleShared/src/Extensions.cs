@@ -22,6 +22,12 @@ namespace ModuleShared;
 public static partial class Extensions
 {
     /// <summary>
+    /// Lets a task run on without being awaited; a fault is logged instead of going unseen.
+    /// </summary>
+    public static void FireAndForget(this Task task) =>
+        task.ContinueWith(t => Utilities.DefaultLogger.WriteException(t.Exception!), TaskContinuationOptions.OnlyOnFaulted);
+
+    /// <summary>
     /// Blocks the calling thread; the continuation is not marshalled back to a captured context, so
     /// a caller on a single-threaded context does not deadlock waiting on itself.
     /// </summary>

@@ -32,6 +32,7 @@ public enum SupportedOS {
 	MacOS   = 1 << 2,
 	BSD		= 1 << 3,
 	Other   = 1 << 4,
+	LinuxDocker = 1 << 5,
 	/// <summary>
 	/// All is every defined OS bit; adding an OS value means adding it here too.
 	/// </summary>

@@ -26,6 +26,7 @@ namespace ModuleShared
 		void Notice(FormattableString message);
 		void Warning(RawString message);
 		void Warning(FormattableString message);
+		void Warning(string format, params object[] args) => Warning((RawString)string.Format(format, args));
 		void Fatal(RawString message);
 		void Fatal(FormattableString message);
 		void ConsoleOutput(RawString message);

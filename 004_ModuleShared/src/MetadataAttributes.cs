@@ -56,6 +56,10 @@ namespace ModuleShared
     }
 
 
+    public delegate IEnumerable<string> EnumerableSelectionSource(object context, IApplicationWrapper app);
+    public delegate List<string> ListSelectionSource(object context, IApplicationWrapper app);
+    public delegate IDictionary<string, string> DictionarySelectionSource(object context, IApplicationWrapper app);
+
     /// <summary>
     /// Human-friendly description used for settings
     /// </summary>
@@ -79,8 +83,9 @@ namespace ModuleShared
             this.EndpointFormat = EndpointFormat;
         }
         public string Description { get; } //E.g. "The port to run on"
-        public string CustomFieldType { get; }
-        public object DefaultValue { get; }
+        public string CustomFieldType { get; set; }
+        public string ProvisionFieldType { get => CustomFieldType; set => CustomFieldType = value; }
+        public object DefaultValue { get; set; }
         public string EndpointName { get; }
         public string EndpointFormat { get; }
         public bool Hidden { get; }
@@ -98,6 +103,13 @@ namespace ModuleShared
             this.Range = Range;
             this.MinListening = MinListening;
         }
+
+        public ReservedPortRangeAttribute(ReservationMode Mode, int Range = 1, int MinListening = 0) : this(Range, MinListening)
+        {
+            this.Mode = Mode;
+        }
+
+        public ReservationMode Mode { get; private set; }
 
         /// <summary>
         /// <remarks>

@@ -28,7 +28,27 @@ public abstract class PluginBase
 
 public abstract class AppModule : PluginBase
 {
-	public abstract Task<(IApplicationWrapper, WebMethodsBase)> InitAsync();
+	/// <summary>
+	/// Modules override either this or the older Init.
+	/// </summary>
+	public virtual Task<(IApplicationWrapper appWrapper, WebMethodsBase wm)> InitAsync()
+	{
+		Init(out var appWrapper, out var wm);
+		return Task.FromResult((appWrapper, wm));
+	}
+
+	public virtual void Init(out IApplicationWrapper Application, out WebMethodsBase APIMethods) =>
+		throw new NotImplementedException($"{GetType().FullName} overrides neither InitAsync nor Init");
+
+	public virtual void PostInit()
+	{
+	}
+
+	public override Task PostInitAsync()
+	{
+		PostInit();
+		return Task.CompletedTask;
+	}
 }
 
 public abstract class AMPPlugin : PluginBase

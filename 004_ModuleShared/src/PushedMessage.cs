@@ -82,6 +82,10 @@ namespace ModuleShared
 	/// </summary>
 	public class PushedMessage<T> : PushedMessage
 	{
+		public PushedMessage(string source, string message, T parameters, int expires = 5, string requiredPermission = null) : base(source, message, expires, requiredPermission)
+		{
+			Parameters = parameters;
+		}
 
 		public T Parameters { get; set; }
 

@@ -5,5 +5,7 @@ namespace ModuleShared;
 /// </summary>
 public sealed class ServerStoppedEventArgs : System.EventArgs
 {
+    public ServerStoppedEventArgs(System.DateTime? Time = null) => this.Time = Time ?? System.DateTime.UtcNow;
+
     public System.DateTime Time { get; private set; }
 }

@@ -10,6 +10,10 @@ namespace ModuleShared
     /// </summary>
     public static partial class StringExtensions
     {
+        public static bool IsNullOrEmpty(this string? value) => string.IsNullOrEmpty(value);
+
+        public static bool IsNotNullOrWhiteSpace(this string? value) => !string.IsNullOrWhiteSpace(value);
+
         /// <summary>
         /// Matches "date(123)" or "Date(123)"; the digits are captured in group 1.
         /// </summary>

@@ -486,6 +486,11 @@ namespace ModuleShared
 	public interface IRunningTasksManager
 	{
 		RunningTask CreateTask(string Name, string Description = "", bool Cancellable = false, bool Indeterminate = false, bool PrimaryTask = false, Guid? WithId = null, bool Hidden = false, bool DontPropagate = false);
+
+		/// <summary>
+		/// A persistent task is a primary task.
+		/// </summary>
+		RunningTask CreateTask(string Name, string Description, bool indeterminate, bool persistent) => CreateTask(Name, Description, Indeterminate: indeterminate, PrimaryTask: persistent);
 		void RemoveTask(RunningTask Task);
 		RunningTask GetTaskByID(Guid Id);
 		void PushTaskUpdates(RunningTask Task, bool RateLimit = false);

@@ -85,6 +85,11 @@ namespace ModuleShared
             }
         }
 
+        /// <summary>
+        /// The release stream the tools follow, as read by GetToolsUpdateStream.
+        /// </summary>
+        public static string ToolsReleaseStream { get; set; }
+
         public static readonly Version MinimumToolsVersionForHandoff = new Version(2, 8, 0, 6);
 
         public enum ToolsUpdateDecision { UpToDate, VersionUpgrade, BuildRefresh, StreamSwitch }

@@ -36,8 +36,19 @@ public static class Utilities
         tmux,
         screen,
         ln,
-        file
+        file,
+        // Other spellings; the name is lower-cased before it is looked up on the PATH.
+        Tar = tar,
+        Chmod = chmod,
+        CHMOD = chmod,
+        KILL = kill,
+        LN = ln,
+        BASH = bash
     }
+
+    public static IEnumerable<T> EnumerableFrom<T>(params T[] items) => items;
+
+    public static IEnumerable<T> EnumerableFrom<T>(this IEnumerable<T> items) => items;
     
     public static ILogger DefaultLogger { get; private set; } = NullLogger.Default;
     public static string? CombinePathsWithoutFailure(string? p1, string? p2)
@@ -505,10 +516,10 @@ public static class Utilities
         DefaultLogger.Debug($"Running command line: {CommandLine} from \"{p.WorkingDirectory}\"");
     }
 
-    public static Task<int> RunUtilityAsync(UnixUtils Utility, string Arguments, string WorkingDirectory, string? RunAsUser = null, bool SensitiveArgs = false, IDictionary<string, string>? EnvironmentArgs = null, int timeoutMs = -1, bool throwOnTimeout = false, Action<string>? outputLine = null, bool hidden = false)
+    public static Task<int> RunUtilityAsync(UnixUtils Utility, string Arguments, string WorkingDirectory = "", string? RunAsUser = null, bool SensitiveArgs = false, IDictionary<string, string>? EnvironmentArgs = null, int timeoutMs = -1, bool throwOnTimeout = false, Action<string>? outputLine = null, bool hidden = false)
         => RunUtilityAsync(GetEnvPathContaining(Utility.ToString().ToLower())!, Arguments, WorkingDirectory, RunAsUser, SensitiveArgs, EnvironmentArgs, timeoutMs, throwOnTimeout, outputLine, hidden);
     
-    public static async Task<int> RunUtilityAsync(string ExecutableFile, string Arguments, string WorkingDirectory, string? RunAsUser = null, bool SensitiveArgs = false, IDictionary<string, string>? EnvironmentArgs = null, int timeoutMs = -1, bool throwOnTimeout = false, Action<string>? outputLine = null, bool hidden = false)
+    public static async Task<int> RunUtilityAsync(string ExecutableFile, string Arguments, string WorkingDirectory = "", string? RunAsUser = null, bool SensitiveArgs = false, IDictionary<string, string>? EnvironmentArgs = null, int timeoutMs = -1, bool throwOnTimeout = false, Action<string>? outputLine = null, bool hidden = false)
     {
         var ExecutablePath = Path.IsPathRooted(ExecutableFile) ? ExecutableFile : GetEnvPathContaining(ExecutableFile);
         if (string.IsNullOrEmpty(ExecutablePath)) {

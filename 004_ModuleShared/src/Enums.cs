@@ -1,0 +1,120 @@
+namespace ModuleShared;
+
+/// <summary>
+/// Stopped is zero, so an application that never sets its state counts as stopped. The older
+/// names stand after the main ones, so a value prints under its main name.
+/// </summary>
+public enum ApplicationState
+{
+    Stopped = 0,
+    Indeterminate,
+    PreStart,
+    Starting,
+    Started,
+    Ready,
+    Restarting,
+    RestartPending,
+    Stopping,
+    PreparingToSleep,
+    Sleeping,
+    Installing,
+    Updating,
+    Killing,
+    Failed,
+    Running = Ready,
+    NotRunning = Stopped,
+    Faulted = Failed,
+    Terminating = Stopping,
+}
+
+public enum Architecture
+{
+    Unknown,
+    x86_64,
+    aarch64,
+    arm64 = aarch64,
+}
+
+/// <summary>
+/// Messages below the logger's minimum level are dropped, so the order is from the most verbose up.
+/// Each value is distinct because the level is printed by name.
+/// </summary>
+public enum LogLevels
+{
+    LogDevelopment = 0,
+    Dev = 1,
+    LogDebug = 2,
+    Debug = 3,
+    Activity = 4,
+    Info = 5,
+    Notice = 6,
+    Warning = 7,
+    Error = 8,
+    Fatal = 9,
+    Chat = 10,
+    Console = 11,
+    LogAlways = 100,
+}
+
+public enum LicenceFeatures
+{
+    AMPStandard,
+    All_Pro,
+    Analytics,
+    CommercialUsage,
+    CommercialBypass,
+    SteamGameManagement,
+}
+
+public enum AMPReleaseStreams
+{
+    Mainline,
+    LTS,
+    Preview,
+    Development,
+    Continuous,
+    ALPHA,
+}
+
+/// <summary>
+/// The other spellings stand after the main names, so a value prints as TCP, UDP or Both.
+/// </summary>
+public enum PortProtocol
+{
+    TCP,
+    UDP,
+    Both,
+    Tcp = TCP,
+    Udp = UDP,
+    TCPAndUDP = Both,
+}
+
+public enum MonitorMethod
+{
+    Polling,
+    FileSystemWatcher,
+}
+
+public enum ScheduleEnabledState
+{
+    Enabled,
+    Disabled,
+}
+
+public enum ScheduleErrorBehaviour
+{
+    Continue,
+    Stop,
+}
+
+public enum MessageIntent
+{
+    Normal,
+    Primary,
+}
+
+public enum ReservationMode
+{
+    ReserveRange,
+    ReserveRelativeRange,
+}

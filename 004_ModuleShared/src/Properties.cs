@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The example host stands in for the core, which builds the instance info and sets the session.
+[assembly: InternalsVisibleTo("PluginHost")]
