@@ -101,11 +101,12 @@ public interface IWebSession
 }
 
 /// <summary>
-/// Loads a settings store; the core owns where and how it is kept.
+/// Loads a settings store, or its defaults when none is kept yet; the core keeps it, and saves
+/// it when it changes unless ReadOnly.
 /// </summary>
 public interface IConfigSerializer
 {
-    T Load<T>(string Name = "", bool SaveIfMissing = false) where T : SettingStore, new();
+    T Load<T>(string Name = "", bool ReadOnly = false) where T : SettingStore, new();
 }
 
 /// <summary>

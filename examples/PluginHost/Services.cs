@@ -1,0 +1,108 @@
+// The contracts the core supplies to modules and plug-ins, in their plainest working form.
+using System.Linq.Expressions;
+using System.Reflection;
+using ModuleShared;
+using Newtonsoft.Json;
+using SQLite;
+using SQLiteNetExtensions.Attributes;
+
+namespace PluginHost;
+
+/// <summary>
+/// One JSON file per settings store in the instance directory: defaults when it is absent,
+/// written when first loaded and again whenever a setting is modified.
+/// </summary>
+public class JsonConfigSerializer(string directory) : IConfigSerializer
+{
+    public T Load<T>(string Name = "", bool ReadOnly = false) where T : SettingStore, new()
+    {
+        string file = Path.Combine(directory, (string.IsNullOrEmpty(Name) ? typeof(T).FullName : Name) + ".json");
+        var store = File.Exists(file) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(file)) ?? new T() : new T();
+        if (!ReadOnly)
+        {
+            void Save() => File.WriteAllText(file, JsonConvert.SerializeObject(store, Formatting.Indented));
+            if (!File.Exists(file)) Save();
+            store.SettingModified += (_, _) => Save();
+        }
+        return store;
+    }
+}
+
+public class PrintingMessagePusher(TextWriter output) : IPluginMessagePusher
+{
+    public void Push(string Message, int Expires = 5, string RequiredPermission = null) => output.WriteLine($"message: {Message}");
+
+    public void Push(string Message, object Parameters, int Expires, string RequiredPermission = null) => output.WriteLine($"message: {Message} {Host.Json(Parameters)}");
+
+    public void Push(string Message, object Parameters, MessageIntent Intent, int Expires = 5, string RequiredPermission = null) => output.WriteLine($"message ({Intent}): {Message} {Host.Json(Parameters)}");
+}
+
+/// <summary>
+/// One sqlite database in the instance directory. Get fills each record's [OneToMany] list with
+/// the rows whose [ForeignKey] points at it, and Add sets a zero foreign key from the record's
+/// [ManyToOne] object.
+/// </summary>
+public class SqliteDataStore(string path) : IDataStoreProvider
+{
+    private readonly SQLiteConnection db = new(path);
+
+    public void RegisterRecordType<T>() where T : new()
+    {
+        lock (db) db.CreateTable<T>();
+    }
+
+    public TableQuery<T> Table<T>() where T : new() => db.Table<T>();
+
+    public IEnumerable<T> Get<T>() where T : new()
+    {
+        lock (db)
+        {
+            var rows = db.Table<T>().ToList();
+            foreach (var list in typeof(T).GetProperties().Where(p => p.GetCustomAttribute<OneToManyAttribute>() != null))
+            {
+                var childType = list.PropertyType.GetGenericArguments()[0];
+                var foreignKey = childType.GetProperties().First(p => p.GetCustomAttribute<ForeignKeyAttribute>()?.ForeignType == typeof(T));
+                var map = db.GetMapping(childType);
+                var children = db.Query(map, $"select * from \"{map.TableName}\"");
+                foreach (var row in rows)
+                {
+                    var key = db.GetMapping(typeof(T)).PK.GetValue(row);
+                    var mine = (System.Collections.IList)Activator.CreateInstance(list.PropertyType)!;
+                    foreach (var child in children.Where(c => Equals(foreignKey.GetValue(c), key)))
+                        mine.Add(child);
+                    list.SetValue(row, mine);
+                }
+            }
+            return rows;
+        }
+    }
+
+    public void Add<T>(T record)
+    {
+        lock (db)
+        {
+            foreach (var parent in typeof(T).GetProperties().Where(p => p.GetCustomAttribute<ManyToOneAttribute>() != null))
+            {
+                var foreignKey = typeof(T).GetProperties().FirstOrDefault(p => p.GetCustomAttribute<ForeignKeyAttribute>()?.ForeignType == parent.PropertyType);
+                if (parent.GetValue(record) is { } value && foreignKey != null && Equals(foreignKey.GetValue(record), 0))
+                    foreignKey.SetValue(record, db.GetMapping(parent.PropertyType).PK.GetValue(value));
+            }
+            db.Insert(record);
+        }
+    }
+
+    public void AddRange<T>(IEnumerable<T> records)
+    {
+        lock (db) db.InsertAll(records);
+    }
+
+    public void Update<T>(T record)
+    {
+        lock (db) db.Update(record);
+    }
+
+    public void DeleteRange<T>(Expression<Func<T, bool>> predicate) where T : new()
+    {
+        lock (db) db.Table<T>().Delete(predicate);
+    }
+}
