@@ -51,7 +51,7 @@ namespace steamcmdplugin
             {
                 yield return settings.SteamUpdateSettings;
                 // Steam Workshop is only relevant with Steam store
-                if (storeConfig?.StoresSupported.HasFlag(ModuleShared.SupportedStores.Steam) != true)
+                if (storeConfig?.StoresSupported.HasFlag(ModuleShared.SupportedStores.SteamWorkshop) != true)
                     yield return settings.SteamWorkshop;
             }
         }

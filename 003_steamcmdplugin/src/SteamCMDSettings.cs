@@ -88,6 +88,11 @@ namespace steamcmdplugin
 
             [WebSetting("Validate SteamCMD Downloads", "If enabled, SteamCMD will validate the game files. Disabling can decrease update times and is required for some modded game servers. Requires an instance restart.", Order = 2)]
             public bool SteamCMDValidateDownloads = true;
+
+            /// <summary>
+            /// Where the latest build of an app is looked up; the app ID is appended.
+            /// </summary>
+            public string SteamCMDInfoAPI = "https://api.steamcmd.net/v1/info/";
         }
 
         /// <summary>

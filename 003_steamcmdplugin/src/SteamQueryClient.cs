@@ -263,7 +263,7 @@ namespace steamcmdplugin
 
         public string GameServerVersion { get; set; } = string.Empty;
 
-        public ExtraData ExtraDataFlag { get; set; }
+        public ExtraDataFlags ExtraDataFlag { get; set; }
 
         public short GameServerPortNumber { get; set; }
 
@@ -354,9 +354,9 @@ namespace steamcmdplugin
 
                 // The flag byte is read but not kept, so ExtraDataFlag stays at its default after
                 // parsing.
-                var edf = (ExtraData)sr.ReadByte();
+                var edf = (ExtraDataFlags)sr.ReadByte();
 
-                if (edf.HasFlag(ExtraData.PortNumberAvailable))
+                if (edf.HasFlag(ExtraDataFlags.PortNumberAvailable))
                     response.GameServerPortNumber = sr.ReadInt16();
 
                 // No support for any SteamID at this time.

@@ -206,7 +206,7 @@ namespace steamcmdplugin
                 MaximuimPlayers = 5,
                 NumberOfBots = 0,
                 ServerType = SteamServerType.Dedicated,
-                ExtraDataFlag = ExtraData.None,
+                ExtraDataFlag = ExtraDataFlags.None,
                 GameServerTags = ""
             };
 

@@ -124,8 +124,7 @@ public sealed class Steamcmdhelper : IDisposable
     {
         { SupportedOS.Windows, "steamcmd.exe" },
         { SupportedOS.Linux, "steamcmd.sh" },
-        { SupportedOS.MacOS, "steamcmd.sh" },
-        { SupportedOS.Both, "steamcmd.sh" }
+        { SupportedOS.MacOS, "steamcmd.sh" }
     };
 
     public string Username { get; set; } = "anonymous";
@@ -1043,13 +1042,13 @@ public sealed class Steamcmdhelper : IDisposable
 
     public void Abort(TaskState State = TaskState.Error, string? Reason = null)
     {
-        // With no update running this does nothing, so the process is only closed while a task
+        // With no update running this does nothing, so the process is only stopped while a task
         // owns it.
         if (UpdateTask is not null)
         {
             UpdateTask.End(State, Reason);
             UpdateTask = null;
-            proc?.Close();
+            proc?.Kill();
         }
     }
 
@@ -1211,7 +1210,7 @@ public sealed class Steamcmdhelper : IDisposable
 
         HttpClient wc = new HttpClient();
 
-        string SteamCMDAPI = $"https://api.steamcmd.net/v1/info/{CurrentApp.ID}";
+        string SteamCMDAPI = $"{settings.SteamUpdateSettings.SteamCMDInfoAPI}{CurrentApp.ID}";
 
         wc.DefaultRequestHeaders.Clear();
         wc.DefaultRequestHeaders.Add("user-agent", "CaldaNix-AMP-SteamCMDPlugin");

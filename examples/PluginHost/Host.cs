@@ -19,6 +19,16 @@ public class Host
     public Host(string instanceDirectory, TextWriter output)
     {
         this.output = output;
+        // The parts' data files (Plugins/<name>/...) are put in the instance directory, where the
+        // parts look for them, unless the instance already has its own.
+        var shipped = Path.Combine(AppContext.BaseDirectory, "Plugins");
+        if (Directory.Exists(shipped))
+            foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(instanceDirectory, Path.GetRelativePath(AppContext.BaseDirectory, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                if (!File.Exists(target)) File.Copy(file, target);
+            }
         var os = MiniPlatformInfo.GetOS();
         var log = new ConsoleLogger(os);
         Utilities.SetDefaultLogger(log);
