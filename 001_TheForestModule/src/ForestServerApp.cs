@@ -8,7 +8,7 @@ namespace TheForestModule
 	/// Wraps one server process. The State value set before killing the process decides, in the
 	/// exit handler, whether the stop counts as normal and whether a restart follows.
 	/// </summary>
-	public class ForestServerApp : AppServerBase, IHasReadableConsole, IHasWriteableConsole, IHasSimpleUserList
+	public class ForestServerApp : AppServerBase, IApplicationWrapper, IHasReadableConsole, IHasWriteableConsole, IHasSimpleUserList
 	{
 		private readonly ModuleMain module;
 		private readonly Dictionary<SupportedOS, string> SRCDSAppPath;
@@ -58,7 +58,7 @@ namespace TheForestModule
 			SRCDSAppPath = new Dictionary<SupportedOS, string>()
 			{
 				{ SupportedOS.Windows, "TheForestDedicatedServer.exe" },
-				{ SupportedOS.Unix, "TheForestDedicatedServer" }
+				{ SupportedOS.Linux, "TheForestDedicatedServer" }
 			};
 
 			ConfigFile = "Server.cfg";
@@ -123,7 +123,7 @@ namespace TheForestModule
 			ApplicationProcess?.Kill();
 		}
 
-		public ActionResult Sleep ()
+		public Task<ActionResult> Sleep ()
 		{
 			throw new NotSupportedException();
 		}
@@ -181,9 +181,8 @@ namespace TheForestModule
 				FileName = ServerFile,
 				Arguments = args,
 			};
-			// With EnableRaisingEvents false, the Exited handler below depends on the process
-			// wrapper to raise it.
-			ApplicationProcess.EnableRaisingEvents = false;
+			// Exited is raised only with EnableRaisingEvents set.
+			ApplicationProcess.EnableRaisingEvents = true;
 			ApplicationProcess.Exited += ApplicationProcess_Exited;
 			ApplicationProcess.OutputDataReceived += ApplicationProcess_OutputDataReceived;
 			ApplicationProcess.ErrorDataReceived += ApplicationProcess_OutputDataReceived;
@@ -236,7 +235,7 @@ namespace TheForestModule
 		}
 
 		[ScheduleableTask( "" )]
-		public ActionResult Start ()
+		public Task<ActionResult> Start ()
 		{
 			// A missing install triggers an update first. That update runs as a task, so the file
 			// may still be absent when the second check below runs.

@@ -107,7 +107,7 @@ namespace TheForestModule
 		public class GameplayConfig : SettingSectionStore
 		{
 			/// <summary>
-			/// Because the value is not checked, a stored false still adds the flag.
+			/// A stored false is left out of the tagged values, so only true adds the flag.
 			/// </summary>
 			[WebSetting( Name = "Vegan Mode", Description = "Disables enemies", FieldName = "-veganmode" )]
 			public bool VeganMode = false;

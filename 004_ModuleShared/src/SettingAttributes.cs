@@ -344,9 +344,9 @@ namespace ModuleShared
                             include = (bool)PropObject;
                         }
 
-                        // With OnlyReturnTrueBools, only bools that are true are kept; every
-                        // non-bool value is dropped.
-                        if (include || OnlyReturnTrueBools == false)
+                        // With OnlyReturnTrueBools, bools that are false are dropped; every other
+                        // value is kept.
+                        if (include || OnlyReturnTrueBools == false || PropObject is not bool)
                         {
                             // Without DropEnumsToStringsIfTagged, WriteAsString enums still become
                             // int via the branch below.

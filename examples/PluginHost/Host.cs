@@ -115,8 +115,20 @@ public class Host
     public static string Json(object value) => JsonConvert.SerializeObject(value, new JsonSerializerSettings
     {
         ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
+        Converters = { new EnumNameConverter() },
         Error = (_, e) => e.ErrorContext.Handled = true,
     });
+
+    /// <summary>
+    /// Writes an enum value under the name ToString gives it, the first of its names.
+    /// </summary>
+    private class EnumNameConverter : JsonConverter
+    {
+        public override bool CanConvert(Type objectType) => objectType.IsEnum;
+        public override bool CanRead => false;
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(value.ToString());
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) => throw new NotSupportedException();
+    }
 
     public void Tick()
     {
@@ -125,14 +137,16 @@ public class Host
     }
 
     /// <summary>
-    /// Calls a [JSONMethod] of the web methods, or a [ScheduleableTask] of the app or a plug-in,
-    /// binding the JSON object's members to the parameters by name.
+    /// Calls a [JSONMethod] of the web methods, a [ScheduleableTask] of the app or a plug-in, or
+    /// one of the app's lifecycle methods (Start, Stop, Restart, Kill, Update, Sleep), binding the
+    /// JSON object's members to the parameters by name.
     /// </summary>
     public async Task<object> CallAsync(string methodName, JObject args)
     {
         var found = Targets.Where(t => t != null)
             .SelectMany(t => t.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Select(m => (t, m)))
-            .FirstOrDefault(p => p.m.Name == methodName && (p.m.GetCustomAttribute<JSONMethodAttribute>() != null || p.m.GetCustomAttribute<ScheduleableTaskAttribute>() != null));
+            .FirstOrDefault(p => p.m.Name == methodName && (p.m.GetCustomAttribute<JSONMethodAttribute>() != null || p.m.GetCustomAttribute<ScheduleableTaskAttribute>() != null
+                || (p.t == App && typeof(IApplicationWrapper).GetMethod(methodName) != null)));
         if (found.m == null)
             throw new MissingMethodException($"No web method or scheduleable task named {methodName}");
 

@@ -43,6 +43,18 @@ public class SettingStoreTests
     }
 
     [Fact]
+    public void OnlyTrueBoolsDropsFalseBoolsAndKeepsOtherValues()
+    {
+        var store = new TestSettings();
+        var values = store.GetAllTaggedValues(true);
+        Assert.DoesNotContain("sv_log", values.Keys);
+        Assert.Equal(27015, values["port"]);
+
+        store.Server.Log = true;
+        Assert.Equal(true, store.GetAllTaggedValues(true)["sv_log"]);
+    }
+
+    [Fact]
     public void NodeNamesAreNamespaceSectionField()
     {
         var store = new TestSettings();
