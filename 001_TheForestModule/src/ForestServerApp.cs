@@ -309,7 +309,7 @@ namespace TheForestModule
 		public void WriteLine ( string message )
 		{
 			// The message is injected as console output; the text passed in is ignored.
-			ProcessOutput( "AMP: This application does not have a writable console." );
+			InjectOutput( "AMP", "AMP: This application does not have a writable console." );
 		}
 	}
 }

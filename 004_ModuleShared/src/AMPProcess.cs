@@ -136,15 +136,6 @@ public partial class AMPProcess : Process
 		{
 			if(proc is not null)
 				proc.Exited -= handler;
-
-			// The exit can be seen before the last output lines have been handled, so once the
-			// process has exited its redirected output is given up to 2 s to reach its end.
-			if (proc?.HasExited == true)
-			{
-				using var drain = new CancellationTokenSource(2000);
-				try { await proc.WaitForExitAsync(drain.Token); }
-				catch (OperationCanceledException) { }
-			}
 		}
 	}
 

@@ -31,11 +31,16 @@ public sealed class AMPRconClient : IRconClient, IDisposable
     public event EventHandler<EventArgs<IRconPacket>>? RConDataReceived;
     public event EventHandler<EventArgs>? RConDisconnected;
 
+    public AMPRconClient(ILogger? log = null)
+    {
+        this.log = log ?? Utilities.DefaultLogger;
+    }
+
     public async Task Connect(IPAddress remoteAddress, int port, string password, CancellationToken startupCancelToken, string username = "")
     {
         Regex CommandParser = new("^(.+?)@(.+)$");
 
-        Match parts = CommandParser.Match(remoteAddress.ToString());
+        Match parts = CommandParser.Match($"{username}@{remoteAddress}");
 
         internalCancellationTokenSource = new CancellationTokenSource();
         var internalCancellationToken = internalCancellationTokenSource.Token;

@@ -368,9 +368,11 @@ namespace RCONPlugin
         {
             _disposed = true;
             // Disconnect runs in the background, but the token sources and socket are disposed
-            // right away. The early return on _disposed inside Disconnect can also make it do
-            // nothing.
+            // right away. The early return on _disposed inside Disconnect can make it do nothing,
+            // so the internal token is cancelled here: a pending receive or Reconnect then stops
+            // instead of reconnecting to a server that is gone.
             _ = Task.Run(Disconnect);
+            this.internalTokenSource?.Cancel();
             this.internalTokenSource?.Dispose();
             this.startupTokenSource?.Dispose();
             this.client?.Dispose();

@@ -43,6 +43,11 @@ namespace RCONPlugin
         /// <summary>Delay in milliseconds before attempting to connect.</summary>
         public int ConnectWaitDelayMs { get; set; } = 2500;
 
+        public SourceRconClient(ILogger? log = null)
+        {
+            this.log = log ?? Utilities.DefaultLogger;
+        }
+
         /// <summary>Delay in milliseconds before sending login packet.</summary>
         public int LoginWaitDelayMs { get; set; } = 250;
         public event EventHandler<EventArgs<SourceRconPacket>>? DataReceived;
@@ -483,7 +488,7 @@ namespace RCONPlugin
                     DataReceived?.Invoke(this, new EventArgs<SourceRconPacket>(udpPacket));
                     RConDataReceived?.Invoke(this, new EventArgs<IRconPacket>(udpPacket));
 
-                    if (udpPacket.Type == SourceRconPacket.PacketType.ResponseValue && !Disconnecting)
+                    if (udpPacket.Type == SourceRconPacket.PacketType.Response_Value && !Disconnecting)
                     {
                         Response?.Invoke(this, new EventArgs<SourceRconPacket>(udpPacket));
                     }

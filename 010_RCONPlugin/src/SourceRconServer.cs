@@ -323,8 +323,13 @@ public sealed class SourceRconServer :
     private bool listening = false;
     private readonly ModuleShared.ILogger log;
 
-    private readonly ConcurrentDictionary<int, RconClientSession> Sessions;
+    private readonly ConcurrentDictionary<int, RconClientSession> Sessions = new();
     private volatile bool _disposed = false;
+
+    public SourceRconServer(ModuleShared.ILogger log)
+    {
+        this.log = log ?? Utilities.DefaultLogger;
+    }
 
     /// <summary>
     /// Called prior to sending a response to the client both in reply to a command or after authentication.

@@ -37,6 +37,14 @@ public sealed class TelnetClient : IRconClient, IDisposable
     private CancellationTokenSource startupTokenSource;
     private CancellationToken startupToken;
 
+    public TelnetClient(ILogger? log = null)
+    {
+        this.log = log ?? Utilities.DefaultLogger;
+        stateSemaphore = new(1, 1);
+        ConnectSemaphore = new(1, 1);
+        SendSemaphore = new(1, 1);
+    }
+
     /// <summary>
     /// Connects to the specified telnet server, sets the password and starts the read/write threads
     /// </summary>

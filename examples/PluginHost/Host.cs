@@ -39,6 +39,7 @@ public class Host
         Container.RegisterInstance<IRunningTasksManager>(new NullRunningTasksManager());
         Container.RegisterInstance<IConfigSerializer>(new JsonConfigSerializer(instanceDirectory));
         Container.RegisterInstance<IPluginMessagePusher>(new PrintingMessagePusher(output));
+        Container.RegisterInstance<SylaLor.Authentication.IAuthenticationProvider>(new FileAuthenticationProvider(instanceDirectory));
         Container.RegisterInstance<IDataStoreProvider>(new SqliteDataStore(Path.Combine(instanceDirectory, "datastore.db")));
     }
 

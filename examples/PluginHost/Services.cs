@@ -4,6 +4,7 @@ using System.Reflection;
 using ModuleShared;
 using Newtonsoft.Json;
 using SQLite;
+using SylaLor.Authentication;
 using SQLiteNetExtensions.Attributes;
 
 namespace PluginHost;
@@ -104,5 +105,29 @@ public class SqliteDataStore(string path) : IDataStoreProvider
     public void DeleteRange<T>(Expression<Func<T, bool>> predicate) where T : new()
     {
         lock (db) db.Table<T>().Delete(predicate);
+    }
+}
+
+/// <summary>
+/// Stand-in for the core's sign-in: "user:token:permission,permission" lines in users.txt in the
+/// instance directory. A permission may use * and ?; a node is "Enum type.Value", or the enum's
+/// [PermissionNodeName] and the value.
+/// </summary>
+public class FileAuthenticationProvider(string directory) : IAuthenticationProvider
+{
+    public Task<AuthenticationResponse> Authenticate(IWebSession Session, string Username, string Password, string Token, bool RememberMe)
+    {
+        var file = Path.Combine(directory, "users.txt");
+        var entry = (File.Exists(file) ? File.ReadAllLines(file) : []).Select(l => l.Split(':', 3))
+            .FirstOrDefault(p => p.Length >= 2 && p[0] == Username && p[1] == (Token ?? Password));
+        return Task.FromResult(entry == null
+            ? new AuthenticationResponse { Result = AuthenticationResult.Failure, Reason = "Unknown user or token", Permissions = [] }
+            : new AuthenticationResponse { Result = AuthenticationResult.Success, Permissions = entry.Length > 2 ? [.. entry[2].Split(',', StringSplitOptions.RemoveEmptyEntries)] : [] });
+    }
+
+    public bool? CalculatePermissionState(Enum Node, IEnumerable<string> Permissions)
+    {
+        var prefix = Node.GetType().GetCustomAttribute<PermissionNodeNameAttribute>()?.NodeName ?? Node.GetType().Name;
+        return Permissions.Any(p => Wildcard.ToRegex(p).IsMatch($"{prefix}.{Node}")) ? true : null;
     }
 }

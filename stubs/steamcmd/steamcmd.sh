@@ -23,6 +23,13 @@ installdir=""
 user="anonymous"
 status=0
 
+# Like steamcmd, take a moment to shut down: the pty wrapper the plug-in runs it under can lose
+# the last lines of a process that exits at once.
+finish() {
+    sleep 0.5
+    exit "$1"
+}
+
 login() {
     user="$1"
     if [ "$user" = "anonymous" ]; then
@@ -35,7 +42,7 @@ login() {
     entry="$(grep -m1 "^$user:" "$here/accounts" 2>/dev/null)"
     if [ -z "$entry" ] || [ "$(cut -d: -f2 <<<"$entry")" != "$password" ]; then
         echo "FAILED (Invalid Password)"
-        exit 5
+        finish 5
     fi
     guard="$(cut -d: -f3 <<<"$entry")"
     if [ -n "$guard" ]; then
@@ -43,7 +50,7 @@ login() {
         IFS= read -r code
         if [ "${code%$'\r'}" != "$guard" ]; then
             echo "Two-factor code:FAILED"
-            exit 5
+            finish 5
         fi
     fi
     echo "Waiting for user info...OK"
@@ -111,8 +118,8 @@ while IFS= read -r line <&3 || [ -n "$line" ]; do
         login) login "$2" ;;
         app_update) shift; app_update "$@" ;;
         workshop_download_item) workshop_download_item "$2" "$3" ;;
-        quit) exit "$status" ;;
+        quit) finish "$status" ;;
         *) ;;
     esac
 done 3< "$script"
-exit "$status"
+finish "$status"

@@ -19,7 +19,7 @@ public sealed class StockCheckTests : IDisposable
 
     public StockCheckTests()
     {
-        int port = Random.Shared.Next(20000, 40000);
+        int port = Random.Shared.Next(20000, 32000);
         url = $"http://127.0.0.1:{port}/";
         listener.Prefixes.Add(url);
         listener.Start();

@@ -162,7 +162,7 @@ public sealed class SteamcmdTests : IDisposable
         Assert.Equal(TaskState.Finished, await helper.UpdateAndInstallApplication("The Forest").WaitForCompletionAsync(30000));
 
         using var api = new HttpListener();
-        string url = $"http://127.0.0.1:{Random.Shared.Next(20000, 40000)}/v1/info/";
+        string url = $"http://127.0.0.1:{Random.Shared.Next(20000, 32000)}/v1/info/";
         api.Prefixes.Add(url);
         api.Start();
         _ = Task.Run(async () =>
@@ -184,7 +184,7 @@ public sealed class SteamcmdTests : IDisposable
     [Fact]
     public async Task QueryServerAnswersInfoAndPlayersOverLoopback()
     {
-        int port = Random.Shared.Next(20000, 40000);
+        int port = Random.Shared.Next(20000, 32000);
         using var server = new SteamQueryServer(IPAddress.Loopback, port);
         Assert.True(await server.InitAsync());
 
