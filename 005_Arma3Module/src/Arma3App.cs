@@ -112,7 +112,7 @@ namespace Arma3Module
         #endregion
         #region Starting the server
         [ScheduleableTask("Start the ARMA3 Server")]
-        public ActionResult Start()
+        public Task<ActionResult> Start()
         {
             return StartGameServer();
         }
@@ -128,7 +128,7 @@ namespace Arma3Module
         /// <summary>
         /// Sleeping is not supported for this server.
         /// </summary>
-        public ActionResult Sleep() {
+        public Task<ActionResult> Sleep() {
             throw new NotSupportedException();
         }
 
@@ -403,10 +403,9 @@ namespace Arma3Module
                 if (!File.Exists(serverConfigLocation)) {
                     using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Arma3Module.CONFIG_server.cfg");
                     string contents = new StreamReader(stream).ReadToEnd();
-                    // Each MOTD line becomes a quoted entry with a tab in front. For example
-                    // "A\nB" gives \t"A",,\t"B", with a comma from each line and one from the
-                    // join.
-                    var motdLines = string.Join(",", module.settings.Arma3.Motd.Split(Environment.NewLine).Select(l => $"\t\"{l}\",").ToArray());
+                    // Each MOTD line becomes a quoted entry with a tab in front, and the entries
+                    // are joined by commas. For example "A\nB" gives \t"A",\t"B".
+                    var motdLines = string.Join(",", module.settings.Arma3.Motd.Split(Environment.NewLine).Select(l => $"\t\"{l}\"").ToArray());
                     var configText = new
                     {
                         module.settings.Arma3.ServerName,
