@@ -218,21 +218,21 @@ namespace SystemUserManagerPlugin
             public LinuxUserClassMap()
             {
                 // Index 1 (password) and index 3 (primary group) are skipped.
-                Map(m => m.Username, isOptional: true).Index(0);
-                Map(m => m.UserID, isOptional: true).Index(2);
-                Map(m => m.FullName, isOptional: true).Index(4);
-                Map(m => m.HomeDirectory, isOptional: true).Index(5);
-                Map(m => m.Shell, isOptional: true).Index(6);
+                Map(m => m.Username).Index(0).Optional();
+                Map(m => m.UserID).Index(2).Optional();
+                Map(m => m.FullName).Index(4).Optional();
+                Map(m => m.HomeDirectory).Index(5).Optional();
+                Map(m => m.Shell).Index(6).Optional();
             }
         }
         internal sealed class LinuxGroupClassMap : ClassMap<LinuxGroup>
         {
             public LinuxGroupClassMap()
             {
-                Map(m => m.Name, isOptional: true).Index(0);
-                Map(m => m.GroupId, isOptional: true).Index(2);
+                Map(m => m.Name).Index(0).Optional();
+                Map(m => m.GroupId).Index(2).Optional();
                 // Members keeps the raw comma-separated list from the fourth field.
-                Map(m => m.Members, isOptional: true).Index(3);
+                Map(m => m.Members).Index(3).Optional();
             }
         }
     }
