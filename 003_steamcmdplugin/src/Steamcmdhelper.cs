@@ -902,7 +902,9 @@ public sealed class Steamcmdhelper : IDisposable
             ActionResult result;
             try
             {
-                await proc.WaitForExitAsync();
+                // The base wait also lets the last output lines through their handlers, which
+                // decide the result (a login or subscription error printed just before exit).
+                await ((Process)proc).WaitForExitAsync();
                 if (ExitState != SteamUpdateState.Success)
                 {
                     Logger.Warning($"SteamCMD last reported exit state was {ExitState}");

@@ -26,3 +26,54 @@ public class UserListTests
         Assert.Equal((expected[2], expected[3]), (group.GroupId, group.Members));
     }
 }
+
+public class UserChangeTests
+{
+    private const string Isolated = "USERS_TEST_ISOLATED";
+
+    /// <summary>
+    /// Runs itself again as root in a private mount namespace, over copies of /etc and /home, so
+    /// that useradd, chage and userdel change the copies and never this machine's files.
+    /// </summary>
+    [Fact]
+    public async Task CreatesDisablesEnablesAndRemovesAUser()
+    {
+        if (Environment.GetEnvironmentVariable(Isolated) != "1")
+        {
+            var root = Directory.CreateTempSubdirectory("users").FullName;
+            System.Diagnostics.Process.Start("cp", ["-a", "/etc", root]).WaitForExit();
+            Directory.CreateDirectory(Path.Combine(root, "home"));
+            var run = new System.Diagnostics.ProcessStartInfo("unshare", ["-m", "sh", "-c",
+                $"mount --bind {root}/etc /etc && mount --bind {root}/home /home && exec dotnet test {typeof(UserChangeTests).Assembly.Location} --filter FullyQualifiedName~UserChangeTests"])
+            { RedirectStandardOutput = true, Environment = { [Isolated] = "1" } };
+            using var inner = System.Diagnostics.Process.Start(run)!;
+            string report = await inner.StandardOutput.ReadToEndAsync();
+            await inner.WaitForExitAsync();
+            Assert.True(inner.ExitCode == 0, report);
+            Assert.Contains("amptest:", File.ReadAllText(Path.Combine(root, "etc", "passwd")) + File.ReadAllText(Path.Combine(root, "etc", "passwd-")));
+            Assert.DoesNotContain("amptest:", File.ReadAllText("/etc/passwd"));
+            return;
+        }
+
+        var host = new Host(Directory.CreateTempSubdirectory("users").FullName, TextWriter.Null);
+        await host.LoadAsync("ProductStockCheckerModule", "SystemUserManagerPlugin");
+        var manager = host.Container.Resolve<IFeatureManager>().RequestFeature<IUserManager>();
+        var user = new SystemUser { Username = "amptest", FullName = "AMP Test User" };
+
+        Assert.True(await manager.CreateUser(user));
+        Assert.True(Directory.Exists("/home/amptest"));
+        Assert.Contains("amptest:x:", File.ReadAllText("/etc/passwd"));
+        Assert.False(await manager.CreateUser(new SystemUser { Username = "-rf", FullName = "x" }));
+
+        Assert.True(await manager.DisableUser(user));
+        Assert.Equal("0", Shadow("amptest")[7]);
+        Assert.True(await manager.EnableUser(user));
+        Assert.Equal("", Shadow("amptest")[7]);
+
+        Assert.True(await manager.RemoveUser(user, DeleteFiles: true));
+        Assert.Null(manager.GetUser("amptest"));
+        Assert.False(Directory.Exists("/home/amptest"));
+    }
+
+    private static string[] Shadow(string name) => File.ReadAllLines("/etc/shadow").Select(l => l.Split(':')).Single(f => f[0] == name);
+}
