@@ -98,13 +98,13 @@ namespace FiveMModule
             WriteLine("shutdown \"Server restarting...\"");
         }
 
-        public ActionResult Sleep() => throw new NotSupportedException();
+        public Task<ActionResult> Sleep() => throw new NotSupportedException();
 
         [ScheduleableTask("Send console input to the FiveM server")]
         public void SendConsole(string Input) => WriteLine(Input);
 
         [ScheduleableTask("Start the FiveM Server")]
-        public ActionResult Start()
+        public Task<ActionResult> Start()
         {
             // Also rejects Installing, so an update in progress blocks a start.
             if (State != ApplicationState.Stopped)
@@ -448,7 +448,9 @@ namespace FiveMModule
                 settings.ServerSettings.Resources.Select(res => "ensure " + res).ForEach(outputLines.Add);
                 // String values are double-quoted; other values are written with ToString, so a
                 // bool becomes "True" or "False".
-                allTags.ForEach(kvp => outputLines.Add("set " + kvp.Key + " " + (kvp.Value is string s ? ('"' + s + '"') : kvp.Value.ToString())));
+                // A binding that already names its command (for example "sets banner_detail") is
+                // written as it is; any other is set with "set".
+                allTags.ForEach(kvp => outputLines.Add((kvp.Key.Contains(' ') ? "" : "set ") + kvp.Key + " " + (kvp.Value is string s ? ('"' + s + '"') : kvp.Value.ToString())));
 
                 // An empty sv_master1 keeps the server off the public list.
                 if (!settings.ServerSettings.ShowOnServerList)

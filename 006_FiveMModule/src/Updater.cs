@@ -226,7 +226,7 @@ namespace FiveMModule
                         }
                     }
                     else
-                        await Utilities.ExtractZipArchiveAsync(targetFile.FullName, binDir, task: task);
+                        await Utilities.ExtractZipArchiveAsync(targetFile.FullName, binDir, extractTask: task);
                 }
                 catch (Exception ex)
                 {

@@ -45,7 +45,7 @@ public static class Program
             }
         }
 
-        try { host.App?.Stop(); }
+        try { if (host.App is { State: not ModuleShared.ApplicationState.Stopped } app) app.Stop(); }
         catch (NotSupportedException) { }
         return 0;
     }
