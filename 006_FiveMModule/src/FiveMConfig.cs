@@ -113,6 +113,12 @@ namespace FiveMModule
             public ReleaseStream UpdateReleaseStream;
 
             /// <summary>
+            /// Where the release list is read from; empty means the FXServer changelog address for
+            /// this OS.
+            /// </summary>
+            public string UpdateInfoURL;
+
+            /// <summary>
             /// EnableOneSync and Game keep their default values of false and FiveM.
             /// </summary>
             public FiveMServerSettings()

@@ -82,7 +82,7 @@ namespace FiveMModule
         {
             try
             {
-                var updateType = OperatingSystem.IsWindows() ? WindowsUpdateURL : LinuxUpdateURL;
+                var updateType = string.IsNullOrEmpty(config.ServerSettings.UpdateInfoURL) ? (OperatingSystem.IsWindows() ? WindowsUpdateURL : LinuxUpdateURL) : config.ServerSettings.UpdateInfoURL;
 
                 // Throws on a non-success status or network error; the catch below turns that into
                 // null.

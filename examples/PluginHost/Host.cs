@@ -36,7 +36,7 @@ public class Host
         Container.RegisterInstance(os);
         Container.RegisterInstance<IPlatformInfo>(new MiniPlatformInfo());
         Container.RegisterInstance<IFeatureManager>(new EmbeddedFeatureManager(Container));
-        Container.RegisterInstance<IRunningTasksManager>(new NullRunningTasksManager());
+        Container.RegisterInstance<IRunningTasksManager>(new HostTaskManager());
         Container.RegisterInstance<IConfigSerializer>(new JsonConfigSerializer(instanceDirectory));
         Container.RegisterInstance<IPluginMessagePusher>(new PrintingMessagePusher(output));
         Container.RegisterInstance<SylaLor.Authentication.IAuthenticationProvider>(new FileAuthenticationProvider(instanceDirectory));

@@ -131,3 +131,34 @@ public class FileAuthenticationProvider(string directory) : IAuthenticationProvi
         return Permissions.Any(p => Wildcard.ToRegex(p).IsMatch($"{prefix}.{Node}")) ? true : null;
     }
 }
+
+/// <summary>
+/// The core's task list, kept in memory: a task it hands out raises its state and progress events
+/// (EnableUpdates) unless it is hidden, and is dropped when it ends.
+/// </summary>
+public class HostTaskManager : IRunningTasksManager
+{
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, RunningTask> tasks = new();
+
+    public RunningTask CreateTask(string Name, string Description = "", bool Cancellable = false, bool Indeterminate = false, bool PrimaryTask = false, Guid? WithId = null, bool Hidden = false, bool DontPropagate = false)
+    {
+        var task = new RunningTask(this) { Name = Name, Description = Description, Id = WithId ?? Guid.NewGuid(), IsCancellable = Cancellable, IsIndeterminate = Indeterminate, IsPrimaryTask = PrimaryTask, HideFromUI = Hidden, DontPropagate = DontPropagate };
+        task.EnableUpdates();
+        tasks[task.Id] = task;
+        return task;
+    }
+
+    public ActionResult DismissAll(Guid userId, bool otherUsers = false)
+    {
+        tasks.Clear();
+        return ActionResult.Success;
+    }
+
+    public RunningTask GetTaskByID(Guid Id) => tasks.GetValueOrDefault(Id);
+
+    public void PushTaskUpdates(RunningTask Task, bool RateLimit = false)
+    {
+    }
+
+    public void RemoveTask(RunningTask Task) => tasks.TryRemove(Task.Id, out _);
+}

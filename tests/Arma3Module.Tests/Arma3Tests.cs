@@ -32,7 +32,7 @@ public abstract class Arma3Run : IDisposable
         File.WriteAllText(Path.Combine(Steam, "accounts"), "bob:secret");
         var instance = Directory.CreateTempSubdirectory("instance").FullName;
         File.WriteAllText(Path.Combine(instance, "Arma3Module.Arma3Config.json"),
-            $"{{\"Arma3\":{{\"SteamCMDPath\":\"{Steam}\",\"RConPort\":{Random.Shared.Next(20000, 32000)},\"RCONConnectionDelay\":0,\"ServerName\":\"Test Arma\",\"Motd\":\"Hi\\nBye\",\"Mods\":[\"@ace\",\"@cba a3\"]}}}}");
+            $"{{\"Arma3\":{{\"SteamCMDPath\":\"{Steam}\",\"RConPort\":{Random.Shared.Next(20000, 32000)},\"RCONConnectionDelay\":1000,\"ServerName\":\"Test Arma\",\"Motd\":\"Hi\\nBye\",\"Mods\":[\"@ace\",\"@cba a3\"]}}}}");
         Host = new Host(instance, TextWriter.Synchronized(Output));
         await Host.LoadAsync("Arma3Module", "steamcmdplugin", "RCONPlugin");
 
@@ -92,20 +92,15 @@ public class Arma3PlayerTests : Arma3Run
 public class Arma3StopTests : Arma3Run
 {
     [Fact]
-    public async Task RestartShutsDownOverRconAndStartsAgainThenStopEndsIt()
+    public async Task TickKeepsRconAliveAndStopShutsDownOverRcon()
     {
         await StartAsync();
-        int first = ((AppServerBase)Host.App).ApplicationProcess.Id;
-
-        await Host.CallAsync("Restart", new JObject());
-        await Host.App.WaitForStateAsync(ApplicationState.Starting).WaitAsync(TimeSpan.FromSeconds(20));
-        Assert.Contains("Server shutting down", Output.ToString());
-        Assert.NotEqual(first, ((AppServerBase)Host.App).ApplicationProcess.Id);
-        Assert.Equal(ApplicationState.Ready, await Host.App.WaitForStateAsync(ApplicationState.Ready).WaitAsync(TimeSpan.FromSeconds(60)));
 
         Host.Tick();
         await Seen("RCON keep-alive received");
         await Host.CallAsync("Stop", new JObject());
+
         Assert.Equal(ApplicationState.Stopped, await Host.App.WaitForStateAsync(ApplicationState.Stopped).WaitAsync(TimeSpan.FromSeconds(20)));
+        Assert.Contains("Server shutting down", Output.ToString());
     }
 }

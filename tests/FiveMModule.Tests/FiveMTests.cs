@@ -20,16 +20,24 @@ public sealed class FiveMTests : IDisposable
         try { host?.App.Kill(); } catch { }
     }
 
-    private async Task StartAsync(string licenceKey = "any-key")
+    private static string Stubs()
     {
         var stubs = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(stubs, "stubs", "fivem"))) stubs = Path.GetDirectoryName(stubs)!;
-        Process.Start("cp", ["-a", Path.Combine(stubs, "stubs", "fivem") + "/.", baseDir]).WaitForExit();
-        Directory.CreateDirectory(Path.Combine(baseDir, "server-data"));
-        File.WriteAllText(Path.Combine(baseDir, "server-data", "user.cfg"), "set mysetting 1");
+        return Path.Combine(stubs, "stubs", "fivem");
+    }
+
+    private async Task StartAsync(string licenceKey = "any-key", string updateInfo = "", bool installed = true)
+    {
+        if (installed)
+        {
+            Process.Start("cp", ["-a", Stubs() + "/.", baseDir]).WaitForExit();
+            Directory.CreateDirectory(Path.Combine(baseDir, "server-data"));
+            File.WriteAllText(Path.Combine(baseDir, "server-data", "user.cfg"), "set mysetting 1");
+        }
         var instance = Directory.CreateTempSubdirectory("instance").FullName;
         File.WriteAllText(Path.Combine(instance, "FiveMModule.FiveMConfig.json"),
-            $"{{\"ServerSettings\":{{\"BaseDirectory\":\"{baseDir}/\",\"IPBinding\":\"127.0.0.1\",\"Port\":{Random.Shared.Next(20000, 32000)},\"LicenseKey\":\"{licenceKey}\",\"Hostname\":\"Test FiveM\",\"ConnectingBannerURL\":\"http://banner\"}}}}");
+            $"{{\"ServerSettings\":{{\"BaseDirectory\":\"{baseDir}/\",\"IPBinding\":\"127.0.0.1\",\"Port\":{Random.Shared.Next(20000, 32000)},\"LicenseKey\":\"{licenceKey}\",\"Hostname\":\"Test FiveM\",\"ConnectingBannerURL\":\"http://banner\",\"UpdateInfoURL\":\"{updateInfo}\"}}}}");
         host = new Host(instance, TextWriter.Synchronized(output));
         await host.LoadAsync("FiveMModule", "RCONPlugin");
     }
@@ -96,5 +104,44 @@ public sealed class FiveMTests : IDisposable
 
         Assert.Equal(ApplicationState.Stopped, await host.App.WaitForStateAsync(ApplicationState.Stopped).WaitAsync(TimeSpan.FromSeconds(20)));
         Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
+    }
+
+    [Fact]
+    public async Task UpdateDownloadsUnpacksFetchesServerDataAndCopiesTheResource()
+    {
+        var work = Directory.CreateTempSubdirectory("fxupdate").FullName;
+        Process.Start("tar", ["cf", Path.Combine(work, "fx.tar"), "-C", Path.Combine(Stubs(), "server-bin"), "."]).WaitForExit();
+        var repo = Path.Combine(work, "cfx-server-data");
+        Process.Start("sh", ["-c", $"git init -q {repo} && cd {repo} && echo data > resources.txt && git add . && git -c user.email=t@t -c user.name=t commit -qm data"]).WaitForExit();
+        Environment.SetEnvironmentVariable("GIT_CONFIG_COUNT", "1");
+        Environment.SetEnvironmentVariable("GIT_CONFIG_KEY_0", $"url.file://{repo}.insteadOf");
+        Environment.SetEnvironmentVariable("GIT_CONFIG_VALUE_0", "https://github.com/citizenfx/cfx-server-data.git");
+
+        int port = Random.Shared.Next(20000, 32000);
+        using var http = new System.Net.HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var ctx = await http.GetContextAsync();
+                byte[] body = ctx.Request.Url!.AbsolutePath == "/changelog"
+                    ? System.Text.Encoding.UTF8.GetBytes($"{{\"recommended_download\":\"http://127.0.0.1:{port}/artifacts/fx.tar\",\"latest_download\":\"x\"}}")
+                    : File.ReadAllBytes(Path.Combine(work, "fx.tar"));
+                await ctx.Response.OutputStream.WriteAsync(body);
+                ctx.Response.Close();
+            }
+        });
+        await StartAsync(updateInfo: $"http://127.0.0.1:{port}/changelog", installed: false);
+
+        var task = (RunningTask)(await host.CallAsync("Update", new JObject()))!;
+
+        Assert.Equal((TaskState.Finished, ""), (await task.WaitForCompletionAsync(30000), task.Reason));
+        Assert.True(File.Exists(Path.Combine(baseDir, "server-bin", "alpine", "opt", "cfx-server", "ld-musl-x86_64.so.1")));
+        Assert.Equal("data", File.ReadAllText(Path.Combine(baseDir, "server-data", "resources.txt")).Trim());
+        Assert.True(File.Exists(Path.Combine(baseDir, "server-data", "resources", "AMPFiveMIntegrationServer", "fxmanifest.lua")));
+        Assert.False(File.Exists(Path.Combine(baseDir, "fx.tar")));
+        Assert.Equal(ApplicationState.Stopped, host.App.State);
     }
 }
