@@ -398,8 +398,12 @@ namespace FiveMModule
         [MessageHandler(@"^\[Console\] Goodbye!$", 0, RegexOptions.Compiled)]
         internal bool ServerReadyShutdown(Match match)
         {
-            // Kill sets Stopping, so the resulting exit does not trigger auto-restart.
-            Kill();
+            // Kill sets Stopping, so the resulting exit does not trigger auto-restart; a restart keeps
+            // its Restarting state so the exit starts the server again.
+            if (State == ApplicationState.Restarting)
+                ApplicationProcess?.Kill();
+            else
+                Kill();
             return true;
         }
 

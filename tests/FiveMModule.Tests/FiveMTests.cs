@@ -107,6 +107,21 @@ public sealed class FiveMTests : IDisposable
     }
 
     [Fact]
+    public async Task RestartStartsANewServerAfterGoodbye()
+    {
+        await StartAsync();
+        await host.CallAsync("Start", new JObject());
+        await host.App.WaitForStateAsync(ApplicationState.Ready).WaitAsync(TimeSpan.FromSeconds(20));
+        int pid = ((AppServerBase)host.App).ApplicationProcess.Id;
+
+        await host.CallAsync("Restart", new JObject());
+
+        for (int i = 0; i < 200 && (((AppServerBase)host.App).ApplicationProcess.Id == pid || host.App.State != ApplicationState.Ready); i++) await Task.Delay(100);
+        Assert.True(host.App.State == ApplicationState.Ready, output.ToString());
+        Assert.NotEqual(pid, ((AppServerBase)host.App).ApplicationProcess.Id);
+    }
+
+    [Fact]
     public async Task UpdateDownloadsUnpacksFetchesServerDataAndCopiesTheResource()
     {
         var work = Directory.CreateTempSubdirectory("fxupdate").FullName;
