@@ -117,7 +117,7 @@ namespace SevenDaysModule
             Stop(AndRestart: true);
         }
 
-        public ActionResult Sleep()
+        public Task<ActionResult> Sleep()
         {
             throw new NotSupportedException();
         }
@@ -145,7 +145,7 @@ namespace SevenDaysModule
             doc.Save(ConfigFile);
         }
         [ScheduleableTask("Start the 7D2D Server")]
-        public ActionResult Start()
+        public Task<ActionResult> Start()
         {
             return StartGameServer();
         }
@@ -558,7 +558,7 @@ namespace SevenDaysModule
                 try
                 {
                     await Utilities.ExtractZipArchiveAsync(outFile,
-                        WorkingDir, overwrite: true, createTask: true);
+                        WorkingDir, overwriteExisting: true, extractTask: task);
                 }
                 catch (Exception e)
                 {
@@ -572,7 +572,7 @@ namespace SevenDaysModule
                 if (await Utilities.DownloadFileWithProgressAsync(
                     module.settings.Updates.UModCompilerURL, compilerFile, task, true))
                 {
-                    await Utilities.RunUtilityAsync(Utilities.UnixUtils.Chmod, $"+x \"{compilerFilename}\"", workingDir: WorkingDir);
+                    await Utilities.RunUtilityAsync(Utilities.UnixUtils.Chmod, $"+x \"{compilerFilename}\"", WorkingDirectory: WorkingDir);
                 }
             }
         }

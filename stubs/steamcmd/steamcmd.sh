@@ -2,7 +2,8 @@
 # Stand-in for steamcmd, the command-line Steam client, which cannot be had here (no package,
 # and it needs the Steam network). It runs a +runscript file as the plug-in writes it and prints
 # the lines the plug-in reads. Its "Steam" is the folder beside this script (after links):
-#   depots/<appid>/            the files app_update installs (depots/<appid>@<beta>/ for a beta);
+#   depots/<appid>/            the files app_update installs (depots/<appid>@<beta>/ for a beta,
+#                              links followed);
 #                              .buildid holds the build number, .login_required refuses anonymous
 #   depots/workshop/<appid>/<item>/   the files workshop_download_item installs
 #   accounts                   user:password[:steamguardcode] lines for non-anonymous logins
@@ -82,7 +83,7 @@ app_update() {
     local target="${installdir:-$id}"
     local total; total="$(du -sb "$depot" | cut -f1)"
     progress downloading "$total"
-    mkdir -p "$target/steamapps" && cp -a "$depot/." "$target/" || {
+    mkdir -p "$target/steamapps" && cp -aL "$depot/." "$target/" || {
         echo "ERROR! Failed to install app '$id' (Disk write failure)"; status=8; return
     }
     rm -f "$target/.buildid" "$target/.login_required"
