@@ -15,10 +15,12 @@ public class Host
     public readonly List<object> Targets = new();
     public IApplicationWrapper App { get; private set; }
     private readonly TextWriter output;
+    private readonly string instanceDirectory;
 
     public Host(string instanceDirectory, TextWriter output)
     {
         this.output = output;
+        this.instanceDirectory = instanceDirectory;
         // The parts' data files (Plugins/<name>/...) are put in the instance directory, where the
         // parts look for them, unless the instance already has its own.
         var shipped = Path.Combine(AppContext.BaseDirectory, "Plugins");
@@ -50,7 +52,7 @@ public class Host
     {
         // No licence features: whatever a licence grants stays off in this host.
         Container.RegisterInstance<IAMPInstanceInfo>(new AMPInstanceInfo(Guid.NewGuid(), "PluginHost", false, new Version(1, 0), AMPReleaseStreams.Mainline,
-            "http://127.0.0.1:8080/", moduleName, InstanceDirectory: Directory.GetCurrentDirectory()));
+            "http://127.0.0.1:8080/", moduleName, InstanceDirectory: instanceDirectory));
 
         var module = (AppModule)Container.Resolve(FindPart(moduleName, typeof(AppModule)));
         var (app, moduleMethods) = await module.InitAsync();
@@ -146,8 +148,11 @@ public class Host
     {
         var found = Targets.Where(t => t != null)
             .SelectMany(t => t.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Select(m => (t, m)))
-            .FirstOrDefault(p => p.m.Name == methodName && (p.m.GetCustomAttribute<JSONMethodAttribute>() != null || p.m.GetCustomAttribute<ScheduleableTaskAttribute>() != null
-                || (p.t == App && typeof(IApplicationWrapper).GetMethod(methodName) != null)));
+            .Where(p => p.m.Name == methodName && (p.m.GetCustomAttribute<JSONMethodAttribute>() != null || p.m.GetCustomAttribute<ScheduleableTaskAttribute>() != null
+                || (p.t == App && typeof(IApplicationWrapper).GetMethod(methodName) != null)))
+            // Where a web method and a task share a name, the one whose parameters the arguments name wins.
+            .OrderByDescending(p => p.m.GetParameters().Count(q => args.GetValue(q.Name!, StringComparison.OrdinalIgnoreCase) != null))
+            .FirstOrDefault();
         if (found.m == null)
             throw new MissingMethodException($"No web method or scheduleable task named {methodName}");
 

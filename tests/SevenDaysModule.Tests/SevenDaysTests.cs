@@ -120,7 +120,9 @@ public class SevenDaysPlayerTests : SevenDaysRun
 
         var player = Assert.Single(((IHasSimpleUserList)Host.App).Users);
         Assert.Equal(("Tester", "76561198000000001", "171"), (player.Name, player.Id, player.SessionID));
-        Assert.Equal(29, ((IReportMetrics)Host.App).Metrics["FPS"].RawValue);
+        var fps = ((IReportMetrics)Host.App).Metrics["FPS"];
+        for (int i = 0; i < 50 && fps.RawValue == 0; i++) await Task.Delay(100);
+        Assert.Equal(29, fps.RawValue);
         await Host.CallAsync("SendConsole", JObject.Parse("{\"Input\":\"kick 171\"}"));
         await Seen("event UserLeaves");
         Assert.Empty(((IHasSimpleUserList)Host.App).Users);
