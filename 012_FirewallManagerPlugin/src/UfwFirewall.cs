@@ -137,7 +137,7 @@ namespace FirewallManagerPlugin
                         }
                         NetProtocol IPType = match.Groups[4].Success ? NetProtocol.IPv6 : NetProtocol.IPv4;
                         string Comment = match.Groups[5].Value ?? "";
-                        yield return new FirewallRule(Protocol, Port, IPType, Comment, Range: Range);
+                        yield return new FirewallRule(Protocol, Port, IPType, Comment, range: Range);
                     }
                 }
             }
