@@ -47,6 +47,15 @@ namespace InstanceManagerPlugin
         public string ProvisionLicence { get; set; }
 
         [JsonIgnore]
+        public abstract bool Running { get; }
+
+        public abstract Task<ActionResult> Start();
+        public abstract Task<bool> Stop();
+        public abstract Task<ActionResult> Upgrade();
+        public abstract Task Suspend();
+        public abstract Task Unsuspend();
+
+        [JsonIgnore]
         public IPAddress ApplicationIPAddress => IPAddress.TryParse(IP, out var address) ? address : IPAddress.Any;
 
         [JsonIgnore]

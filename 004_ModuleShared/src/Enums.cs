@@ -66,13 +66,17 @@ public enum LicenceFeatures
     SteamGameManagement,
 }
 
+/// <summary>
+/// In order from the slowest, most settled tier to the fastest; ampinstmgr refuses a switch to a
+/// lower value unless forced.
+/// </summary>
 public enum AMPReleaseStreams
 {
-    Mainline,
     LTS,
+    Mainline,
+    Continuous,
     Preview,
     Development,
-    Continuous,
     ALPHA,
 }
 

@@ -8,7 +8,7 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using CaldaNix.LicencingClient;
+using CubeCoders.LicencingClient;
 using InstanceManagerPlugin;
 using ModuleShared;
 

@@ -233,10 +233,10 @@ namespace InstanceManagerCLI
             // TCP/UDP rules are not supported, the same port usage may need several rules, so the
             // plan differs per firewall manager.
             var plan = FirewallRuleSync.ComputePlan(
-                ampRules: FirewallSync.SelectAMPRules(allRules),
+                existingRules: FirewallSync.SelectAMPRules(allRules),
                 desiredUsages: FirewallSync.BuildDesiredUsages(userInstances),
-                supportsNativeRanges: firewall.SupportsNativePortRanges,
-                supportsBothProtocols: firewall.SupportsBothProtocolsInSingleRule);
+                supportsNativePortRanges: firewall.SupportsNativePortRanges,
+                supportsBothProtocolsInSingleRule: firewall.SupportsBothProtocolsInSingleRule);
 
             var rulesToAdd = plan.RulesToAdd;
             var rulesToRemove = plan.RulesToRemove;
@@ -330,7 +330,7 @@ namespace InstanceManagerCLI
 
             // Sorting on key 1 puts ADS instances after all others, so they start last. The sort
             // is stable, so the rest keep their order.
-            var ToStart = InstanceManager.Instances.OrderBy(i => i.Module == "ADS" ? 1 : 0);
+            IEnumerable<AMPInstanceBase> ToStart = InstanceManager.Instances.OrderBy(i => i.Module == "ADS" ? 1 : 0);
 
             if (!ToStart.Any())
             {
@@ -384,7 +384,7 @@ namespace InstanceManagerCLI
         private async Task StartAllParallel(
             [Description("A comma separated list of instances to start.")] string Instances = "")
         {
-            var ToStart = InstanceManager.Instances.OrderBy(i => i.Module == "ADS" ? 1 : 0);
+            IEnumerable<AMPInstanceBase> ToStart = InstanceManager.Instances.OrderBy(i => i.Module == "ADS" ? 1 : 0);
 
             if (!ToStart.Any())
             {
@@ -421,7 +421,7 @@ namespace InstanceManagerCLI
         private async Task StopAllParallel(
             [Description("A comma separated list of instances to stop.")] string Instances = "")
         {
-            var ToStop = InstanceManager.Instances.OrderBy(i => i.Module == "ADS" ? 1 : 0);
+            IEnumerable<AMPInstanceBase> ToStop = InstanceManager.Instances.OrderBy(i => i.Module == "ADS" ? 1 : 0);
 
             if (!ToStop.Any())
             {

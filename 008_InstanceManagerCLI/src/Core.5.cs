@@ -250,7 +250,7 @@ namespace InstanceManagerCLI
                 }
                 else
                 {
-                    await ModuleShared.Utilities.RunUtilityAsync(ModuleShared.Utilities.UnixUtils.None, "", instance.Path);
+                    await ModuleShared.Utilities.RunUtilityAsync(ModuleShared.Utilities.UnixUtils.bash, "", instance.Path);
                 }
             }
             else

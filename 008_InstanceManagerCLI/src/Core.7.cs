@@ -295,7 +295,7 @@ public partial class Core : IDisposable
                     Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("Please visit {0} to continue setup.", termUrlExternal));
                     Log.Info((ModuleShared.RawString)"Or optionally, scan the below QR code to set up from a mobile device.");
                     string? qrencodePath = null;
-                    if (ModuleShared.Utilities.TryGetEnvPath("qrencode", ref qrencodePath))
+                    if (ModuleShared.Utilities.TryGetEnvPath("qrencode", out qrencodePath))
                     {
                         string QRCode = await ModuleShared.Utilities.GetUtilityOutputAsync(qrencodePath, "-t UTF8 -m 2 \"" + ExternalURL + "\"");
                         Console.WriteLine(QRCode);

@@ -62,7 +62,7 @@ namespace InstanceManagerCLI
 				return ReturnCodes.SUCCESS;
 			}
 
-			if(Decision == UpdateHandoff.ToolsUpdateDecision.NeedsUpdate)
+			if(Decision == UpdateHandoff.ToolsUpdateDecision.BuildRefresh)
 			{
 				Log.Info($"AMP tools are on v{Release.Version} build 20261028.1; {StreamName} has build {Release.LatestBuild}.");
 			}
@@ -91,7 +91,7 @@ namespace InstanceManagerCLI
 			ConsoleTaskManager TaskManager = new ConsoleTaskManager();
 			RunningTask Task = TaskManager.CreateTask("Downloading AMP Tools", $"v{Release.Version}");
 
-			bool DownloadSuccess = await Utilities.DownloadFileWithProgressAsync(DownloadUri, DownloadPath, Task, speedHistory: true);
+			bool DownloadSuccess = await Utilities.DownloadFileWithProgressAsync(DownloadUri, DownloadPath, Task);
 
 			Task.End(TaskState.Completed, "");
 

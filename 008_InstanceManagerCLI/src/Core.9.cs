@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Threading.Tasks;
+using InstanceManagerPlugin;
+using ModuleShared;
+
+namespace InstanceManagerCLI;
+
+/// <summary>
+/// Core's members that the other pieces use but none of them declares.
+/// </summary>
+public partial class Core : IDisposable
+{
+    private readonly IPlatformInfo platform = new MiniPlatformInfo();
+
+    private string ExternalIP = "";
+    private string ExternalHost = "";
+
+    /// <summary>
+    /// User words (lower case) that stand for a command's method name.
+    /// </summary>
+    private readonly Dictionary<string, string> NameSubstitutions = new();
+
+    /// <summary>
+    /// The instance manager, under the name the later pieces use.
+    /// </summary>
+    private LocalInstanceManager IM => InstanceManager;
+
+    private bool ShowInstanceURL = true;
+
+    private readonly Func<int, TimeSpan, Task<bool>> WaitForProcessExit = DefaultWaitForProcessExit;
+
+    // Licence grade identifiers; they are only compared with a grade the licence server returns,
+    // and the licence server refuses every key in this build.
+    private static readonly Guid MCMAProGrade;
+    private static readonly Guid MCMAEnterpriseGrade;
+    private static readonly Guid AMPEnterpriseGrade;
+
+    [ConsoleTask("Switch an instance to a given release stream", "", "", "switch")]
+    private Task<int> ChangeInstanceStream(string InstanceName, string ReleaseStream, [Description("Forces a release stream switch even if it's to a slower-tier stream.")] bool Force = false)
+        => SwitchInstanceReleaseStream(InstanceName, ReleaseStream, Force);
+
+    public void Dispose()
+    {
+        disposed = true;
+        GC.SuppressFinalize(this);
+    }
+}

@@ -1,0 +1,43 @@
+namespace InstanceManagerCLI.Tests;
+
+public class ListTests : CliRun
+{
+    [Fact]
+    public void AttachedInstancesAreListedShownAndTabulated()
+    {
+        Attach();
+
+        var list = Run("list");
+        var info = Run("info", Name);
+        var table = Run("table");
+
+        Assert.Contains($"Instance Name      │ {Name}", list.Output);
+        Assert.Contains("Release Stream     │ Mainline", info.Output);
+        Assert.Contains($"http://127.0.0.1:{Port}/", info.Output);
+        Assert.Contains($"│ Minecraft  │ 127.0.0.1       │ {Port} │", table.Output);
+        Assert.Equal(10, Run("info", "Nobody").Code);
+    }
+}
+
+public class StartStopTests : CliRun
+{
+    [Fact]
+    public void StartRunsTheInstanceInTmuxAndStopEndsIt()
+    {
+        Attach(settings: "Minecraft.Game.UDPPort=27015");
+
+        Assert.Equal(0, Run("start", Name).Code);
+
+        Assert.Equal(0, System.Diagnostics.Process.Start("tmux", ["has-session", "-t", "=AMP_" + Name])!.WaitForExitAsync().ContinueWith(_ => 0).Result);
+        Assert.Contains("is running", new HttpClient().GetStringAsync($"http://127.0.0.1:{Port}/").Result);
+        var ports = Run("ports", Name).Output;
+        Assert.Contains($"LISTENING\t{Port}\tTCP\t(Core.Webserver.Port)", ports);
+        Assert.Contains("CLOSED   \t27015\tUDP\t(Minecraft.Game.UDPPort)", ports);
+        Assert.Contains("is already running", Run("start", Name).Output);
+
+        Assert.Equal(0, Run("restart", Name).Code);
+        Assert.Equal(0, Run("stop", Name).Code);
+        Assert.Contains("Running            │ No", Run("info", Name).Output);
+        Assert.Contains(Directory.GetFiles(Path.Combine(InstanceDir, "AMP_Logs")), f => File.ReadAllText(f).Contains("Shutting down"));
+    }
+}
