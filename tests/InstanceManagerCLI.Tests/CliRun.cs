@@ -33,13 +33,14 @@ public abstract class CliRun : IDisposable
     /// <summary>
     /// An instance directory as the instance program leaves it, attached to the data store.
     /// </summary>
-    protected void Attach(string module = "Minecraft", string settings = "")
+    protected void Attach(string module = "Minecraft", string settings = "", string? name = null)
     {
-        Directory.CreateDirectory(InstanceDir);
-        File.Copy(Path.Combine(Home, ".ampdata", "cache", "Mainline", "ampinstance"), Path.Combine(InstanceDir, "ampinstance"));
-        File.WriteAllText(Path.Combine(InstanceDir, "AMPConfig.conf"),
-            $"Meta.InstanceName={Name}\nMeta.Module={module}\nWebserver.IP=127.0.0.1\nWebserver.Port={Port}\n{settings}");
-        Assert.Equal(0, Run("AttachInstance", InstanceDir).Code);
+        var dir = Path.Combine(Home, "import", name ?? Name);
+        Directory.CreateDirectory(dir);
+        File.Copy(Path.Combine(Home, ".ampdata", "cache", "Mainline", "ampinstance"), Path.Combine(dir, "ampinstance"));
+        File.WriteAllText(Path.Combine(dir, "AMPConfig.conf"),
+            $"Meta.InstanceName={name ?? Name}\nMeta.Module={module}\nWebserver.IP=127.0.0.1\nWebserver.Port={Port}\n{settings}");
+        Assert.Equal(0, Run("AttachInstance", dir).Code);
     }
 
     protected (int Code, string Output) Run(params string[] args) => RunWithInput(null, args);
@@ -62,6 +63,6 @@ public abstract class CliRun : IDisposable
         return (process.ExitCode, output.Result + error.Result);
     }
 
-    protected Dictionary<string, string> Config() => File.ReadAllLines(Path.Combine(InstanceDir, "AMPConfig.conf"))
+    protected Dictionary<string, string> Config(string? name = null) => File.ReadAllLines(Path.Combine(Home, "import", name ?? Name, "AMPConfig.conf"))
         .Select(l => l.Split('=', 2)).ToDictionary(p => p[0], p => p[1]);
 }
