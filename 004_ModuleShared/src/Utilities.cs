@@ -1023,9 +1023,9 @@ public static class Utilities
     
     public static string TerminalURL(string url, string? caption = null)
     {
-        // Escape sequences are emitted only when the check is false; when it is true only the
+        // Escape sequences are emitted only when the terminal supports links; otherwise only the
         // plain text is returned.
-        if (!TerminalSupportsHyperlinks.Value) {
+        if (TerminalSupportsHyperlinks.Value) {
             return $"\u001b]8;;{url}\u0007{caption ?? url}\u001b]8;;\u0007";
         }
         

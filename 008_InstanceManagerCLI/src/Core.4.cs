@@ -154,9 +154,9 @@ namespace InstanceManagerCLI
             var ampRules = rules.Where(r => !string.IsNullOrWhiteSpace(r.Comment) && r.Comment.StartsWith("AMP:")).ToList();
 
             var results = await Task.WhenAll(ampRules.Select(f => firewall.DeleteRule(f)));
-            // Returns 1 only if every delete reports success, otherwise 0. With no AMP rules, All
-            // is true on an empty set, so the result is 1.
-            return results.All(r => r.Status) ? 1 : 0;
+            // Returns 0 only if every delete reports success, otherwise 1. With no AMP rules, All
+            // is true on an empty set, so the result is 0.
+            return results.All(r => r.Status) ? 0 : 1;
         }
 
         [ConsoleTask("Update the system firewall", "", "", "")]
@@ -221,9 +221,9 @@ namespace InstanceManagerCLI
         {
             var allRules = firewall.GetFirewallRules().ToList();
 
-            // Malformed rules are removed before the plan is computed. This happens even on a dry
-            // run, because the plan is built from the list fetched before the purge.
-            int purged = await FirewallSync.PurgeMalformedRulesAsync(firewall, allRules);
+            // Malformed rules are removed before the plan is computed, except on a dry run, which
+            // changes nothing.
+            int purged = DryRun ? 0 : await FirewallSync.PurgeMalformedRulesAsync(firewall, allRules);
             if (purged > 0)
             {
                 Log.Info($"Removed {purged} rules with incorrect syntax.");
@@ -282,8 +282,8 @@ namespace InstanceManagerCLI
             }
 
             // The 1024 check runs after the plan is listed, so a dry run still shows every planned
-            // change before it aborts with code 10. No rule is applied when any added or removed
-            // rule is below 1024.
+            // change before it aborts with code 10. No rule is applied when any added rule is
+            // below 1024.
             var prohibited = FirewallSync.FindProhibitedRule(plan);
             if (prohibited != null)
             {

@@ -67,14 +67,14 @@ namespace FirewallManagerPlugin
 		}
 
 		/// <summary>
-		/// Returns the first rule in the plan that is prohibited (port &lt;= 1024)
+		/// Returns the first rule in the plan that is prohibited (port below 1024)
 		/// </summary>
 		public static FirewallRule? FindProhibitedRule(FirewallRuleSync.Plan plan)
 		{
 			ArgumentNullException.ThrowIfNull(plan);
-			// The boundary is inclusive, so a rule on port 1024 is prohibited. Only the start port
+			// Port 1024 itself is allowed, as instances may be bound to it. Only the start port
 			// is checked, not the end of its range.
-			return plan.RulesToAdd.Find(p => p.Port <= 1024);
+			return plan.RulesToAdd.Find(p => p.Port < 1024);
 		}
 
 		/// <summary>

@@ -12,6 +12,7 @@ public abstract class CliRun : IDisposable
     protected readonly string Name = "Game" + Random.Shared.Next(10000, 99999);
     protected readonly int Port = Random.Shared.Next(20000, 32000);
     protected string InstanceDir => Path.Combine(Home, "import", Name);
+    protected readonly Dictionary<string, string> Env = new();
 
     protected CliRun()
     {
@@ -54,6 +55,7 @@ public abstract class CliRun : IDisposable
             RedirectStandardInput = true,
             Environment = { ["HOME"] = Home }
         };
+        foreach (var pair in Env) start.Environment[pair.Key] = pair.Value;
         using var process = Process.Start(start)!;
         if (input != null) process.StandardInput.WriteLine(input);
         process.StandardInput.Close();

@@ -1,0 +1,130 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+
+namespace InstanceManagerCLI.Tests;
+
+public class LogAndConsoleTests : CliRun
+{
+    [Fact]
+    public async Task LastLogViewAndShellReachTheRunningInstance()
+    {
+        Attach();
+        Assert.Contains("is not running", Run("View", Name).Output);
+        Run("start", Name);
+        Env["EDITOR"] = "cat";
+
+        Assert.Contains($"{Name} (Minecraft) listening on 127.0.0.1:{Port}", Run("LastLog", Name).Output);
+
+        // tmux attach needs a terminal: script gives it one, and Ctrl+B d detaches again.
+        var view = new ProcessStartInfo("script", ["-qec", $"dotnet {typeof(Core).Assembly.Location} --nobanner View {Name}", "/dev/null"])
+        { RedirectStandardInput = true, RedirectStandardOutput = true, Environment = { ["HOME"] = Home, ["TERM"] = "xterm" } };
+        using (var attached = Process.Start(view)!)
+        {
+            var screen = attached.StandardOutput.ReadToEndAsync();
+            await Task.Delay(3000);
+            attached.StandardInput.Write("\u0002d");
+            attached.StandardInput.Flush();
+            Assert.True(attached.WaitForExit(10000));
+            Assert.Contains("listening on", await screen);
+        }
+
+        Assert.Contains(InstanceDir, RunWithInput("pwd", "--advanced", "Shell", Name).Output);
+    }
+
+    [Fact]
+    public void BrowseOpensTheInstanceUrlWithXdgOpen()
+    {
+        Attach();
+        var bin = Directory.CreateDirectory(Path.Combine(Home, "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {Home}/opened\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
+        Env["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
+
+        Assert.Contains("No active display session", Run("browse", Name).Output);
+        Env["DISPLAY"] = ":0";
+        Run("browse", Name);
+
+        for (int i = 0; i < 50 && !File.Exists(Path.Combine(Home, "opened")); i++) Thread.Sleep(100);
+        Assert.Equal($"http://127.0.0.1:{Port}/", File.ReadAllText(Path.Combine(Home, "opened")).Trim());
+    }
+}
+
+public class CertificateTests : CliRun
+{
+    [Fact]
+    public void ConvertCertificateWritesAPfxThatOpensslReadsBack()
+    {
+        Process.Start("openssl", ["req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", $"{Home}/key.pem", "-out", $"{Home}/cert.pem", "-subj", "/CN=game.test", "-days", "1"])!.WaitForExit();
+
+        Assert.Equal(0, Run("--advanced", "convcert", $"{Home}/cert.pem", $"{Home}/key.pem", "game.test", $"{Home}/out.pfx", "pfxpass").Code);
+
+        var read = Process.Start(new ProcessStartInfo("openssl", ["pkcs12", "-in", $"{Home}/out.pfx", "-passin", "pass:pfxpass", "-nokeys"]) { RedirectStandardOutput = true })!;
+        Assert.Contains("friendlyName: game.test", read.StandardOutput.ReadToEnd());
+        Assert.Equal(-1 & 0xFF, Run("--advanced", "convcert", $"{Home}/missing.pem", $"{Home}/key.pem", "x", $"{Home}/x.pfx", "p").Code & 0xFF);
+    }
+}
+
+/// <summary>
+/// Each test runs itself again as root in a private network and mount namespace, with copies of
+/// /etc and /home, so the firewall rules, /home/amp and /etc/letsencrypt exist only there.
+/// </summary>
+public class IsolatedTests : CliRun
+{
+    private const string Isolated = "IM_TEST_ISOLATED";
+
+    private async Task<bool> RunIsolatedAsync([CallerMemberName] string test = "")
+    {
+        if (Environment.GetEnvironmentVariable(Isolated) == "1")
+            return false;
+        var root = Directory.CreateTempSubdirectory("imroot").FullName;
+        Process.Start("cp", ["-a", "/etc", root]).WaitForExit();
+        Directory.CreateDirectory(Path.Combine(root, "home", "amp"));
+        var run = new ProcessStartInfo("unshare", ["-n", "-m", "sh", "-c",
+            $"mount --bind {root}/etc /etc && mount --bind {root}/home /home && ip link set lo up && " +
+            $"exec dotnet test {typeof(IsolatedTests).Assembly.Location} --filter FullyQualifiedName={typeof(IsolatedTests).FullName}.{test}"])
+        { RedirectStandardOutput = true, Environment = { [Isolated] = "1" } };
+        using var inner = Process.Start(run)!;
+        string report = await inner.StandardOutput.ReadToEndAsync();
+        await inner.WaitForExitAsync();
+        Assert.True(inner.ExitCode == 0 && report.Contains("Passed!"), report);
+        return true;
+    }
+
+    [Fact]
+    public async Task UpdateFirewallOpensTheInstancesPortsOnceAndResetFirewallRemovesThem()
+    {
+        if (await RunIsolatedAsync()) return;
+        Attach(settings: "Minecraft.Game.UDPPort=27015");
+        Run("RebindInstance", Name, "0.0.0.0", Port.ToString());
+        Directory.CreateDirectory("/home/amp/.ampdata");
+        File.Copy(Path.Combine(Home, ".ampdata", "instances.json"), "/home/amp/.ampdata/instances.json");
+        string Rules() => Process.Start(new ProcessStartInfo("iptables", ["-n", "-L", "INPUT"]) { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd();
+
+        var dry = Run("--advanced", "UpdateFirewall", "amp", "true");
+        Assert.Contains("Would add 2 new firewall rules", dry.Output);
+        Assert.DoesNotContain("AMP:", Rules());
+
+        Assert.Equal(0, Run("--advanced", "UpdateFirewall").Code);
+        Assert.Contains($"/* AMP:{Name}:Core.Webserver.Port */", Rules());
+        Assert.Contains($"/* AMP:{Name}:Minecraft.Game.UDPPort */", Rules());
+        Assert.Contains("Firewall is already up-to-date", Run("--advanced", "UpdateFirewall").Output);
+        Assert.Contains($"UDP/27015 (AMP:{Name}:Minecraft.Game.UDPPort)", Run("--advanced", "DumpFirewall").Output);
+        Assert.Contains($"TCP/{Port} (AMP:{Name}:Core.Webserver.Port)", Run("--advanced", "DumpFirewall").Output);
+        Assert.Contains($"UDP/27015 (AMP:{Name}:Minecraft.Game.UDPPort)", Run("--advanced", "DumpPorts").Output);
+
+        Assert.Equal(0, Run("--advanced", "ResetFirewall").Code);
+        Assert.DoesNotContain("AMP:", Rules());
+    }
+
+    [Fact]
+    public async Task ConvertLetsEncryptReadsTheLiveKeypair()
+    {
+        if (await RunIsolatedAsync()) return;
+        var live = Directory.CreateDirectory("/etc/letsencrypt/live/game.test").FullName;
+        Process.Start("openssl", ["req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", $"{live}/privkey.pem", "-out", $"{live}/fullchain.pem", "-subj", "/CN=game.test", "-days", "1"])!.WaitForExit();
+
+        Assert.Equal(0, Run("--advanced", "convle", "game.test", "pfxpass").Code);
+
+        Assert.True(File.Exists("/etc/caldanix/certificates/game.test.pfx"));
+    }
+}
