@@ -48,6 +48,8 @@ public sealed class Steamcmdhelper : IDisposable
 
         public bool AnonymousLogin { get; set; }
 
+        public bool ForceLogin { get; set; }
+
         public bool WorkshopLogin { get; set; }
 
         public string? Args { get; set; }

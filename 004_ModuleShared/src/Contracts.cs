@@ -187,3 +187,12 @@ public static class Wildcard
         new("^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 }
+
+/// <summary>
+/// A plug-in that performs an application's update for it (the generic module's DelegateToPlugin
+/// stage), registered as a feature.
+/// </summary>
+public interface IUpdateProvider
+{
+    ActionResult Update(IDictionary<string, string> backing, SettingStore settings);
+}

@@ -27,6 +27,9 @@ namespace ModuleShared
 		void Warning(RawString message);
 		void Warning(FormattableString message);
 		void Warning(string format, params object[] args) => Warning((RawString)string.Format(format, args));
+		void Debug(string format, params object[] args) => Debug((RawString)string.Format(format, args));
+		void Error(string format, params object[] args) => Error((RawString)string.Format(format, args));
+		void Info(string format, params object[] args) => Info((RawString)string.Format(format, args));
 		void Fatal(RawString message);
 		void Fatal(FormattableString message);
 		void ConsoleOutput(RawString message);

@@ -1,5 +1,4 @@
 using ModuleShared;
-using ModuleShared.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RCONPlugin;
@@ -749,7 +748,7 @@ namespace GenericModule
                     UseShellExecute = false,
                     CreateNoWindow = false,
                     StandardErrorEncoding = module.Settings.App.HasReadableConsole ? Encoding.UTF8 : null,
-                    StandardOutputEncoding = module.Settings.App.HasWriteableConsole ? Encoding.UTF8 : null,
+                    StandardOutputEncoding = module.Settings.App.HasReadableConsole ? Encoding.UTF8 : null,
                     WorkingDirectory = woring.FullName,
                     FileName = root.FullName,
                     Arguments = GenerateCommandLineArgs(),
@@ -1002,7 +1001,7 @@ namespace GenericModule
         #region Server Control
 
         [ScheduleableTask("Start the application")]
-        public ActionResult Start()
+        public Task<ActionResult> Start()
         {
             var reqSchema = module.DynamicSettingSpecs.Where(d => d.Required).Where(d => string.IsNullOrWhiteSpace(module.Settings.App.AppSettings.ValueOrDefault(d.FieldName)?.ToString()));
 
@@ -1450,9 +1449,9 @@ namespace GenericModule
             }
         }
 
-        private void RCONClient_RConDataReceived(object sender, IRconPacket e)
+        private void RCONClient_RConDataReceived(object sender, EventArgs<IRconPacket> e)
         {
-            HandleOutput(e.Body);
+            HandleOutput(e.Data.Body);
         }
 
         private void SetupUDPLogger()
@@ -1508,7 +1507,7 @@ namespace GenericModule
 
         public override bool SupportsSleep => module.Settings.App.SupportsUniversalSleep;
 
-        public ActionResult Sleep()
+        public Task<ActionResult> Sleep()
         {
             if (!module.Settings.App.SupportsUniversalSleep)
             {
@@ -1568,7 +1567,8 @@ namespace GenericModule
                 }
 
                 // On Linux a non-None ExitMethodLinux takes precedence over ExitMethod.
-                switch (OperatingSystem.IsLinux() && module.Settings.App.ExitMethodLinux != GenericModuleConfig.ExitMethod.None ? module.Settings.App.ExitMethodLinux : module.Settings.App.ExitMethod)
+                var exitMethod = OperatingSystem.IsLinux() && module.Settings.App.ExitMethodLinux != GenericModuleConfig.ExitMethod.None ? module.Settings.App.ExitMethodLinux : module.Settings.App.ExitMethod;
+                switch (exitMethod)
                 {
                     case GenericModuleConfig.ExitMethod.EndStream:
                         if (ApplicationProcess.StartInfo.RedirectStandardInput)
@@ -1646,7 +1646,7 @@ namespace GenericModule
                     case GenericModuleConfig.ExitMethod.SIGINT:
                     case GenericModuleConfig.ExitMethod.SIGTERM:
                     case GenericModuleConfig.ExitMethod.SIGKILL:
-                        SendSignal(module.Settings.App.ExitMethod);
+                        SendSignal(exitMethod);
                         break;
                 }
 
@@ -2446,7 +2446,7 @@ namespace GenericModule
             // indeterminate task, and their child tasks are not nested under it.
             bool isFastUpdate = module.Settings.App.UpdateSources.Count(s => !s.IsFastStage) < 2; //The default fresh install will always have one non-fast stage.
 
-            RunningTask MultiUpdateTask = module.taskManager.CreateTask("Running Update Tasks", isIndeterminate: isFastUpdate);
+            RunningTask MultiUpdateTask = module.taskManager.CreateTask("Running Update Tasks", Indeterminate: isFastUpdate);
             MultiUpdateTask.FastDismiss = true;
 
             Task.Run(async () =>
@@ -2675,13 +2675,13 @@ namespace GenericModule
                 {
                     // A background run succeeds as soon as the utility has been launched. Its exit
                     // code is never checked.
-                    return (ActionResult)(Utilities.RunUtilityInBackground(source.UpdateSourceData, source.UpdateSourceArgs, injectInput: l => InjectOutput(shortName, l)) != null);
+                    return (ActionResult)(Utilities.RunUtilityInBackground(source.UpdateSourceData, source.UpdateSourceArgs, OutputLine: l => InjectOutput(shortName, l)) != null);
                 }
 
                 task = module.taskManager.CreateTask("Running Update Executable");
                 task.FastDismiss = true;
 
-                var exitCode = Utilities.RunUtility(source.UpdateSourceData, source.UpdateSourceArgs, injectInput: l => InjectOutput(shortName, l));
+                var exitCode = Utilities.RunUtility(source.UpdateSourceData, source.UpdateSourceArgs, OutputLine: l => InjectOutput(shortName, l));
                 task.End(TaskState.Completed);
 
                 module.log.Debug("{0} returned {1}", source.UpdateSourceData, exitCode);
@@ -2774,7 +2774,7 @@ namespace GenericModule
                 case ".zip":
                     try
                     {
-                        await Utilities.ExtractZipArchiveAsync(archiveFilename, destination, overwrite: info.OverwriteExistingFiles, logSkipped: false);
+                        await Utilities.ExtractZipArchiveAsync(archiveFilename, destination, overwriteExisting: info.OverwriteExistingFiles);
                     }
                     catch (Exception ex)
                     {

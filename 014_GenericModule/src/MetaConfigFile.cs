@@ -1,5 +1,5 @@
 using ModuleShared;
-using ModuleShared.Utilities;
+using static ModuleShared.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO;
