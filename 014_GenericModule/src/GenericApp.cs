@@ -1967,7 +1967,7 @@ namespace GenericModule
 
                     if (Source.UnzipUpdateSource)
                     {
-                        return await ExtractArchive(Source, Path.GetFileName(Source.UpdateSourceData));
+                        return await ExtractArchive(Source, Source.UpdateSourceData);
                     }
 
                     return ActionResult.Success;
@@ -2119,7 +2119,7 @@ namespace GenericModule
 
                     return ActionResult.Success;
                 case GenericModuleConfig.UpdateSteps.ExtractArchive:
-                    return await ExtractArchive(Source, Path.GetFileName(Source.UpdateSourceData));
+                    return await ExtractArchive(Source, Source.UpdateSourceData);
                 case GenericModuleConfig.UpdateSteps.ShutdownApplication:
 
                     Stop();
@@ -2760,11 +2760,13 @@ namespace GenericModule
             // With no target, archives are extracted into BaseDirectory. Otherwise they go to
             // RootDir/Target.
             string destination = Path.GetFullPath(string.IsNullOrWhiteSpace(info.UpdateSourceTarget) ? module.Settings.App.BaseDirectory : Path.Combine(module.Settings.App.RootDir, info.UpdateSourceTarget));
+            // tar and 7z extract into their working directory, which must exist first.
+            Directory.CreateDirectory(destination);
 
             var archiveExtension = Path.GetExtension(archiveFilename).ToLower();
 
-            // A relative archive name is resolved against the current directory. CopyFilePath and
-            // ExtractArchive stages pass only a file name.
+            // CopyFilePath and ExtractArchive stages pass their Data path as given, so a relative one
+            // is resolved against the current directory, like their other paths.
             archiveFilename = Path.GetFullPath(archiveFilename);
 
             module.log.Info("Extracting {0} to {1}...", archiveFilename, destination);
@@ -2798,8 +2800,8 @@ namespace GenericModule
                             return ActionResult.FailureReason($"'{tar}' is not installed.");
                         }
 
-                        //Bz2 requires different flags.
-                        string args = archiveExtension == ".bz2" ? "xvf" : "zxf";
+                        //Bz2 and plain tar require different flags.
+                        string args = archiveExtension is ".bz2" or ".tar" ? "xvf" : "zxf";
 
                         var tarRes = Utilities.RunUtility(tarPath, $"{args} \"{archiveFilename}\"", Path.GetFullPath(destination));
 

@@ -22,7 +22,7 @@ public abstract class GenericRun : IDisposable
     /// <summary>
     /// The example configuration from the README, with the given App and Console values merged in.
     /// </summary>
-    protected async Task LoadAsync(object? app = null, object? console = null, object? limits = null, string manifest = "")
+    protected async Task LoadAsync(object? app = null, object? console = null, object? limits = null, string manifest = "", Action<Host>? register = null, bool keepConfig = false)
     {
         var stubs = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(stubs, "stubs", "generic"))) stubs = Path.GetDirectoryName(stubs)!;
@@ -47,10 +47,12 @@ public abstract class GenericRun : IDisposable
         ((JObject)config["App"]!).Merge(JObject.FromObject(app ?? new { }));
         ((JObject)config["Console"]!).Merge(JObject.FromObject(console ?? new { }));
         config["Limits"] = JObject.FromObject(limits ?? new { });
-        File.WriteAllText(Path.Combine(Instance, "GenericModule.GenericModuleConfig.json"), config.ToString());
+        if (!keepConfig)
+            File.WriteAllText(Path.Combine(Instance, "GenericModule.GenericModuleConfig.json"), config.ToString());
         File.WriteAllText(Path.Combine(Instance, "GenericModule.SettingsManifest.json"), manifest != "" ? manifest :
-            """[ { "DisplayName": "Server Name", "FieldName": "GenericModule.App.ServerName", "ParamFieldName": "name", "IncludeInCommandLine": true, "Required": true } ]""");
+            """[ { "DisplayName": "Server Name", "FieldName": "GenericModule.App.ServerName", "ParamFieldName": "name", "IncludeInCommandLine": true, "IncludeInConfigFile": true, "Required": true } ]""");
         Host = new Host(Instance, TextWriter.Synchronized(Output));
+        register?.Invoke(Host);
         await Host.LoadAsync("GenericModule", "steamcmdplugin", "RCONPlugin");
     }
 
