@@ -26,10 +26,12 @@ namespace ModuleShared
 		void Notice(FormattableString message);
 		void Warning(RawString message);
 		void Warning(FormattableString message);
-		void Warning(string format, params object[] args) => Warning((RawString)string.Format(format, args));
-		void Debug(string format, params object[] args) => Debug((RawString)string.Format(format, args));
-		void Error(string format, params object[] args) => Error((RawString)string.Format(format, args));
-		void Info(string format, params object[] args) => Info((RawString)string.Format(format, args));
+		// The format forms take at least one argument, so a lone (interpolated) string still binds
+		// to the FormattableString form and is never run through string.Format.
+		void Warning(string format, object arg0, params object[] args) => Warning((RawString)string.Format(format, [arg0, .. args]));
+		void Debug(string format, object arg0, params object[] args) => Debug((RawString)string.Format(format, [arg0, .. args]));
+		void Error(string format, object arg0, params object[] args) => Error((RawString)string.Format(format, [arg0, .. args]));
+		void Info(string format, object arg0, params object[] args) => Info((RawString)string.Format(format, [arg0, .. args]));
 		void Fatal(RawString message);
 		void Fatal(FormattableString message);
 		void ConsoleOutput(RawString message);
