@@ -41,7 +41,10 @@ namespace GenericModule
             this.log = log;
         }
 
-        public bool IsAvailable => steamQueryPort > 0 || appPort > 0;
+        /// <summary>
+        /// Set once the app has started and its query answer has been taken.
+        /// </summary>
+        public bool IsAvailable { get; private set; }
 
         /// <summary>
         /// Takes the running app's Steam query answer to repeat while asleep, then reports that
@@ -60,6 +63,7 @@ namespace GenericModule
                     log.Debug($"No Steam query answer to keep while asleep: {ex.Message}");
                 }
             }
+            IsAvailable = steamQueryPort > 0 || appPort > 0;
             SleepReady?.Invoke(this, EventArgs.Empty);
         }
 

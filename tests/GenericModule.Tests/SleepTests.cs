@@ -1,0 +1,46 @@
+using ModuleShared;
+using Newtonsoft.Json.Linq;
+using steamcmdplugin;
+using System.Net;
+
+namespace GenericModule.Tests;
+
+public class GenericSleepTests : GenericRun
+{
+    [Fact]
+    public async Task AnIdleServerSleepsOnTickAnswersSteamQueriesAndWakesOnOne()
+    {
+        int queryPort = Random.Shared.Next(20000, 32000);
+        await LoadAsync(new
+        {
+            SupportsUniversalSleep = true, UniversalSleepSteamQueryPortRef = "QueryPort", WakeupMode = "SteamQuery",
+            Ports = new object[] { new { Ref = "GamePort", Name = "Game Port", Port = 27015, Protocol = "UDP" }, new { Ref = "QueryPort", Name = "Query Port", Port = queryPort, Protocol = "UDP" } }
+        }, limits: new { SleepMode = true, SleepDelayMinutes = 2 });
+        await StartAsync();
+        await Host.CallAsync("WriteLine", JObject.Parse("{\"message\":\"kick Alice\"}"));
+        await Seen("event LastUserLeaves");
+        await Task.Delay(1000);
+
+        Host.Tick();
+        Assert.Equal(ApplicationState.Ready, Host.App.State);
+        Host.Tick();
+        for (int i = 0; i < 100 && Host.App.State != ApplicationState.Sleeping; i++) await Task.Delay(100);
+        Assert.Equal(ApplicationState.Sleeping, Host.App.State);
+
+        var answer = await SteamQueryClient.GetServerInfo(IPAddress.Loopback, queryPort);
+
+        Assert.NotNull(answer);
+        Assert.Equal(ApplicationState.Ready, await Host.App.WaitForStateAsync(ApplicationState.Ready).WaitAsync(TimeSpan.FromSeconds(20)));
+    }
+
+    [Fact]
+    public async Task TheHeartbeatCommandIsSentOnTick()
+    {
+        await LoadAsync(new { RCONHeartbeatCommand = "say beat", RCONHeartbeatMinutes = 0.5 });
+        await StartAsync();
+
+        Host.Tick();
+
+        await Seen("console: [Server] beat");
+    }
+}
