@@ -100,6 +100,32 @@ public class GenericUpdateTests : GenericRun
     private readonly RecordingUpdateProvider provider = new();
 
     [Fact]
+    public async Task FileStagesCopyUnpackMovePauseAndRunPrograms()
+    {
+        var files = Directory.CreateTempSubdirectory("served").FullName;
+        File.WriteAllText(Path.Combine(files, "pack.txt"), "packed");
+        Sh("zip -q pack.zip pack.txt", files);
+        var root = Path.Combine(Instance, "generic") + "/";
+        await LoadAsync(new
+        {
+            UpdateSources = new[]
+            {
+                JObject.FromObject(new { UpdateSource = "CopyFilePath", UpdateSourceArgs = $"{files}/pack.zip", UpdateSourceData = "{$FullRootDir}pack.zip", UnzipUpdateSource = true }),
+                JObject.FromObject(new { UpdateSource = "MoveFile", UpdateSourceArgs = "{$FullRootDir}pack.zip", UpdateSourceData = "{$FullRootDir}moved.zip" }),
+                JObject.FromObject(new { UpdateSource = "Pause", UpdateSourceArgs = "1" }),
+                JObject.FromObject(new { UpdateSource = "Executable", UpdateSourceData = "/bin/sh", UpdateSourceArgs = "-c \"echo ran > {$FullRootDir}exe.txt\"" })
+            }
+        });
+
+        var update = (RunningTask)(await Host.CallAsync("Update", new JObject()))!;
+
+        Assert.True(TaskState.Finished == await update.WaitForCompletionAsync(30000), update.Reason);
+        Assert.Equal("packed", File.ReadAllText(root + "pack.txt"));
+        Assert.True(File.Exists(root + "moved.zip") && !File.Exists(root + "pack.zip"));
+        Assert.Equal("ran", File.ReadAllText(root + "exe.txt").Trim());
+    }
+
+    [Fact]
     public async Task AFailingStageStopsTheUpdate()
     {
         var root = Path.Combine(Instance, "generic") + "/";
