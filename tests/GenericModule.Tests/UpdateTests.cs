@@ -76,6 +76,8 @@ public class GenericUpdateTests : GenericRun
         var update = (RunningTask)(await Host.CallAsync("Update", new JObject()))!;
 
         Assert.True(TaskState.Finished == await update.WaitForCompletionAsync(60000), update.Reason + Output);
+        // The config files are written just after the update task ends.
+        for (int i = 0; i < 50 && !File.Exists(root + "server.json"); i++) await Task.Delay(100);
         Assert.Equal("game data", File.ReadAllText(root + "game.dat"));
         Assert.Equal("Welcome to My Server", File.ReadAllText(root + "data/motd.txt"));
         Assert.False(File.Exists(root + "vanilla.txt"));
