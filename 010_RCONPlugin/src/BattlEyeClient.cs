@@ -104,11 +104,13 @@ public sealed class BattlEyeClient : IRconClient, IDisposable
 
             if (!connectStartupToken.IsCancellationRequested && !connectInternalToken.IsCancellationRequested)
             {
-                // A failed login keeps the socket and reader running but leaves StartupCheck
-                // false.
+                // A failed login (refused, or unanswered within 500 ms) leaves StartupCheck false
+                // and is tried again through Reconnect until a token is cancelled, as callers
+                // such as the Arma 3 module keep polling StartupCheck.
                 if (!loginStatus)
                 {
                     log.Error("BattlEye RCON failed to login...");
+                    _ = Task.Run(Reconnect, connectStartupToken);
                     return;
                 }
 
