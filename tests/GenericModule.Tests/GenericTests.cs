@@ -59,7 +59,8 @@ public abstract class GenericRun : IDisposable
     protected async Task StartAsync()
     {
         Assert.True(((ActionResult)(await Host.CallAsync("Start", new JObject()))!).Status);
-        Assert.Equal(ApplicationState.Ready, await Host.App.WaitForStateAsync(ApplicationState.Ready).WaitAsync(TimeSpan.FromSeconds(20)));
+        for (int i = 0; i < 200 && Host.App.State != ApplicationState.Ready; i++) await Task.Delay(100);
+        Assert.Equal(ApplicationState.Ready, Host.App.State);
     }
 
     protected async Task Seen(string text, int seconds = 10)
@@ -177,7 +178,8 @@ public class GenericStopTests : GenericRun
 
         await Host.CallAsync("WriteLine", JObject.Parse("{\"message\":\"crash\"}"));
         for (int i = 0; i < 100 && (((AppServerBase)Host.App).ApplicationProcess?.Id ?? pid) == pid; i++) await Task.Delay(100);
-        Assert.Equal(ApplicationState.Ready, await Host.App.WaitForStateAsync(ApplicationState.Ready).WaitAsync(TimeSpan.FromSeconds(20)));
+        for (int i = 0; i < 200 && Host.App.State != ApplicationState.Ready; i++) await Task.Delay(100);
+        Assert.Equal(ApplicationState.Ready, Host.App.State);
 
         await LoadAsync(limits: new { AutoRetryCount = 1 });
         await StartAsync();

@@ -30,7 +30,8 @@ public class GenericSleepTests : GenericRun
         var answer = await SteamQueryClient.GetServerInfo(IPAddress.Loopback, queryPort);
 
         Assert.NotNull(answer);
-        Assert.Equal(ApplicationState.Ready, await Host.App.WaitForStateAsync(ApplicationState.Ready).WaitAsync(TimeSpan.FromSeconds(20)));
+        for (int i = 0; i < 200 && Host.App.State != ApplicationState.Ready; i++) await Task.Delay(100);
+        Assert.Equal(ApplicationState.Ready, Host.App.State);
     }
 
     [Fact]
