@@ -28,6 +28,7 @@ namespace GenericModule
         private SteamQueryServer queryServer;
         private UdpPacketWaiter packetWaiter;
         private SteamQueryResponse snapshot;
+        private int woken;
 
         public event EventHandler<WakeupReasonEventArgs> Wakeup;
         public event EventHandler SleepReady;
@@ -69,6 +70,7 @@ namespace GenericModule
 
         public ActionResult Sleep()
         {
+            woken = 0;
             if (steamQueryPort > 0)
             {
                 queryServer = new SteamQueryServer(binding, steamQueryPort) { Responsedata = snapshot };
@@ -88,7 +90,14 @@ namespace GenericModule
             return ActionResult.Success;
         }
 
-        private void Wake(GenericModuleConfig.SleepWakeupModes reason) => Wakeup?.Invoke(this, new WakeupReasonEventArgs(reason));
+        /// <summary>
+        /// Raised once per sleep: a query is answered with several packets, and each would wake it.
+        /// </summary>
+        private void Wake(GenericModuleConfig.SleepWakeupModes reason)
+        {
+            if (System.Threading.Interlocked.Exchange(ref woken, 1) == 0)
+                Wakeup?.Invoke(this, new WakeupReasonEventArgs(reason));
+        }
 
         public void Stop()
         {
