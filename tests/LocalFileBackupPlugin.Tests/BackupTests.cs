@@ -94,6 +94,8 @@ public sealed class BackupTests : BackupRun
         await LoadAsync();
         await host.CallAsync("Start", new JObject());
         await host.App.WaitForStateAsync(ApplicationState.Ready).WaitAsync(TimeSpan.FromSeconds(20));
+        // Let the stand-in's start-up lines (a player joining) pass before the stop goes over RCON.
+        await Task.Delay(2000);
 
         await BackupAsync("Offline", more: new { BackupWhileRunning = false });
 
