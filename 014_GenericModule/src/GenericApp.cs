@@ -2111,10 +2111,10 @@ namespace GenericModule
                     }
                     else
                     {
-                        // This waits for the RestartPending state that DoAppStartup(true) sets. In
-                        // NoIndicator mode there is no such signal, so a fixed 5 second pause is
-                        // used instead.
-                        await WaitForStateAsync(ApplicationState.RestartPending);
+                        // This waits for the RestartPending state that DoAppStartup(true) sets, or
+                        // Ready when the ready indicator has already replaced it. In NoIndicator
+                        // mode there is no such signal, so a fixed 5 second pause is used instead.
+                        await WaitForStateAsync(ApplicationState.RestartPending, ApplicationState.Ready);
                     }
 
                     return ActionResult.Success;

@@ -61,6 +61,8 @@ public class GenericUpdateTests : GenericRun
                 Stage("GitRepo", new { UpdateSourceData = $"{files}/repo", UpdateSourceTarget = "mods" }),
                 Stage("DelegateToPlugin", new { }),
                 Stage("StartApplication", new { }),
+                // The server is Ready before the wait begins, which must not leave the wait hanging.
+                Stage("Pause", new { UpdateSourceArgs = "2" }),
                 Stage("WaitForStartupComplete", new { }),
                 Stage("RunConsoleCommand", new { UpdateSourceArgs = "say updated" }),
                 Stage("ShutdownApplication", new { })
