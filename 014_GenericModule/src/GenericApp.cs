@@ -1690,16 +1690,20 @@ namespace GenericModule
                 return;
             }
 
+            // The process being stopped is kept: by the time the wait ends, a wake or restart may
+            // already have started the next one.
+            var stopping = ApplicationProcess;
+
             try
             {
-                if (ApplicationProcess != null)
+                if (stopping != null)
                 {
-                    await ApplicationProcess.WaitForExitAsync(seconds * 1000);
+                    await stopping.WaitForExitAsync(seconds * 1000);
                 }
 
                 // WaitForExitAsync is used with its timeout in milliseconds. HasExited still being
                 // false means the timeout elapsed.
-                if (ApplicationProcess?.HasExited == false) // Wait for timeout elapsed.
+                if (stopping?.HasExited == false) // Wait for timeout elapsed.
                 {
                     module.log.Warning("Application failed to stop after {0} seconds. Terminating...", seconds);
 
@@ -1708,12 +1712,12 @@ namespace GenericModule
                         SendSignal(GenericModuleConfig.ExitMethod.SIGKILL);
                     }
 
-                    ApplicationProcess?.Kill();
+                    stopping?.Kill();
                 }
             }
             catch
             {
-                ApplicationProcess?.Kill();
+                stopping?.Kill();
             }
         }
 

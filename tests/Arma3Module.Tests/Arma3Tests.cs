@@ -15,7 +15,7 @@ namespace Arma3Module.Tests;
 [Collection("Arma3")]
 public abstract class Arma3Run : IDisposable
 {
-    protected readonly StringWriter Output = new();
+    protected readonly SharedLog Output = new();
     protected readonly string Steam = Directory.CreateTempSubdirectory("arma3").FullName;
     protected Host Host;
 
@@ -33,7 +33,7 @@ public abstract class Arma3Run : IDisposable
         var instance = Directory.CreateTempSubdirectory("instance").FullName;
         File.WriteAllText(Path.Combine(instance, "Arma3Module.Arma3Config.json"),
             $"{{\"Arma3\":{{\"SteamCMDPath\":\"{Steam}\",\"RConPort\":{Random.Shared.Next(20000, 32000)},\"RCONConnectionDelay\":1000,\"ServerName\":\"Test Arma\",\"Motd\":\"Hi\\nBye\",\"Mods\":[\"@ace\",\"@cba a3\"]}}}}");
-        Host = new Host(instance, TextWriter.Synchronized(Output));
+        Host = new Host(instance, Output.Writer);
         await Host.LoadAsync("Arma3Module", "steamcmdplugin", "RCONPlugin");
 
         await Host.CallAsync("SteamUsernamePassword", JObject.Parse("{\"username\":\"bob\",\"password\":\"secret\"}"));

@@ -11,7 +11,7 @@ namespace FiveMModule.Tests;
 /// </summary>
 public sealed class FiveMTests : IDisposable
 {
-    private readonly StringWriter output = new();
+    private readonly SharedLog output = new();
     private readonly string baseDir = Directory.CreateTempSubdirectory("fivem").FullName;
     private Host host;
 
@@ -38,7 +38,7 @@ public sealed class FiveMTests : IDisposable
         var instance = Directory.CreateTempSubdirectory("instance").FullName;
         File.WriteAllText(Path.Combine(instance, "FiveMModule.FiveMConfig.json"),
             $"{{\"ServerSettings\":{{\"BaseDirectory\":\"{baseDir}/\",\"IPBinding\":\"127.0.0.1\",\"Port\":{Random.Shared.Next(20000, 32000)},\"LicenseKey\":\"{licenceKey}\",\"Hostname\":\"Test FiveM\",\"ConnectingBannerURL\":\"http://banner\",\"UpdateInfoURL\":\"{updateInfo}\"}}}}");
-        host = new Host(instance, TextWriter.Synchronized(output));
+        host = new Host(instance, output.Writer);
         await host.LoadAsync("FiveMModule", "RCONPlugin");
     }
 

@@ -10,7 +10,7 @@ namespace GenericModule.Tests;
 /// </summary>
 public abstract class GenericRun : IDisposable
 {
-    protected readonly StringWriter Output = new();
+    protected readonly SharedLog Output = new();
     protected readonly string Instance = Directory.CreateTempSubdirectory("generic").FullName;
     protected Host Host;
 
@@ -51,7 +51,7 @@ public abstract class GenericRun : IDisposable
             File.WriteAllText(Path.Combine(Instance, "GenericModule.GenericModuleConfig.json"), config.ToString());
         File.WriteAllText(Path.Combine(Instance, "GenericModule.SettingsManifest.json"), manifest != "" ? manifest :
             """[ { "DisplayName": "Server Name", "FieldName": "GenericModule.App.ServerName", "ParamFieldName": "name", "IncludeInCommandLine": true, "IncludeInConfigFile": true, "Required": true } ]""");
-        Host = new Host(Instance, TextWriter.Synchronized(Output));
+        Host = new Host(Instance, Output.Writer);
         register?.Invoke(Host);
         await Host.LoadAsync("GenericModule", "steamcmdplugin", "RCONPlugin");
     }
@@ -134,11 +134,9 @@ public class GenericStopTests : GenericRun
     {
         await LoadAsync();
         await StartAsync();
-        int pid = ((AppServerBase)Host.App).ApplicationProcess.Id;
-
         await Host.CallAsync("Restart", new JObject());
         await Seen("console: Stopping server");
-        for (int i = 0; i < 100 && ((((AppServerBase)Host.App).ApplicationProcess?.Id ?? pid) == pid || Host.App.State != ApplicationState.Ready); i++) await Task.Delay(100);
+        for (int i = 0; i < 100 && Host.App.State != ApplicationState.Ready; i++) await Task.Delay(100);
         Assert.Equal(ApplicationState.Ready, Host.App.State);
         await Host.CallAsync("Stop", new JObject());
 
@@ -174,10 +172,9 @@ public class GenericStopTests : GenericRun
     {
         await LoadAsync(limits: new { AutoRetryCount = 2 });
         await StartAsync();
-        int pid = ((AppServerBase)Host.App).ApplicationProcess.Id;
-
         await Host.CallAsync("WriteLine", JObject.Parse("{\"message\":\"crash\"}"));
-        for (int i = 0; i < 100 && (((AppServerBase)Host.App).ApplicationProcess?.Id ?? pid) == pid; i++) await Task.Delay(100);
+        // The restart waits 3 seconds in Stopped.
+        for (int i = 0; i < 100 && Host.App.State == ApplicationState.Ready; i++) await Task.Delay(100);
         for (int i = 0; i < 200 && Host.App.State != ApplicationState.Ready; i++) await Task.Delay(100);
         Assert.Equal(ApplicationState.Ready, Host.App.State);
 

@@ -8,7 +8,7 @@ namespace GenericModule.Tests;
 public class GenericSleepTests : GenericRun
 {
     [Fact]
-    public async Task AnIdleServerSleepsOnTickAndAnswersSteamQueries()
+    public async Task AnIdleServerSleepsOnTickAnswersSteamQueriesAndWakesOnOne()
     {
         int queryPort = Random.Shared.Next(20000, 32000);
         await LoadAsync(new
@@ -27,11 +27,13 @@ public class GenericSleepTests : GenericRun
         for (int i = 0; i < 100 && Host.App.State != ApplicationState.Sleeping; i++) await Task.Delay(100);
         Assert.Equal(ApplicationState.Sleeping, Host.App.State);
 
-        var answer = await SteamQueryClient.GetServerInfo(IPAddress.Loopback, queryPort);
+        // Sleeping is reported just before the listener takes the port, so the first query may go unheard.
+        SteamQueryResponse? answer = null;
+        for (int i = 0; i < 20 && answer == null; i++, await Task.Delay(200)) answer = await SteamQueryClient.GetServerInfo(IPAddress.Loopback, queryPort);
 
         Assert.NotNull(answer);
-        // The wake itself (the query starts the server again) is left out: in full CI runs the
-        // restarted server sometimes ended in Failed, which is still to be looked into.
+        for (int i = 0; i < 200 && Host.App.State != ApplicationState.Ready; i++) await Task.Delay(100);
+        Assert.True(ApplicationState.Ready == Host.App.State, $"{Host.App.State}\n{Output}");
     }
 
     [Fact]

@@ -12,7 +12,7 @@ namespace LocalFileBackupPlugin.Tests;
 /// </summary>
 public abstract class BackupRun : IDisposable
 {
-    protected readonly StringWriter output = new();
+    protected readonly SharedLog output = new();
     protected readonly string instance = Directory.CreateTempSubdirectory("backup").FullName;
     protected string Game => Path.Combine(instance, "fivem");
     protected Host host;
@@ -43,7 +43,7 @@ public abstract class BackupRun : IDisposable
                 $"{{\"ServerSettings\":{{\"BaseDirectory\":\"{Game}/\",\"IPBinding\":\"127.0.0.1\",\"Port\":{Random.Shared.Next(20000, 32000)},\"LicenseKey\":\"any-key\"}}}}");
         }
         File.WriteAllText(Path.Combine(instance, "LocalFileBackupPlugin.Settings.json"), settings);
-        host = new Host(instance, TextWriter.Synchronized(output));
+        host = new Host(instance, output.Writer);
         await host.LoadAsync("FiveMModule", "RCONPlugin", "LocalFileBackupPlugin");
     }
 

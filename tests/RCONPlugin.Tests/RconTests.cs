@@ -44,8 +44,8 @@ public class PassthroughTests
         File.WriteAllText(Path.Combine(instance, "RCONPlugin.PluginSettings.json"),
             $"{{\"Server\":{{\"EnableRCONPassthrough\":true,\"ServerIPBinding\":\"127.0.0.1\",\"ServerPort\":{port}}}}}");
         File.WriteAllLines(Path.Combine(instance, "users.txt"), ["admin:tok123:RCONPassthruPermissions.Connect", "guest:tok456:Other.*"]);
-        var output = new StringWriter();
-        var host = new Host(instance, TextWriter.Synchronized(output));
+        var output = new SharedLog();
+        var host = new Host(instance, output.Writer);
         await host.LoadAsync("TheForestModule", "steamcmdplugin", "RCONPlugin");
 
         using var client = new SourceRconClient { ConnectWaitDelayMs = 0 };

@@ -14,7 +14,7 @@ namespace SevenDaysModule.Tests;
 /// </summary>
 public abstract class SevenDaysRun : IDisposable
 {
-    protected readonly StringWriter Output = new();
+    protected readonly SharedLog Output = new();
     protected readonly string Steam = Directory.CreateTempSubdirectory("7dtd").FullName;
     protected Host Host;
 
@@ -31,7 +31,7 @@ public abstract class SevenDaysRun : IDisposable
         var instance = Directory.CreateTempSubdirectory("instance").FullName;
         File.WriteAllText(Path.Combine(instance, "SevenDaysModule.SevenDaysConfig.json"),
             $"{{\"Server\":{{\"SteamCMDPath\":\"{Steam}\",\"TelnetPort\":{Random.Shared.Next(20000, 32000)},\"WebServicePort\":9000}},\"Updates\":{updates}}}");
-        Host = new Host(instance, TextWriter.Synchronized(Output));
+        Host = new Host(instance, Output.Writer);
         await Host.LoadAsync("SevenDaysModule", "steamcmdplugin", "RCONPlugin");
     }
 

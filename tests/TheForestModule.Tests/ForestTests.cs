@@ -11,7 +11,7 @@ namespace TheForestModule.Tests;
 /// </summary>
 public sealed class ForestTests : IDisposable
 {
-    private readonly StringWriter output = new();
+    private readonly SharedLog output = new();
     private readonly string steam = Directory.CreateTempSubdirectory("forest").FullName;
     private Host host;
 
@@ -33,7 +33,7 @@ public sealed class ForestTests : IDisposable
         var instance = Directory.CreateTempSubdirectory("instance").FullName;
         File.WriteAllText(Path.Combine(instance, "TheForestModule.ForestServerConfig.json"),
             $"{{\"Config\":{{\"SteamCMDPath\":\"{steam}\",\"ServerName\":\"Test Forest\",\"ServerGamePort\":28015,\"EnableVAC\":false}},\"Gameplay\":{gameplay}}}");
-        host = new Host(instance, TextWriter.Synchronized(output));
+        host = new Host(instance, output.Writer);
         await host.LoadAsync("TheForestModule", "steamcmdplugin");
     }
 

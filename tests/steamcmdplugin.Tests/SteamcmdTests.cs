@@ -14,7 +14,7 @@ namespace steamcmdplugin.Tests;
 public sealed class SteamcmdTests : IDisposable
 {
     private readonly string steam = Directory.CreateTempSubdirectory("steamcmd").FullName;
-    private readonly StringWriter output = new();
+    private readonly SharedLog output = new();
     private Host host;
     private Steamcmdhelper helper;
     private SteamCMDSettings settings;
@@ -25,7 +25,7 @@ public sealed class SteamcmdTests : IDisposable
     {
         File.Copy(Path.Combine(AppContext.BaseDirectory, "steamcmd.sh"), Path.Combine(steam, "steamcmd.sh"));
         File.WriteAllLines(Path.Combine(steam, "accounts"), accounts);
-        host = new Host(Directory.CreateTempSubdirectory("instance").FullName, TextWriter.Synchronized(output));
+        host = new Host(Directory.CreateTempSubdirectory("instance").FullName, output.Writer);
         await host.LoadAsync("ProductStockCheckerModule", "steamcmdplugin");
         helper = host.Container.Resolve<IFeatureManager>().RequestFeature<Steamcmdhelper>();
         settings = (SteamCMDSettings)host.Parts[1].SettingStores.Single();
