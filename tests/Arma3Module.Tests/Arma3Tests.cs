@@ -7,10 +7,8 @@ namespace Arma3Module.Tests;
 
 /// <summary>
 /// The module with steamcmdplugin and RCONPlugin in the example host; steamcmd and the server are
-/// the stand-ins in stubs/steamcmd (the server answers BattlEye RCON on loopback).
-/// </summary>
-/// <summary>
-/// One at a time: the BattlEye client waits only 500 ms for its login reply.
+/// the stand-ins in stubs/steamcmd (the server answers BattlEye RCON on loopback). One at a time:
+/// the BattlEye client waits only 500 ms for its login reply.
 /// </summary>
 [Collection("Arma3")]
 public abstract class Arma3Run : IDisposable
@@ -92,15 +90,19 @@ public class Arma3PlayerTests : Arma3Run
 public class Arma3StopTests : Arma3Run
 {
     [Fact]
-    public async Task TickKeepsRconAliveAndStopShutsDownOverRcon()
+    public async Task TickKeepsRconAliveAndRestartAndStopShutDownOverRcon()
     {
         await StartAsync();
 
         Host.Tick();
         await Seen("RCON keep-alive received");
+        await Host.CallAsync("Restart", new JObject());
+        await Seen("Server shutting down");
+        for (int i = 0; i < 600 && Host.App.State != ApplicationState.Ready; i++) await Task.Delay(100);
+        Assert.Equal(ApplicationState.Ready, Host.App.State);
         await Host.CallAsync("Stop", new JObject());
 
         Assert.Equal(ApplicationState.Stopped, await Host.App.WaitForStateAsync(ApplicationState.Stopped).WaitAsync(TimeSpan.FromSeconds(20)));
-        Assert.Contains("Server shutting down", Output.ToString());
+        Assert.Equal(2, Output.ToString().Split("Server shutting down").Length - 1);
     }
 }
