@@ -280,9 +280,9 @@ namespace GenericModule
                 CurrentTask?.End(TaskState.Completed);
                 CurrentTask = null;
 
-                // StartTime is set outside this type. The elapsed seconds decide whether the sleep
-                // listener is armed, because a slow-starting server would keep sleepers waiting
-                // too long on wake.
+                // StartTime is set just before the process starts. The elapsed seconds decide
+                // whether the sleep listener is armed, because a slow-starting server would keep
+                // sleepers waiting too long on wake.
                 var startTime = (int)(DateTime.UtcNow.Subtract(StartTime).TotalSeconds);
 
                 module.log.Info("Application started in {0} seconds.", startTime);
@@ -1179,6 +1179,8 @@ namespace GenericModule
             {
                 return r;
             }
+
+            StartTime = DateTime.UtcNow;
 
             try
             {

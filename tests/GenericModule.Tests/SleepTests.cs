@@ -15,7 +15,9 @@ public class GenericSleepTests : GenericRun
         {
             SupportsUniversalSleep = true, UniversalSleepSteamQueryPortRef = "QueryPort", WakeupMode = "SteamQuery",
             Ports = new object[] { new { Ref = "GamePort", Name = "Game Port", Port = 27015, Protocol = "UDP" }, new { Ref = "QueryPort", Name = "Query Port", Port = queryPort, Protocol = "UDP" } }
-        }, limits: new { SleepMode = true, SleepDelayMinutes = 2 });
+        }, limits: new { SleepMode = true, SleepDelayMinutes = 2, SleepStartThresholdSeconds = 3 });
+        // The start is timed from the launch, not from when the module was loaded.
+        await Task.Delay(4000);
         await StartAsync();
         await Host.CallAsync("WriteLine", JObject.Parse("{\"message\":\"kick Alice\"}"));
         await Seen("event LastUserLeaves");
