@@ -24,10 +24,8 @@ public abstract class GenericRun : IDisposable
     /// </summary>
     protected async Task LoadAsync(object? app = null, object? console = null, object? limits = null, string manifest = "", Action<Host>? register = null, bool keepConfig = false)
     {
-        var stubs = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(stubs, "stubs", "generic"))) stubs = Path.GetDirectoryName(stubs)!;
         Directory.CreateDirectory(Path.Combine(Instance, "generic"));
-        File.Copy(Path.Combine(stubs, "stubs", "generic", "server.py"), Path.Combine(Instance, "generic", "server.py"), true);
+        File.Copy(Path.Combine(Stubs, "generic", "server.py"), Path.Combine(Instance, "generic", "server.py"), true);
         var config = JObject.Parse("""
         {
           "App": {
@@ -54,6 +52,16 @@ public abstract class GenericRun : IDisposable
         Host = new Host(Instance, Output.Writer);
         register?.Invoke(Host);
         await Host.LoadAsync("GenericModule", "steamcmdplugin", "RCONPlugin");
+    }
+
+    protected static string Stubs
+    {
+        get
+        {
+            var dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "generic"))) dir = Path.GetDirectoryName(dir)!;
+            return Path.Combine(dir, "stubs");
+        }
     }
 
     protected async Task StartAsync()

@@ -39,6 +39,27 @@ public class GenericSleepTests : GenericRun
     }
 
     [Fact]
+    public async Task AnyTrafficToTheAppPortWakesTheSleepingServer()
+    {
+        int gamePort = Random.Shared.Next(20000, 32000);
+        await LoadAsync(new
+        {
+            SupportsUniversalSleep = true, UniversalSleepApplicationUDPPortRef = "WakePort", WakeupMode = "AnyTraffic",
+            Ports = new object[] { new { Ref = "WakePort", Name = "Wake Port", Port = gamePort, Protocol = "UDP" } }
+        });
+        await StartAsync();
+        for (int i = 0; i < 50 && !Output.ToString().Contains("PreparingToSleep"); i++, await Task.Delay(100)) await Host.CallAsync("Sleep", new JObject());
+        for (int i = 0; i < 100 && Host.App.State != ApplicationState.Sleeping; i++) await Task.Delay(100);
+        Assert.Equal(ApplicationState.Sleeping, Host.App.State);
+
+        using var udp = new System.Net.Sockets.UdpClient();
+        for (int i = 0; i < 20 && Host.App.State == ApplicationState.Sleeping; i++, await Task.Delay(200)) udp.Send([1, 2, 3], 3, "127.0.0.1", gamePort);
+
+        for (int i = 0; i < 200 && Host.App.State != ApplicationState.Ready; i++) await Task.Delay(100);
+        Assert.Equal(ApplicationState.Ready, Host.App.State);
+    }
+
+    [Fact]
     public async Task TheHeartbeatCommandIsSentOnTick()
     {
         await LoadAsync(new { RCONHeartbeatCommand = "say beat", RCONHeartbeatMinutes = 0.5 });

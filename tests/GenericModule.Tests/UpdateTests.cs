@@ -36,8 +36,11 @@ public class GenericUpdateTests : GenericRun
             while (true)
             {
                 var context = await http.GetContextAsync();
-                Interlocked.Increment(ref downloads);
-                await context.Response.OutputStream.WriteAsync(File.ReadAllBytes(Path.Combine(files, "served.tar.gz")));
+                var path = context.Request.Url!.AbsolutePath;
+                if (path == "/served.tar.gz") Interlocked.Increment(ref downloads);
+                await context.Response.OutputStream.WriteAsync(path == "/releases.json"
+                    ? System.Text.Encoding.UTF8.GetBytes($"{{\"latest\":{{\"url\":\"http://127.0.0.1:{port}/latest.tar.gz\"}}}}")
+                    : File.ReadAllBytes(Path.Combine(files, "served.tar.gz")));
                 context.Response.Close();
             }
         });
@@ -59,6 +62,7 @@ public class GenericUpdateTests : GenericRun
                 Stage("CreateSymlink", new { UpdateSourceArgs = "data", UpdateSourceData = "current" }),
                 Stage("Bash", new { UpdateSourceArgs = "echo bash ran > bash.txt" }),
                 Stage("GitRepo", new { UpdateSourceData = $"{files}/repo", UpdateSourceTarget = "mods" }),
+                Stage("FetchURLfromJQ", new { UpdateSourceData = $"http://127.0.0.1:{port}/releases.json", UpdateSourceArgs = "$.latest.url", UnzipUpdateSource = true, UpdateSourceTarget = "mods" }),
                 Stage("DelegateToPlugin", new { }),
                 Stage("StartApplication", new { }),
                 // The server is Ready before the wait begins, which must not leave the wait hanging.
@@ -88,6 +92,7 @@ public class GenericUpdateTests : GenericRun
         Assert.Equal("data", new DirectoryInfo(root + "current").LinkTarget);
         Assert.Equal("bash ran", File.ReadAllText(root + "bash.txt").Trim());
         Assert.Equal("mod", File.ReadAllText(root + "mods/mod.txt").Trim());
+        Assert.Equal("game data", File.ReadAllText(root + "mods/game.dat"));
         Assert.Equal("My Server", provider.ServerName);
         Assert.Contains("console: [Server] updated", Output.ToString());
         Assert.Equal(ApplicationState.Stopped, Host.App.State);
@@ -104,11 +109,11 @@ public class GenericUpdateTests : GenericRun
     private readonly RecordingUpdateProvider provider = new();
 
     [Fact]
-    public async Task FileStagesCopyUnpackMovePauseAndRunPrograms()
+    public async Task FileStagesCopyUnpackMovePauseExtract7zRunProgramsAndSteamCMD()
     {
         var files = Directory.CreateTempSubdirectory("served").FullName;
         File.WriteAllText(Path.Combine(files, "pack.txt"), "packed");
-        Sh("zip -q pack.zip pack.txt", files);
+        Sh("zip -q pack.zip pack.txt && 7z a -bd pack.7z pack.txt >/dev/null", files);
         var root = Path.Combine(Instance, "generic") + "/";
         await LoadAsync(new
         {
@@ -117,16 +122,21 @@ public class GenericUpdateTests : GenericRun
                 JObject.FromObject(new { UpdateSource = "CopyFilePath", UpdateSourceArgs = $"{files}/pack.zip", UpdateSourceData = "{$FullRootDir}pack.zip", UnzipUpdateSource = true }),
                 JObject.FromObject(new { UpdateSource = "MoveFile", UpdateSourceArgs = "{$FullRootDir}pack.zip", UpdateSourceData = "{$FullRootDir}moved.zip" }),
                 JObject.FromObject(new { UpdateSource = "Pause", UpdateSourceArgs = "1" }),
-                JObject.FromObject(new { UpdateSource = "Executable", UpdateSourceData = "/bin/sh", UpdateSourceArgs = "-c \"echo ran > {$FullRootDir}exe.txt\"" })
+                JObject.FromObject(new { UpdateSource = "ExtractArchive", UpdateSourceData = $"{files}/pack.7z", UpdateSourceTarget = "seven" }),
+                JObject.FromObject(new { UpdateSource = "Executable", UpdateSourceData = "/bin/sh", UpdateSourceArgs = "-c \"echo ran > {$FullRootDir}exe.txt\"" }),
+                JObject.FromObject(new { UpdateSource = "SteamCMD", UpdateSourceData = "556450", UpdateSourceTarget = "forest" })
             }
         });
+        Sh($"cp -a {Stubs}/steamcmd/. {root}", root);
 
         var update = (RunningTask)(await Host.CallAsync("Update", new JObject()))!;
 
         Assert.True(TaskState.Finished == await update.WaitForCompletionAsync(30000), update.Reason);
         Assert.Equal("packed", File.ReadAllText(root + "pack.txt"));
         Assert.True(File.Exists(root + "moved.zip") && !File.Exists(root + "pack.zip"));
+        Assert.Equal("packed", File.ReadAllText(root + "seven/pack.txt"));
         Assert.Equal("ran", File.ReadAllText(root + "exe.txt").Trim());
+        Assert.True(File.Exists(root + "forest/TheForestDedicatedServer"));
     }
 
     [Fact]
