@@ -19,24 +19,8 @@ namespace FirewallManagerPlugin.Tests;
 /// </summary>
 public class NamespaceTests
 {
-    private const string Isolated = "FIREWALL_TEST_ISOLATED";
-
-    private static async Task<bool> RunIsolatedAsync([CallerMemberName] string test = "")
-    {
-        if (Environment.GetEnvironmentVariable(Isolated) == "1")
-            return false;
-        var root = Directory.CreateTempSubdirectory("firewall").FullName;
-        Process.Start("cp", ["-a", "/etc", root]).WaitForExit();
-        var run = new ProcessStartInfo("unshare", ["-n", "-m", "sh", "-c",
-            $"mount --bind {root}/etc /etc && ip link set lo up && ip link set lo multicast on && ip route add 224.0.0.0/4 dev lo && " +
-            $"exec dotnet test {typeof(NamespaceTests).Assembly.Location} --filter FullyQualifiedName={typeof(NamespaceTests).FullName}.{test}"])
-        { RedirectStandardOutput = true, Environment = { [Isolated] = "1" } };
-        using var inner = Process.Start(run)!;
-        string report = await inner.StandardOutput.ReadToEndAsync();
-        await inner.WaitForExitAsync();
-        Assert.True(inner.ExitCode == 0 && report.Contains("Passed!"), report);
-        return true;
-    }
+    private static async Task<bool> RunIsolatedAsync([CallerMemberName] string test = "") =>
+        await Isolation.RunAsync(typeof(NamespaceTests), _ => "ip link set lo multicast on && ip route add 224.0.0.0/4 dev lo", test) != null;
 
     private static async Task<IFirewallManager> LoadPluginAsync()
     {

@@ -70,25 +70,8 @@ public class CertificateTests : CliRun
 /// </summary>
 public class IsolatedTests : CliRun
 {
-    private const string Isolated = "IM_TEST_ISOLATED";
-
-    private async Task<bool> RunIsolatedAsync([CallerMemberName] string test = "")
-    {
-        if (Environment.GetEnvironmentVariable(Isolated) == "1")
-            return false;
-        var root = Directory.CreateTempSubdirectory("imroot").FullName;
-        Process.Start("cp", ["-a", "/etc", root]).WaitForExit();
-        Directory.CreateDirectory(Path.Combine(root, "home", "amp"));
-        var run = new ProcessStartInfo("unshare", ["-n", "-m", "sh", "-c",
-            $"mount --bind {root}/etc /etc && mount --bind {root}/home /home && ip link set lo up && " +
-            $"exec dotnet test {typeof(IsolatedTests).Assembly.Location} --filter FullyQualifiedName={typeof(IsolatedTests).FullName}.{test}"])
-        { RedirectStandardOutput = true, Environment = { [Isolated] = "1" } };
-        using var inner = Process.Start(run)!;
-        string report = await inner.StandardOutput.ReadToEndAsync();
-        await inner.WaitForExitAsync();
-        Assert.True(inner.ExitCode == 0 && report.Contains("Passed!"), report);
-        return true;
-    }
+    private static async Task<bool> RunIsolatedAsync([CallerMemberName] string test = "") =>
+        await Isolation.RunAsync(typeof(IsolatedTests), root => $"mkdir -p {root}/home/amp && mount --bind {root}/home /home", test) != null;
 
     [Fact]
     public async Task UpdateFirewallOpensTheInstancesPortsOnceAndResetFirewallRemovesThem()

@@ -29,27 +29,15 @@ public class UserListTests
 
 public class UserChangeTests
 {
-    private const string Isolated = "USERS_TEST_ISOLATED";
-
     /// <summary>
-    /// Runs itself again as root in a private mount namespace, over copies of /etc and /home, so
+    /// Runs itself again as root in a private namespace, over copies of /etc and /home, so
     /// that useradd, chage and userdel change the copies and never this machine's files.
     /// </summary>
     [Fact]
     public async Task CreatesDisablesEnablesAndRemovesAUser()
     {
-        if (Environment.GetEnvironmentVariable(Isolated) != "1")
+        if (await Isolation.RunAsync(typeof(UserChangeTests), root => $"mkdir -p {root}/home && mount --bind {root}/home /home") is { } root)
         {
-            var root = Directory.CreateTempSubdirectory("users").FullName;
-            System.Diagnostics.Process.Start("cp", ["-a", "/etc", root]).WaitForExit();
-            Directory.CreateDirectory(Path.Combine(root, "home"));
-            var run = new System.Diagnostics.ProcessStartInfo("unshare", ["-m", "sh", "-c",
-                $"mount --bind {root}/etc /etc && mount --bind {root}/home /home && exec dotnet test {typeof(UserChangeTests).Assembly.Location} --filter FullyQualifiedName~UserChangeTests"])
-            { RedirectStandardOutput = true, Environment = { [Isolated] = "1" } };
-            using var inner = System.Diagnostics.Process.Start(run)!;
-            string report = await inner.StandardOutput.ReadToEndAsync();
-            await inner.WaitForExitAsync();
-            Assert.True(inner.ExitCode == 0, report);
             Assert.Contains("amptest:", File.ReadAllText(Path.Combine(root, "etc", "passwd")) + File.ReadAllText(Path.Combine(root, "etc", "passwd-")));
             Assert.DoesNotContain("amptest:", File.ReadAllText("/etc/passwd"));
             return;
