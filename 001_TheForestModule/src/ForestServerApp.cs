@@ -83,12 +83,12 @@ namespace TheForestModule
 		{
 			if ( e.Finished )
 			{
-				State = ApplicationState.NotRunning;
+				State = ApplicationState.Stopped;
 				InstallOxide();
 			}
 			else if ( e.Error )
 			{
-				State = ApplicationState.Faulted;
+				State = ApplicationState.Failed;
 			}
 		}
 
@@ -107,9 +107,9 @@ namespace TheForestModule
 		{
 			// Only a process that is starting, running or in some other non-idle state is marked
 			// Terminating. This makes its exit count as a normal stop.
-			if ( State != ApplicationState.NotRunning )
+			if ( State != ApplicationState.Stopped )
 			{
-				State = ApplicationState.Terminating;
+				State = ApplicationState.Stopping;
 
 				ApplicationProcess?.Kill();
 			}
@@ -207,10 +207,10 @@ namespace TheForestModule
 			if ( sender is not Process p ) return;
 
 			// Any exit that was not preceded by Stop, Kill or Restart is reported as unexpected.
-			var doKill = State != ApplicationState.Terminating && State != ApplicationState.Restarting;
+			var doKill = State != ApplicationState.Stopping && State != ApplicationState.Restarting;
 			var restart = State == ApplicationState.Restarting;
 			// State is reset before the events fire, so Start can run again from within a restart.
-			State = ApplicationState.NotRunning;
+			State = ApplicationState.Stopped;
 
 			if ( doKill )
 			{
@@ -247,7 +247,7 @@ namespace TheForestModule
 				}
 				catch
 				{
-					State = ApplicationState.Faulted;
+					State = ApplicationState.Failed;
 					return ActionResult.Failure;
 				}
 			}
@@ -256,7 +256,7 @@ namespace TheForestModule
 
 			if ( !IsGameServerInstalled() )
 			{
-				State = ApplicationState.Faulted;
+				State = ApplicationState.Failed;
 
 				module.log.Warning( "The Forest Server is not installed!" );
 
@@ -270,7 +270,7 @@ namespace TheForestModule
 
 			ApplicationProcess.Start();
 
-			State = ApplicationState.Running;
+			State = ApplicationState.Ready;
 
 			return ActionResult.Success;
 		}
@@ -278,7 +278,7 @@ namespace TheForestModule
 		[ScheduleableTask( "" )]
 		public void Stop ()
 		{
-			State = ApplicationState.Terminating;
+			State = ApplicationState.Stopping;
 
 			ApplicationProcess.Kill();
 		}
@@ -288,7 +288,7 @@ namespace TheForestModule
 		{
 			// When the server is not idle, this only stops it and reports success. No update is
 			// started.
-			if ( State != ApplicationState.NotRunning )
+			if ( State != ApplicationState.Stopped )
 			{
 				Stop();
 

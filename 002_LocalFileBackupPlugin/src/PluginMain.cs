@@ -175,7 +175,7 @@ namespace LocalFileBackupPlugin
                 // any other state.
                 if (app.State != ApplicationState.Ready)
                     await app.Start();
-                task.End(TaskState.Completed);
+                task.End(TaskState.Finished);
             });
         }
 
@@ -221,7 +221,7 @@ namespace LocalFileBackupPlugin
             }
 
             // Always ends as Completed; this task does not inspect the backup's own outcome.
-            task.End(TaskState.Completed);
+            task.End(TaskState.Finished);
         });
 
 		/// <summary>

@@ -66,19 +66,19 @@ namespace LocalFileBackupPlugin
             [WebSetting("Backup Replacement Policy", "What action should be taken if the backup limit is reached and a new backup is started")]
             public BackupReplacePolicy ReplacePolicy = BackupReplacePolicy.DoNothing;
 
-			[WebSetting("Backup Compression Level", "What level of compression to apply to newly created backups. Lower levels of compressison require less CPU time to create and extract, but result in larger files.", display: 2)]
+			[WebSetting("Backup Compression Level", "What level of compression to apply to newly created backups. Lower levels of compressison require less CPU time to create and extract, but result in larger files.", Order: 2)]
             public CompressionLevel CompressionLevel = CompressionLevel.Optimal;
 
-            [WebSetting("Backup Space Limit (MB)", "The maximum amount of disk space to allow for all locally stored backups", suffix: "MB", display: 10)]
+            [WebSetting("Backup Space Limit (MB)", "The maximum amount of disk space to allow for all locally stored backups", Suffix: "MB", Order: 10)]
             public int MaxTotalSizeMB = 20280;
 
-            [WebSetting("Individual Backup Limit (MB)", "The maximum amount of disk space (uncompressed) to allow for a single backup", suffix:"MB", display: 10)]
+            [WebSetting("Individual Backup Limit (MB)", "The maximum amount of disk space (uncompressed) to allow for a single backup", Suffix:"MB", Order: 10)]
             public int MaxIndividualSizeMB = 10140;
 
             /// <summary>
             /// Applies independently of the size limits.
             /// </summary>
-            [WebSetting("Backup Count Limit", "The maximum number of backups to store irrespective of size", suffix: "backups", display: 10)]
+            [WebSetting("Backup Count Limit", "The maximum number of backups to store irrespective of size", Suffix: "backups", Order: 10)]
             public int MaxBackupCount = 28;
 
             /// <summary>
@@ -86,13 +86,13 @@ namespace LocalFileBackupPlugin
             /// </summary>
             public int MaxDirectoryTraversalDepth = 8;
 
-            [WebSetting("Use Smart Backup Exclusions", "If enabled and supported by the current application, files that were present immediately after the first time the application was installed are automatically excluded from backups.", display: 1)]
+            [WebSetting("Use Smart Backup Exclusions", "If enabled and supported by the current application, files that were present immediately after the first time the application was installed are automatically excluded from backups.", Order: 1)]
             public bool UseAutomaticExclusions = true;
 
-            [WebSetting("Stop-and-Go Shutdown Timeout", "The maximum amount of time to wait for the application to shut down before forcibly stopping it.", suffix: "seconds", display: 10)]
+            [WebSetting("Stop-and-Go Shutdown Timeout", "The maximum amount of time to wait for the application to shut down before forcibly stopping it.", Suffix: "seconds", Order: 10)]
             public int ShutdownTimeout = 60;
 
-            [WebSetting("Quiesce delay", "How long to wait after asking the application to stop writing data before taking the backup. This is to allow the application to finish writing any data it has in memory.", suffix: "seconds", display: 10)]
+            [WebSetting("Quiesce delay", "How long to wait after asking the application to stop writing data before taking the backup. This is to allow the application to finish writing any data it has in memory.", Suffix: "seconds", Order: 10)]
             public int QuiesceDelay = 5;
 		}
 
@@ -103,15 +103,15 @@ namespace LocalFileBackupPlugin
             [WebSetting("Use S3 Storage for Backups", "If enabled, AMP will be able to upload backups to any S3 compatible storage service.")]
             public bool UseS3Storage = false;
 
-            [WebSetting("Force Path Style", "If enabled, the S3 client will use path style URLs for all requests. This is required for some S3 compatible services.", display: 10)]
+            [WebSetting("Force Path Style", "If enabled, the S3 client will use path style URLs for all requests. This is required for some S3 compatible services.", Order: 10)]
             public bool S3ForcePathStyle = false;
             [Obsolete("This setting is no longer used. It has been replaced by the S3 max limits.")]
             public S3UtilisationMode S3UploadMode = S3UtilisationMode.UploadAllBackups;
 
-            [WebSetting("S3 Backup Replacement Policy", "What action should be taken if the backup limit is reached and a new backup is started", display: 1)]
+            [WebSetting("S3 Backup Replacement Policy", "What action should be taken if the backup limit is reached and a new backup is started", Order: 1)]
             public BackupReplacePolicy ReplaceS3Policy = BackupReplacePolicy.DoNothing;
 
-            [WebSetting("Disable S3 Payload Signing", "Required for some providers (Such as Cloudflare R2) - Disables the data integrity check on uploaded backups.", display: 10)]
+            [WebSetting("Disable S3 Payload Signing", "Required for some providers (Such as Cloudflare R2) - Disables the data integrity check on uploaded backups.", Order: 10)]
             public bool S3DisablePayloadSigning = false;
 
             /// <summary>
@@ -120,34 +120,34 @@ namespace LocalFileBackupPlugin
             /// </summary>
             public string SanitisedBucketName => S3BucketName?.Replace("_", "-") ?? "";
 
-            [WebSetting("S3 Service URL", "Endpoint for your S3 compatible service. Must be prefixed with http:// or https://", display: 2)]
+            [WebSetting("S3 Service URL", "Endpoint for your S3 compatible service. Must be prefixed with http:// or https://", Order: 2)]
             public string S3ServiceURL = "";
 
-            [WebSetting("S3 Authentication Region", "Optional - Some S3 compatible services require a region to be specified for authentication.", display: 10)]
+            [WebSetting("S3 Authentication Region", "Optional - Some S3 compatible services require a region to be specified for authentication.", Order: 10)]
             public string S3AuthenticationRegion = "";
 
             [WebSetting("S3 Bucket Name", "The name of the bucket to be used for this instances backups. Use different buckets for different instances. Naming rules: 3 to 63 characters long. Lowercase letters, numbers, periods (.), and hyphens (-). Begins and ends with a letter or number.",
-                display: 10)]
+                Order: 10)]
             public string S3BucketName = "ampbackups";
 
             [StoreEncrypted(false)]
-            [WebSetting("S3 Access Key", "Your access key for your chosen S3 service", inputType: "Password", display: 10)]
+            [WebSetting("S3 Access Key", "Your access key for your chosen S3 service", CustomFieldType: "Password", Order: 10)]
             public string S3AccessKey = "";
 
             [StoreEncrypted(false)]
-            [WebSetting("S3 Secret Key", "Your secret key for your chosen S3 service", inputType: "Password", display: 10)]
+            [WebSetting("S3 Secret Key", "Your secret key for your chosen S3 service", CustomFieldType: "Password", Order: 10)]
             public string S3SecretKey = "";
 
-            [WebSetting("S3 Backup Space Limit (MB)", "The maximum amount of disk space to allow for all S3 stored backups", suffix: "MB", display: 10)]
+            [WebSetting("S3 Backup Space Limit (MB)", "The maximum amount of disk space to allow for all S3 stored backups", Suffix: "MB", Order: 10)]
             public int S3MaxTotalSizeMB = 251904;
 
-            [WebSetting("S3 Individual Backup Limit (MB)", "The maximum amount of disk space (uncompressed) to allow for a single S3 backup", suffix: "MB", display: 10)]
+            [WebSetting("S3 Individual Backup Limit (MB)", "The maximum amount of disk space (uncompressed) to allow for a single S3 backup", Suffix: "MB", Order: 10)]
             public int S3MaxIndividualSizeMB = 10140;
 
-            [WebSetting("S3 Backup Count Limit", "The maximum number of S3 backups to store irrespective of size", suffix: "backups", display: 10)]
+            [WebSetting("S3 Backup Count Limit", "The maximum number of S3 backups to store irrespective of size", Suffix: "backups", Order: 10)]
             public int S3MaxBackupCount = 256;
 
-            [WebSetting("S3 Storage Class", "Which storage classification to use for uploaded backups. Determines the cost and access limitations of the uploaded object.", display: 10)]
+            [WebSetting("S3 Storage Class", "Which storage classification to use for uploaded backups. Determines the cost and access limitations of the uploaded object.", Order: 10)]
             public S3StorageClasses S3StorageClass = S3StorageClasses.Standard;
         }
 

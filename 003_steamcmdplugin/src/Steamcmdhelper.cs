@@ -235,7 +235,7 @@ public sealed class Steamcmdhelper : IDisposable
     private bool OtherError(Match match)
     {
         Logger.Error("AMP failed to update the server due to a SteamCMD error.");
-        UpdateTask?.End(TaskState.Error, match.Groups[1].Value);
+        UpdateTask?.End(TaskState.Failed, match.Groups[1].Value);
         return true;
     }
 
@@ -586,12 +586,12 @@ public sealed class Steamcmdhelper : IDisposable
             {
                 // tar runs inside WorkingDirectory, so the bare archive name resolves against that
                 // directory.
-                await Utilities.RunUtilityAsync(Utilities.UnixUtils.Tar, "zxf \"" + targetFile + "\"", Path.GetFullPath(WorkingDirectory));
+                await Utilities.RunUtilityAsync(Utilities.UnixUtils.tar, "zxf \"" + targetFile + "\"", Path.GetFullPath(WorkingDirectory));
             }
 
             File.Delete(targetPath);
             FixupArm64SteamCMDPath();
-            myUpdateTask.End(TaskState.Completed);
+            myUpdateTask.End(TaskState.Finished);
         }
 
         // Success is decided by whether the executable exists, not by whether the download
@@ -606,7 +606,7 @@ public sealed class Steamcmdhelper : IDisposable
     /// </summary>
     private void FixupArm64SteamCMDPath()
     {
-        if (OS == SupportedOS.Windows || SystemType != Architecture.arm64 || WorkingDirectory is null)
+        if (OS == SupportedOS.Windows || SystemType != Architecture.aarch64 || WorkingDirectory is null)
             return;
 
         try
@@ -750,7 +750,7 @@ public sealed class Steamcmdhelper : IDisposable
             {
                 UpdateProgressChange?.Invoke(this, new(0, false, true));
 
-                UpdateTask?.End(TaskState.Error);
+                UpdateTask?.End(TaskState.Failed);
                 Logger.Error("Could not download SteamCMD.");
                 return ActionResult.FailureReason("Could not download SteamCMD");
             }
@@ -815,7 +815,7 @@ public sealed class Steamcmdhelper : IDisposable
 
         // The state is set to Completed only if no handler has already ended the task as Error or
         // Cancelled. An earlier end state and its reason are kept.
-        UpdateTask?.End(UpdateTask.State == TaskState.Ongoing ? TaskState.Completed : UpdateTask.State, UpdateTask.Reason);
+        UpdateTask?.End(UpdateTask.State == TaskState.Running ? TaskState.Finished : UpdateTask.State, UpdateTask.Reason);
         UpdateTask = null;
 
         return updateResult;
@@ -1044,7 +1044,7 @@ public sealed class Steamcmdhelper : IDisposable
             Logger.Debug(e.Data);
     }
 
-    public void Abort(TaskState State = TaskState.Error, string? Reason = null)
+    public void Abort(TaskState State = TaskState.Failed, string? Reason = null)
     {
         // With no update running this does nothing, so the process is only stopped while a task
         // owns it.
@@ -1283,9 +1283,9 @@ public sealed class Steamcmdhelper : IDisposable
 
     private void UpdateTask_StateChanged(object? sender, TaskStateChangedEventArgs e)
     {
-        // Only a cancel request kills SteamCMD and moves the task to CancelCompleted. Then the
+        // Only a cancel request kills SteamCMD and moves the task to Cancelled. Then the
         // handler unhooks itself.
-        if (e.NewState != TaskState.Cancelted)
+        if (e.NewState != TaskState.PendingCancellation)
             return;
 
         proc?.Kill();
@@ -1293,7 +1293,7 @@ public sealed class Steamcmdhelper : IDisposable
         if (UpdateTask is null)
             return;
 
-        UpdateTask.End(TaskState.CancelCompleted);
+        UpdateTask.End(TaskState.Cancelled);
         UpdateTask.StateChanged -= UpdateTask_StateChanged;
     }
 };

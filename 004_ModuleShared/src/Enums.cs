@@ -1,8 +1,7 @@
 namespace ModuleShared;
 
 /// <summary>
-/// Stopped is zero, so an application that never sets its state counts as stopped. The older
-/// names stand after the main ones, so a value prints under its main name.
+/// Stopped is zero, so an application that never sets its state counts as stopped.
 /// </summary>
 public enum ApplicationState
 {
@@ -21,10 +20,6 @@ public enum ApplicationState
     Updating,
     Killing,
     Failed,
-    Running = Ready,
-    NotRunning = Stopped,
-    Faulted = Failed,
-    Terminating = Stopping,
 }
 
 public enum Architecture
@@ -32,7 +27,6 @@ public enum Architecture
     Unknown,
     x86_64,
     aarch64,
-    arm64 = aarch64,
 }
 
 /// <summary>
@@ -80,17 +74,11 @@ public enum AMPReleaseStreams
     ALPHA,
 }
 
-/// <summary>
-/// The other spellings stand after the main names, so a value prints as TCP, UDP or Both.
-/// </summary>
 public enum PortProtocol
 {
     TCP,
     UDP,
     Both,
-    Tcp = TCP,
-    Udp = UDP,
-    TCPAndUDP = Both,
 }
 
 public enum MonitorMethod

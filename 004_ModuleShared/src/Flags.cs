@@ -36,7 +36,7 @@ public enum SupportedOS {
 	/// <summary>
 	/// All is every defined OS bit; adding an OS value means adding it here too.
 	/// </summary>
-	All		= Windows | Linux | MacOS | BSD | Other
+	All		= Windows | Linux | MacOS | BSD | Other | LinuxDocker
 }
 
 [Serializable]

@@ -83,9 +83,8 @@ namespace ModuleShared
             this.EndpointFormat = EndpointFormat;
         }
         public string Description { get; } //E.g. "The port to run on"
-        public string CustomFieldType { get; set; }
-        public string ProvisionFieldType { get => CustomFieldType; set => CustomFieldType = value; }
-        public object DefaultValue { get; set; }
+        public string CustomFieldType { get; }
+        public object DefaultValue { get; }
         public string EndpointName { get; }
         public string EndpointFormat { get; }
         public bool Hidden { get; }

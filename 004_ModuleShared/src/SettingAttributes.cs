@@ -22,20 +22,13 @@ namespace ModuleShared
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class WebSettingAttribute : Attribute
     {
-        public WebSettingAttribute(string Name = null, string Description = "", bool ReadOnly = true, string Tag = "",
+        public WebSettingAttribute(string Name, string Description = "", bool ReadOnly = true, string Tag = "",
             string CustomFieldType = "", string Keywords = "", bool AlwaysAllowRead = false, string Placeholder = "",
             string Suffix = "", string Meta = "",
             string Subcategory = null, int Order = 10,
-            string WarnWhenValue = null, string WarnText = null, string WarnDelegateName = null,
-            int display = 10, string suffix = null, string inputType = null, bool readOnly = true, string dataType = null,
-            string units = null, string settingBinding = null, string formType = null)
+            string WarnWhenValue = null, string WarnText = null, string WarnDelegateName = null)
         {
-            // The lower-case parameters are the other names some modules use for the same values.
-            Suffix = suffix ?? units ?? Suffix;
-            Tag = settingBinding ?? Tag;
-            CustomFieldType = inputType ?? dataType ?? formType ?? CustomFieldType;
-            if (Order == 10) Order = display;
-            this.ReadOnly = ReadOnly && readOnly;
+            this.ReadOnly = ReadOnly;
             this.Name = Name;
             this.Description = Description;
             this.Tag = Tag;
@@ -60,24 +53,24 @@ namespace ModuleShared
         /// <summary>
         /// Friendly name for the web GUI
         /// </summary>
-        public string Name { get; set; }
+        public string Name { get; private set; }
 
 
         /// <summary>
         /// One-line description for the web GUI
         /// </summary>
-        public string Description { get; set; }
+        public string Description { get; private set; }
 
         /// <summary>
         /// Short, "key-formatted name", if left blank then the C# value name will be used
         /// </summary>
-        public string Tag { get; set; }
+        public string Tag { get; private set; }
 
 
         /// <summary>
         /// What type of UI elements will be displayed
         /// </summary>
-        public string CustomFieldType { get; set; }
+        public string CustomFieldType { get; private set; }
 
         /// <summary>
         /// Extra keywords to help find the setting in the search box
@@ -95,7 +88,7 @@ namespace ModuleShared
         /// <summary>
         /// Appends a text descriptor to the end of the field on the settings page, eg cpu_percent %
         /// </summary>
-        public string Suffix { get; set; }
+        public string Suffix { get; private set; }
 
         /// <summary>
         /// Associates an arbitrary json object to be displayed with a field.
@@ -115,18 +108,7 @@ namespace ModuleShared
         /// <summary>
         /// Controls ordering on rest_status page, lower numbers should appear first
         /// </summary>
-        public int Order { get; set; }
-
-        /// <summary>
-        /// The same value as Tag: the key under which GetAllTaggedValues returns the setting.
-        /// </summary>
-        public string FieldName { get => Tag; set => Tag = value; }
-
-        public string Type { get => CustomFieldType; set => CustomFieldType = value; }
-
-        public bool Password { get => CustomFieldType == "Password"; set => CustomFieldType = value ? "Password" : ""; }
-
-        public string DisplaySuffix { get => Suffix; set => Suffix = value; }
+        public int Order { get; }
 
         /// <summary>
         /// In PropertyModule, when the value of the property is changed to WarnWhenValue, the user gets a warning dialog (default "are you sure that you want to set X?", custom with WarnText).

@@ -16,11 +16,4 @@ public enum TaskState
     /// </summary>
     UserActionRequired = 100,
     TimedOut = 254,
-    // Other names for the states above; declared after them, so a state prints under its first name.
-    Completed = Finished,
-    Error = Failed,
-    Canceled = Cancelled,
-    CancelCompleted = Cancelled,
-    Cancelted = PendingCancellation,
-    Ongoing = Running,
 }

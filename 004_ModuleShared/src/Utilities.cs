@@ -36,14 +36,7 @@ public static class Utilities
         tmux,
         screen,
         ln,
-        file,
-        // Other spellings; the name is lower-cased before it is looked up on the PATH.
-        Tar = tar,
-        Chmod = chmod,
-        CHMOD = chmod,
-        KILL = kill,
-        LN = ln,
-        BASH = bash
+        file
     }
 
     public static IEnumerable<T> EnumerableFrom<T>(params T[] items) => items;

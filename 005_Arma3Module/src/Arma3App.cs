@@ -158,7 +158,7 @@ namespace Arma3Module
             // During install there is no server process yet, so only the SteamCMD job is aborted.
             if (State == ApplicationState.Installing)
             {
-                module.steamcmd.Abort(TaskState.Canceled);
+                module.steamcmd.Abort(TaskState.Cancelled);
             }
             else if (State != ApplicationState.Stopped)
             {

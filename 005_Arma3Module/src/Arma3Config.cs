@@ -15,7 +15,7 @@ namespace Arma3Module
 
             [ProvisionSetting("Server IP Binding", "IPAddress", "0.0.0.0")]
             [StringSelectionSource(typeof(SelectionSources), "IPSelectionSource", false, false)]
-            [WebSetting("IP Binding", "Which IP address the ARMA 3 server should listen on", readOnly: true, dataType: "IPAddress")]
+            [WebSetting("IP Binding", "Which IP address the ARMA 3 server should listen on", ReadOnly: true, CustomFieldType: "IPAddress")]
             public string IPBinding = "0.0.0.0";
 
             /// <summary>
@@ -23,7 +23,7 @@ namespace Arma3Module
             /// to this one.
             /// </summary>
             [ProvisionSetting("Game Port", "UDPPort", 2302)]
-            [WebSetting("Game port", "Which port address the ARMA 3 server should listen on", readOnly: true, dataType: "UDPPort", units: "UDP")]
+            [WebSetting("Game port", "Which port address the ARMA 3 server should listen on", ReadOnly: true, CustomFieldType: "UDPPort", Suffix: "UDP")]
             [RelatedSetting(nameof(IPBinding))]
             [ReservedPortRange(ReservationMode.ReserveRelativeRange)]
             public int Port = 2302;
@@ -32,14 +32,14 @@ namespace Arma3Module
             /// Written into the BattlEye config at each start and used to connect over loopback.
             /// </summary>
             [ProvisionSetting("RCON Port", "UDPPort", 2307)]
-            [WebSetting("RCON port", "Which port address the ARMA 3 server should listen on", readOnly: true, dataType: "UDPPort", units: "UDP")]
+            [WebSetting("RCON port", "Which port address the ARMA 3 server should listen on", ReadOnly: true, CustomFieldType: "UDPPort", Suffix: "UDP")]
             public int RConPort = 2307;
 
             [ProvisionSetting("Player Limit", null, 40)]
-            [WebSetting("Player Limit", "The maximum number of players that may connect to the server.", units: "players")]
+            [WebSetting("Player Limit", "The maximum number of players that may connect to the server.", Suffix: "players")]
             public int PlayerLimit = 40;
 
-            [WebSetting("Admin Password", "The password used to administer the game via the ARMA 3 client.", dataType: "Password")]
+            [WebSetting("Admin Password", "The password used to administer the game via the ARMA 3 client.", CustomFieldType: "Password")]
             [StoreEncrypted(false)]
             public string AdminPassword = "";
 
@@ -52,7 +52,7 @@ namespace Arma3Module
             [WebSetting("Server Name", "The name of your server to show in server lists.")]
             public string ServerName = "ARMA3 Server - Powered by AMP.";
 
-            [WebSetting("MOTD", "Player welcome message.", inputType: "Textarea")]
+            [WebSetting("MOTD", "Player welcome message.", CustomFieldType: "Textarea")]
             public string Motd = "Welcome to ARMA 3" + System.Environment.NewLine + "Powered by AMP";
 
             /// <summary>

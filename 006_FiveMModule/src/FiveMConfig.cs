@@ -47,13 +47,13 @@ namespace FiveMModule
             [RelatedSetting(nameof(IPBinding))]
             public int Port;
 
-            [WebSetting("Endpoint Privacy", "Hides player IP addresses in external log output", settingBinding: "sv_endpointprivacy")]
+            [WebSetting("Endpoint Privacy", "Hides player IP addresses in external log output", Tag: "sv_endpointprivacy")]
             public bool EndpointPrivacy;
 
             /// <summary>
             /// Also reported as MaxUsers by FiveMApp.
             /// </summary>
-            [WebSetting("Max Players", "How many players may join the server. Values above 32 require that you have OneSync and are part of the [FiveM Patreon](https://www.patreon.com/fivem) at the $15+ tier.", settingBinding: "sv_maxclients")]
+            [WebSetting("Max Players", "How many players may join the server. Values above 32 require that you have OneSync and are part of the [FiveM Patreon](https://www.patreon.com/fivem) at the $15+ tier.", Tag: "sv_maxclients")]
             public int MaxPlayers;
 
             [WebSetting("Allow Scripthook", "Allows client-side scripthook based plugins such as the Legacy Lambda Menu")]
@@ -62,14 +62,14 @@ namespace FiveMModule
             [WebSetting("Show in server list", "Toggles whether or not the server will appear in the main server list in the FiveM client")]
             public bool ShowOnServerList;
 
-            [WebSetting("Hostname", "The name of your server as it appears to users", settingBinding: "sv_hostname")]
+            [WebSetting("Hostname", "The name of your server as it appears to users", Tag: "sv_hostname")]
             public string Hostname;
 
-            [WebSetting("License Key", "Your FiveM Server Licence Key - [Get one here](https://keymaster.fivem.net/)", settingBinding: "sv_licenseKey", formType: "Password")]
+            [WebSetting("License Key", "Your FiveM Server Licence Key - [Get one here](https://keymaster.fivem.net/)", Tag: "sv_licenseKey", CustomFieldType: "Password")]
             [StoreEncrypted()]
             public string LicenseKey;
 
-            [WebSetting("Steam API Key", "Your Steam API key for this server - [Get one here](https://steamcommunity.com/dev/apikey)", settingBinding: "set steam_webApiKey", formType: "Password")]
+            [WebSetting("Steam API Key", "Your Steam API key for this server - [Get one here](https://steamcommunity.com/dev/apikey)", Tag: "set steam_webApiKey", CustomFieldType: "Password")]
             [StoreEncrypted()]
             public string SteamAPIKey;
 
@@ -97,13 +97,13 @@ namespace FiveMModule
             [WebSetting("Tags", "List of tags describing the servers features")]
             public List<string> Tags;
 
-            [WebSetting("Connecting Banner URL", settingBinding: "sets banner_connecting")]
+            [WebSetting("Connecting Banner URL", Tag: "sets banner_connecting")]
             public string ConnectingBannerURL;
 
-            [WebSetting("Detail Banner URL", settingBinding: "sets banner_detail")]
+            [WebSetting("Detail Banner URL", Tag: "sets banner_detail")]
             public string DetailBannerURL;
 
-            [WebSetting("Server icon file", settingBinding: "load_server_icon")]
+            [WebSetting("Server icon file", Tag: "load_server_icon")]
             public string ServerIconFile;
 
             [WebSetting("Autorestart", "Automatically restart the FiveM server if it should fail")]

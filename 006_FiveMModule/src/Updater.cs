@@ -187,7 +187,7 @@ namespace FiveMModule
                     // the task as Completed, not Failed.
                     messages.Push("manualdownload", updateUrl, MessageIntent.Primary);
 
-                    task.End(TaskState.Completed);
+                    task.End(TaskState.Finished);
                     return;
                 }
             }
@@ -331,7 +331,7 @@ namespace FiveMModule
                 }
             }
 
-            task.End(TaskState.Completed);
+            task.End(TaskState.Finished);
         }
     }
 }

@@ -178,7 +178,7 @@ namespace SevenDaysModule
             LastStartSteps = 0;
             if (!IsGameServerInstalled())
             {
-                StartTask.End(TaskState.Completed);
+                StartTask.End(TaskState.Finished);
                 try
                 {
                     Update();
@@ -294,7 +294,7 @@ namespace SevenDaysModule
 
             if (StartTask != null)
             {
-                StartTask.End(TaskState.Completed);
+                StartTask.End(TaskState.Finished);
                 StartTask = null;
             }
             return false;
@@ -483,7 +483,7 @@ namespace SevenDaysModule
                 return;
             }
 
-            StartTask?.End(TaskState.Completed);
+            StartTask?.End(TaskState.Finished);
 
             var unexpectedClose = State != ApplicationState.Killing && State != ApplicationState.Restarting;
             var expectedRestart = State == ApplicationState.Restarting;
@@ -572,7 +572,7 @@ namespace SevenDaysModule
                 if (await Utilities.DownloadFileWithProgressAsync(
                     module.settings.Updates.UModCompilerURL, compilerFile, task, true))
                 {
-                    await Utilities.RunUtilityAsync(Utilities.UnixUtils.Chmod, $"+x \"{compilerFilename}\"", WorkingDirectory: WorkingDir);
+                    await Utilities.RunUtilityAsync(Utilities.UnixUtils.chmod, $"+x \"{compilerFilename}\"", WorkingDirectory: WorkingDir);
                 }
             }
         }

@@ -19,10 +19,10 @@ namespace SevenDaysModule
             public string SteamCMDPath = "./7dtd/";
 
             [ProvisionSetting("Server IP Binding", "IPAddress", "0.0.0.0")]
-            [WebSetting("IP Binding", "Which IP address the server should listen on", readOnly: true, dataType: "IPAddress")]
+            [WebSetting("IP Binding", "Which IP address the server should listen on", ReadOnly: true, CustomFieldType: "IPAddress")]
             public string ServerIP = "0.0.0.0";
 
-            [WebSetting("Max Players", "How many players may join the server.", units: "players")]
+            [WebSetting("Max Players", "How many players may join the server.", Suffix: "players")]
             public int ServerMaxPlayerCount = 8;
 
             /// <summary>
@@ -31,11 +31,11 @@ namespace SevenDaysModule
             public int ControlPanelPort = 8080;
 
             [ProvisionSetting("Web Service Port", "TCPPort", 8082)]
-            [WebSetting("Web Service Port", "The control panel listens two ports below this one.", readOnly: true, dataType: "TCPPort")]
+            [WebSetting("Web Service Port", "The control panel listens two ports below this one.", ReadOnly: true, CustomFieldType: "TCPPort")]
             public int WebServicePort = 8082;
 
             [ProvisionSetting("Telnet Port", "TCPPort", 8081)]
-            [WebSetting("Telnet Port", "The port the console connection is made on.", readOnly: true, dataType: "TCPPort")]
+            [WebSetting("Telnet Port", "The port the console connection is made on.", ReadOnly: true, CustomFieldType: "TCPPort")]
             public int TelnetPort = 8081;
 
             /// <summary>

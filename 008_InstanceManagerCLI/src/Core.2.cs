@@ -38,7 +38,7 @@ namespace InstanceManagerCLI
                 {
                     // A failed instance doesn't stop the loop; every instance is attempted, and
                     // the failures are reported together afterwards.
-                    if (await ChangeInstanceStream(i.InstanceName, ReleaseStream, Force) != 0)
+                    if (await SwitchInstanceReleaseStream(i.InstanceName, ReleaseStream, Force) != 0)
                         failed.Add(i.InstanceName);
                 }
             }
@@ -112,7 +112,7 @@ namespace InstanceManagerCLI
                 // A TCPAndUDP port counts as listening if either protocol has a listener.
                 // Listeners are matched by port number alone, on any local address, so another
                 // process bound elsewhere on the host still counts.
-                bool isListening = port.Protocol == PortProtocol.TCPAndUDP ? tcpListeners.Contains(port.PortNumber) || udpListeners.Contains(port.PortNumber)
+                bool isListening = port.Protocol == PortProtocol.Both ? tcpListeners.Contains(port.PortNumber) || udpListeners.Contains(port.PortNumber)
                     : port.Protocol == PortProtocol.TCP ? tcpListeners.Contains(port.PortNumber)
                         : udpListeners.Contains(port.PortNumber);
                 anyListening |= isListening;

@@ -54,8 +54,8 @@ public partial class Core : IDisposable
             // which happens on their next start.
             if (Instance.Module == "GenericModule")
             {
-                IM.SetInstanceReleaseStream(Instance.InstanceID, Stream);
-                IM.SetInstanceMustUpdate(Instance.InstanceID);
+                InstanceManager.SetInstanceReleaseStream(Instance.InstanceID, Stream);
+                InstanceManager.SetInstanceMustUpdate(Instance.InstanceID);
                 Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("Generic instance {0} is now on the {1} stream. It must be updated by ADS and will update automatically the next time it is started.", Instance.InstanceName, Stream));
             }
             else
@@ -64,12 +64,12 @@ public partial class Core : IDisposable
                 // fails. The stream must be set first, because the upgrade uses the instance's
                 // current stream.
                 AMPReleaseStreams OldStream = Instance.ReleaseStream;
-                IM.SetInstanceReleaseStream(Instance.InstanceID, Stream);
+                InstanceManager.SetInstanceReleaseStream(Instance.InstanceID, Stream);
                 Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("Switching {0} to the {1} release stream...", Instance.InstanceName, Stream));
-                ActionResult result = await IM.UpgradeInstance(Instance.InstanceID, true);
+                ActionResult result = await InstanceManager.UpgradeInstance(Instance.InstanceID, true);
                 if (!result.Status)
                 {
-                    IM.SetInstanceReleaseStream(Instance.InstanceID, OldStream);
+                    InstanceManager.SetInstanceReleaseStream(Instance.InstanceID, OldStream);
                     Log.Error(System.Runtime.CompilerServices.FormattableStringFactory.Create("Stream switch failed: {0}", result.Reason));
                     Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("{0} has been left on the {1} stream.", Instance.InstanceName, OldStream));
                     return -1;
@@ -113,7 +113,7 @@ public partial class Core : IDisposable
         Console.CancelKeyPress += Console_CancelKeyPress;
 
         // If a suitable ADS instance already exists, pull that up instead
-        AMPInstanceBase? ExistingADSModule = IM.Instances.FirstOrDefault(i => i.Module == "ADS");
+        AMPInstanceBase? ExistingADSModule = InstanceManager.Instances.FirstOrDefault(i => i.Module == "ADS");
 
         if (ExistingADSModule != null)
         {
@@ -217,7 +217,7 @@ public partial class Core : IDisposable
 
             try
             {
-                var Result = await IM.CreateInstance(NewInstance, PostCreateAppActions.None, null, SkipCache);
+                var Result = await InstanceManager.CreateInstance(NewInstance, PostCreateAppActions.None, null, SkipCache);
                 Log.Info((ModuleShared.RawString)(Result.Status ? "Instance created successfully!" : "Instance creation failed. Reason: \"" + Result.Reason + "\""));
 
                 if (!Result.Status)
@@ -320,7 +320,7 @@ public partial class Core : IDisposable
             await Task.Delay(5000, quickStartCancellation.Token);
             // The instance is expected to exit once first-time setup completes in the browser,
             // after which it is started again.
-            ActionResult WaitResult = await IM.WaitForInstanceToExit(NewInstance, default);
+            ActionResult WaitResult = await InstanceManager.WaitForInstanceToExit(NewInstance, default);
             if (!WaitResult.Status)
             {
                 Log.Warning((ModuleShared.RawString)"Couldn't wait for instance, you will need to restart manually ADS after configuring it.");

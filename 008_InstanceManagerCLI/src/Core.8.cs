@@ -93,7 +93,7 @@ namespace InstanceManagerCLI
 
 			bool DownloadSuccess = await Utilities.DownloadFileWithProgressAsync(DownloadUri, DownloadPath, Task);
 
-			Task.End(TaskState.Completed, "");
+			Task.End(TaskState.Finished, "");
 
 			if(!DownloadSuccess || !File.Exists(DownloadPath) || new FileInfo(DownloadPath).Length == 0)
 			{

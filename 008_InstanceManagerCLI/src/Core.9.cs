@@ -22,11 +22,6 @@ public partial class Core : IDisposable
     /// </summary>
     private readonly Dictionary<string, string> NameSubstitutions = new();
 
-    /// <summary>
-    /// The instance manager, under the name the later pieces use.
-    /// </summary>
-    private LocalInstanceManager IM => InstanceManager;
-
     private bool ShowInstanceURL = true;
 
     private readonly Func<int, TimeSpan, Task<bool>> WaitForProcessExit = DefaultWaitForProcessExit;
@@ -36,10 +31,6 @@ public partial class Core : IDisposable
     private static readonly Guid MCMAProGrade;
     private static readonly Guid MCMAEnterpriseGrade;
     private static readonly Guid AMPEnterpriseGrade;
-
-    [ConsoleTask("Switch an instance to a given release stream", "", "", "switch")]
-    private Task<int> ChangeInstanceStream(string InstanceName, string ReleaseStream, [Description("Forces a release stream switch even if it's to a slower-tier stream.")] bool Force = false)
-        => SwitchInstanceReleaseStream(InstanceName, ReleaseStream, Force);
 
     public void Dispose()
     {

@@ -180,7 +180,7 @@ public class PluginMain : AMPPlugin, IUpdateInterval
             var task = tasks.CreateTask("Downloading GeoIP database", "Analyics will be available shortly", false, true);
             // Download the DB... This _does_ take some time
             await Utilities.DownloadFileWithProgressAsync($"https://download.db-ip.com/free/dbip-country-lite-{lastMonth.Year}-{lastMonth.Month:00}.mmdb.gz", GeoIPDataFile, null);
-            task.End(TaskState.Completed);
+            task.End(TaskState.Finished);
         }
 
         // The reader is built from the decompressed stream, and the stream is disposed when this

@@ -29,7 +29,7 @@ public class Settings : SettingStore
         public bool UserSpecificData;
 
         [RequiresFeatures(LicenceFeatures.All_Pro)]
-        [WebSetting("Bounce Period", "Sessions shorter than this many seconds will be considered 'bounced' sessions.", units: "seconds")]
+        [WebSetting("Bounce Period", "Sessions shorter than this many seconds will be considered 'bounced' sessions.", Suffix: "seconds")]
         [MinValue(0)]
         [MaxValue(6000)]
         public int UserBounceSessionTime = 60;
@@ -38,7 +38,7 @@ public class Settings : SettingStore
         /// Used by PurgeOldRecords as days before now; 0 deletes every record at each purge.
         /// </summary>
         [RequiresFeatures(LicenceFeatures.All_Pro)]
-        [WebSetting("Analytics data storage period", "How many days to retain Analytics data for.", units: "days")]
+        [WebSetting("Analytics data storage period", "How many days to retain Analytics data for.", Suffix: "days")]
         [MinValue(0)]
         [MaxValue(3650)]
         public int DataRetentionPeriod = 730;
@@ -47,7 +47,7 @@ public class Settings : SettingStore
         /// Compared against the time logged in, in seconds; shorter sessions are never stored.
         /// </summary>
         [RequiresFeatures(LicenceFeatures.All_Pro)]
-        [WebSetting("Minimum Session Time for Retention", "The minimum session time in seconds for a session to be retained in the analytics data. This can be used to filter out very short sessions that may not be meaningful for analysis.", units: "seconds")]
+        [WebSetting("Minimum Session Time for Retention", "The minimum session time in seconds for a session to be retained in the analytics data. This can be used to filter out very short sessions that may not be meaningful for analysis.", Suffix: "seconds")]
         [MinValue(0)]
         [MaxValue(6000)]
         public int MinimumSessionTimeForRetention = 2;

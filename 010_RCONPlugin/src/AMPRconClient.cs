@@ -9,8 +9,8 @@ using System.Text.RegularExpressions;
 namespace RCONPlugin;
 
 /// <summary>
-/// Remote console over the panel's web API and WebSocket stream; Connect expects the address in the
-/// form user@ip, and the user part becomes the login name.
+/// Remote console over the panel's web API and WebSocket stream; Connect logs in with the username
+/// it is given and does nothing when that is empty.
 /// </summary>
 public sealed class AMPRconClient : IRconClient, IDisposable
 {

@@ -63,13 +63,13 @@ namespace FirewallManagerPlugin
             // rule. If TCP fails, UDP is never attempted.
             if (Protocol == PortProtocol.Both)
             {
-                var r1 = await AddRule(PortProtocol.Tcp, Port, Comment, Range);
+                var r1 = await AddRule(PortProtocol.TCP, Port, Comment, Range);
                 if (!r1.Status)
                 {
                     return r1;
                 }
 
-                return await AddRule(PortProtocol.Udp, Port, Comment, Range);
+                return await AddRule(PortProtocol.UDP, Port, Comment, Range);
             }
 
             if (string.IsNullOrWhiteSpace(utilPath))

@@ -41,9 +41,9 @@ namespace FirewallManagerPlugin
                 foreach (var both in bothUsages)
                 {
                     var tcp = both.Clone();
-                    tcp.Protocol = PortProtocol.Tcp;
+                    tcp.Protocol = PortProtocol.TCP;
                     var udp = both.Clone();
-                    udp.Protocol = PortProtocol.Udp;
+                    udp.Protocol = PortProtocol.UDP;
                     usages.Add(tcp);
                     usages.Add(udp);
                 }

@@ -277,7 +277,7 @@ namespace GenericModule
         {
             if (e.NextState == ApplicationState.Ready)
             {
-                CurrentTask?.End(TaskState.Completed);
+                CurrentTask?.End(TaskState.Finished);
                 CurrentTask = null;
 
                 // StartTime is set just before the process starts. The elapsed seconds decide
@@ -871,7 +871,7 @@ namespace GenericModule
         {
             State = ApplicationState.Ready;
             StartAttempts = 0;
-            CurrentTask?.End(TaskState.Completed);
+            CurrentTask?.End(TaskState.Finished);
             CurrentTask = null;
 
             if (module.Settings.App.IgnoreSTDOUTAfterRCON)
@@ -967,7 +967,7 @@ namespace GenericModule
             else
             {
                 StartAttempts = 0;
-                CurrentTask?.End(TaskState.Completed);
+                CurrentTask?.End(TaskState.Finished);
             }
 
             CurrentTask = null;
@@ -1429,7 +1429,7 @@ namespace GenericModule
 
                 if (module.Settings.App.ApplicationReadyMode == GenericModuleConfig.ReadyIndicator.RCONConnected)
                 {
-                    CurrentTask?.End(TaskState.Completed);
+                    CurrentTask?.End(TaskState.Finished);
                     State = ApplicationState.Ready;
                 }
 
@@ -1735,7 +1735,7 @@ namespace GenericModule
                 try
                 {
                     // The signal name comes from the enum name, for example "kill -SIGTERM <pid>".
-                    Utilities.RunUtility(Utilities.UnixUtils.KILL, $"-{method} {ApplicationProcess.Id}");
+                    Utilities.RunUtility(Utilities.UnixUtils.kill, $"-{method} {ApplicationProcess.Id}");
                 }
                 catch (Exception ex)
                 {
@@ -1776,7 +1776,7 @@ namespace GenericModule
             {
                 try
                 {
-                    Utilities.RunUtility(Utilities.UnixUtils.KILL, $"-{method} {pChild.Id}");
+                    Utilities.RunUtility(Utilities.UnixUtils.kill, $"-{method} {pChild.Id}");
                 }
                 catch (Exception ex)
                 {
@@ -1789,7 +1789,7 @@ namespace GenericModule
 
             try
             {
-                Utilities.RunUtility(Utilities.UnixUtils.KILL, $"-{method} {ToMonitor.Id}");
+                Utilities.RunUtility(Utilities.UnixUtils.kill, $"-{method} {ToMonitor.Id}");
             }
             catch (Exception ex)
             {
@@ -1807,7 +1807,7 @@ namespace GenericModule
             {
                 try
                 {
-                    Utilities.RunUtility(Utilities.UnixUtils.KILL, $"-{method} {pChild.Id}");
+                    Utilities.RunUtility(Utilities.UnixUtils.kill, $"-{method} {pChild.Id}");
                 }
                 catch (Exception ex)
                 {
@@ -2062,7 +2062,7 @@ namespace GenericModule
                     {
                         if (OperatingSystem.IsLinux())
                         {
-                            int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.CHMOD, $"+x \"{Source.UpdateSourceArgs}\"", module.Settings.App.RootDir);
+                            int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.chmod, $"+x \"{Source.UpdateSourceArgs}\"", module.Settings.App.RootDir);
 
                             return exitCode == 0 ? ActionResult.Success : ActionResult.FailureReason($"chmod returned code {exitCode}");
                         }
@@ -2091,7 +2091,7 @@ namespace GenericModule
                             return ActionResult.Success;
                         }
 
-                        int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.LN, $"-s \"{Source.UpdateSourceArgs}\" \"{Source.UpdateSourceData}\"", module.Settings.App.RootDir);
+                        int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.ln, $"-s \"{Source.UpdateSourceArgs}\" \"{Source.UpdateSourceData}\"", module.Settings.App.RootDir);
 
                         return exitCode == 0 ? ActionResult.Success : ActionResult.FailureReason($"ln returned code {exitCode}");
                     }
@@ -2162,7 +2162,7 @@ namespace GenericModule
                         {
                             // The script is placed inside double quotes after -c. Double quotes
                             // inside the script therefore end the argument.
-                            int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.BASH, $"-c \"{Source.UpdateSourceArgs}\"", module.Settings.App.RootDir);
+                            int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.bash, $"-c \"{Source.UpdateSourceArgs}\"", module.Settings.App.RootDir);
 
                             return exitCode == 0 ? ActionResult.Success : ActionResult.FailureReason($"bash returned code {exitCode}");
                         }
@@ -2197,7 +2197,7 @@ namespace GenericModule
                         {
                             // The prefix path is RootDir followed directly by ".wine", so RootDir
                             // is expected to end with a separator.
-                            int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.BASH, "-c 'WINEPREFIX=\"" + module.Settings.App.RootDir + ".wine\" WINEARCH=win32 " + "WINEDEBUG=-all /usr/bin/wineboot --init --update'", module.Settings.App.RootDir);
+                            int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.bash, "-c 'WINEPREFIX=\"" + module.Settings.App.RootDir + ".wine\" WINEARCH=win32 " + "WINEDEBUG=-all /usr/bin/wineboot --init --update'", module.Settings.App.RootDir);
 
                             return exitCode == 0 ? ActionResult.Success : ActionResult.FailureReason($"wine returned code {exitCode}");
                         }
@@ -2208,7 +2208,7 @@ namespace GenericModule
                     {
                         if (OperatingSystem.IsLinux())
                         {
-                            int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.BASH, "-c 'WINEPREFIX=\"" + module.Settings.App.RootDir + ".wine\" WINEARCH=win64 " + "WINEDEBUG=-all /usr/bin/wineboot --init --update'", module.Settings.App.RootDir);
+                            int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.bash, "-c 'WINEPREFIX=\"" + module.Settings.App.RootDir + ".wine\" WINEARCH=win64 " + "WINEDEBUG=-all /usr/bin/wineboot --init --update'", module.Settings.App.RootDir);
 
                             return exitCode == 0 ? ActionResult.Success : ActionResult.FailureReason($"wine returned code {exitCode}");
                         }
@@ -2252,7 +2252,7 @@ namespace GenericModule
                                 $"{{ STEAM_COMPAT_DATA_PATH=\"{module.Settings.App.RootDir}.proton/compatdata\" " +
                                 $"STEAM_COMPAT_CLIENT_INSTALL_PATH=\"{module.Settings.App.RootDir}.steam/steam\" {module.Settings.App.RootDir}.proton/proton PROTON_LOG=1 >/dev/null 2>&1; exit 0; }}'";
 
-                            int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.BASH, ProtonUpdate, module.Settings.App.RootDir);
+                            int exitCode = await Utilities.RunUtilityAsync(Utilities.UnixUtils.bash, ProtonUpdate, module.Settings.App.RootDir);
 
                             return exitCode == 0 ? ActionResult.Success : ActionResult.FailureReason($"proton returned code {exitCode}");
                         }
@@ -2303,7 +2303,7 @@ namespace GenericModule
                             t.End(TaskState.Failed, $"git pull returned code {output}");
                         }
 
-                        t.End(TaskState.Completed);
+                        t.End(TaskState.Finished);
                     });
             }
             else
@@ -2320,7 +2320,7 @@ namespace GenericModule
                             t.End(TaskState.Failed, $"git clone returned code {output}");
                         }
 
-                        t.End(TaskState.Completed);
+                        t.End(TaskState.Finished);
                     });
             }
         }
@@ -2512,7 +2512,7 @@ namespace GenericModule
                                         UpdateBusySemaphore.Release();
                                     }
 
-                                    MultiUpdateTask.End(TaskState.Completed);
+                                    MultiUpdateTask.End(TaskState.Finished);
                                     module.SetCurrentApp();
 
                                     return;
@@ -2584,7 +2584,7 @@ namespace GenericModule
 
                     module.Settings.App.HasSuccessfullyUpdatedAtLeastOnce = true;
 
-                    MultiUpdateTask.End(TaskState.Completed);
+                    MultiUpdateTask.End(TaskState.Finished);
 
                     State = ApplicationState.Stopped;
 
@@ -2688,7 +2688,7 @@ namespace GenericModule
                 task.FastDismiss = true;
 
                 var exitCode = Utilities.RunUtility(source.UpdateSourceData, source.UpdateSourceArgs, OutputLine: l => InjectOutput(shortName, l));
-                task.End(TaskState.Completed);
+                task.End(TaskState.Finished);
 
                 module.log.Debug("{0} returned {1}", source.UpdateSourceData, exitCode);
 
@@ -2748,13 +2748,13 @@ namespace GenericModule
                 }
                 else
                 {
-                    task.End(TaskState.Completed);
+                    task.End(TaskState.Finished);
 
                     return ActionResult.Success;
                 }
             }
 
-            task.End(downloadResult ? TaskState.Completed : TaskState.Failed);
+            task.End(downloadResult ? TaskState.Finished : TaskState.Failed);
 
             return downloadResult ? ActionResult.Success : ActionResult.Failure;
         }

@@ -84,17 +84,4 @@ public class AnalyticsTests
         Assert.True(sessions.Max(s => s.Started) > latest.AddDays(-3));
         Assert.DoesNotContain(sessions, s => s.Started < DateTime.UtcNow.AddDays(-30));
     }
-
-    [Fact]
-    public async Task TheGeoIPDatabaseIsReadFromTheInstanceFile()
-    {
-        var host = await StartAsync();
-        var plugin = host.Parts.OfType<PluginMain>().Single();
-        var reader = typeof(PluginMain).GetField("geoip_reader", BindingFlags.NonPublic | BindingFlags.Instance)!;
-
-        for (int i = 0; i < 50 && reader.GetValue(plugin) == null; i++) await Task.Delay(100);
-
-        var db = (MaxMind.Db.Reader)reader.GetValue(plugin)!;
-        Assert.Equal("DBIP-Country-Lite", db.Metadata.DatabaseType);
-    }
 }

@@ -28,7 +28,9 @@ public class StartStopTests : CliRun
 
         Assert.Equal(0, Run("start", Name).Code);
 
-        Assert.Equal(0, System.Diagnostics.Process.Start("tmux", ["has-session", "-t", "=AMP_" + Name])!.WaitForExitAsync().ContinueWith(_ => 0).Result);
+        var session = System.Diagnostics.Process.Start("tmux", ["has-session", "-t", "=AMP_" + Name])!;
+        session.WaitForExit();
+        Assert.Equal(0, session.ExitCode);
         Assert.Contains("is running", new HttpClient().GetStringAsync($"http://127.0.0.1:{Port}/").Result);
         var ports = Run("ports", Name).Output;
         Assert.Contains($"LISTENING\t{Port}\tTCP\t(Core.Webserver.Port)", ports);

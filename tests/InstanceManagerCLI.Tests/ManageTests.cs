@@ -124,9 +124,9 @@ public class UpgradeTests : CliRun
         Assert.Contains("M: ampinstance", validate.Output);
         Assert.Contains("D: version", validate.Output);
 
-        Assert.Equal(0, Run("switch", Name, "Continuous").Code);
+        Assert.Equal(0, Run("--advanced", "switchall", "Continuous").Code);
         Assert.Contains("AMP Version        │ 2.6.0.0", Run("info", Name).Output);
-        Assert.Equal(-1 & 0xFF, Run("switch", Name, "Mainline").Code & 0xFF);
+        Assert.Equal(-1 & 0xFF, Run("--advanced", "switchall", "Mainline").Code & 0xFF);
         Assert.Equal(0, Run("--advanced", "switchall", "Mainline", "true").Code);
         Assert.Contains("Release Stream     │ Mainline", Run("info", Name).Output);
     }

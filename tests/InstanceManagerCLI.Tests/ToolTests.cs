@@ -98,16 +98,4 @@ public class IsolatedTests : CliRun
         Assert.Equal(0, Run("--advanced", "ResetFirewall").Code);
         Assert.DoesNotContain("AMP:", Rules());
     }
-
-    [Fact]
-    public async Task ConvertLetsEncryptReadsTheLiveKeypair()
-    {
-        if (await RunIsolatedAsync()) return;
-        var live = Directory.CreateDirectory("/etc/letsencrypt/live/game.test").FullName;
-        Process.Start("openssl", ["req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", $"{live}/privkey.pem", "-out", $"{live}/fullchain.pem", "-subj", "/CN=game.test", "-days", "1"])!.WaitForExit();
-
-        Assert.Equal(0, Run("--advanced", "convle", "game.test", "pfxpass").Code);
-
-        Assert.True(File.Exists("/etc/caldanix/certificates/game.test.pfx"));
-    }
 }

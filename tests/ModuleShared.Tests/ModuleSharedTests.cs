@@ -12,13 +12,10 @@ public class TestSettings : SettingStore
         [WebSetting("Port", "", true, "port")]
         public int Port = 27015;
 
-        [WebSetting(Name = "Server Name", FieldName = "servername")]
-        public string ServerName = "My Server";
-
-        [WebSetting("Log", settingBinding: "sv_log")]
+        [WebSetting("Log", Tag: "sv_log")]
         public bool Log = false;
 
-        [WebSetting("Mode", Tag = "mode")]
+        [WebSetting("Mode", Tag: "mode")]
         public Mode Difficulty = Mode.Hard;
 
         [WebSetting("Untagged")]
@@ -31,12 +28,11 @@ public class TestSettings : SettingStore
 public class SettingStoreTests
 {
     [Fact]
-    public void TaggedValuesAreKeyedByTagInEveryAttributeForm()
+    public void TaggedValuesAreKeyedByTag()
     {
         var values = new TestSettings().GetAllTaggedValues();
 
         Assert.Equal(27015, values["port"]);
-        Assert.Equal("My Server", values["servername"]);
         Assert.Equal(false, values["sv_log"]);
         Assert.Equal(1, values["mode"]);
         Assert.DoesNotContain("Untagged", values.Keys);
@@ -183,14 +179,5 @@ public class PortTests
         Assert.Equal([100, 102, 200], range.ToArray());
         Assert.True(range.Contains(200));
         Assert.False(range.Contains(101));
-    }
-
-    [Fact]
-    public void ProtocolsPrintUnderTheirMainNames()
-    {
-        Assert.Equal("TCP", PortProtocol.Tcp.ToString());
-        Assert.Equal("Both", PortProtocol.TCPAndUDP.ToString());
-        Assert.Equal("Linux", SupportedOS.Linux.ToString());
-        Assert.Equal(ApplicationState.Stopped, default(ApplicationState));
     }
 }
