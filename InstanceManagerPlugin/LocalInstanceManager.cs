@@ -78,7 +78,7 @@ namespace InstanceManagerPlugin
         public LocalInstanceManager(ILogger log, IAuditLog audit, IPlatformInfo platform, IRunningTasksManager tasks, IFeatureManager features, IPluginMessagePusher messages = null, IConfigSerializer config = null)
         {
             this.log = log;
-            instances = GetUserInstances(GetInstanceStorePath()).ToList();
+            instances = GetUserInstances(InstancesFile).ToList();
         }
 
         public AMPReleaseStreams DefaultReleaseStream { get; set; } = AMPReleaseStreams.Mainline;
@@ -95,7 +95,9 @@ namespace InstanceManagerPlugin
 
         public static string DataDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ampdata");
 
-        public string GetInstanceStorePath() => Path.Combine(DataDirectory, "instances.json");
+        public string GetInstanceStorePath() => Path.Combine(DataDirectory, "instances");
+
+        private static string InstancesFile => Path.Combine(DataDirectory, "instances.json");
 
         internal static string CachePath(AMPReleaseStreams stream) => Path.Combine(DataDirectory, "cache", stream.ToString());
 
@@ -114,7 +116,7 @@ namespace InstanceManagerPlugin
         private void Save()
         {
             Directory.CreateDirectory(DataDirectory);
-            File.WriteAllText(GetInstanceStorePath(), JsonConvert.SerializeObject(instances, Formatting.Indented));
+            File.WriteAllText(InstancesFile, JsonConvert.SerializeObject(instances, Formatting.Indented));
         }
 
         private LocalAMPInstance Find(Guid id) => instances.OfType<LocalAMPInstance>().FirstOrDefault(i => i.InstanceID == id);
@@ -137,7 +139,7 @@ namespace InstanceManagerPlugin
             if (instance is not LocalAMPInstance local)
                 return Fail("Only local instances can be created here.");
             local.Manager = this;
-            local.Path ??= Path.Combine(DataDirectory, "instances", instance.InstanceName);
+            local.Path ??= Path.Combine(GetInstanceStorePath(), instance.InstanceName);
             if (Directory.Exists(local.Path) && Directory.EnumerateFileSystemEntries(local.Path).Any())
                 return Fail($"The directory {local.Path} is not empty.");
             Directory.CreateDirectory(local.Path);
@@ -306,9 +308,14 @@ namespace InstanceManagerPlugin
         /// </summary>
         public Task<ActionResult> AttachInstance(string path, IRunningTasksManager tasks, string licenceKey, bool keepExistingId)
         {
+            Task<ActionResult> Fail(string reason)
+            {
+                log.Error(reason);
+                return Task.FromResult(ActionResult.FailureReason(reason));
+            }
             var config = LocalAMPInstance.ReadConfig(Path.Combine(path, "AMPConfig.conf"));
             if (config.Count == 0)
-                return Task.FromResult(ActionResult.FailureReason("The directory has no AMPConfig.conf."));
+                return Fail("The directory has no AMPConfig.conf.");
             var instance = LocalAMPInstance.FromConfig(config, Path.GetFullPath(path));
             instance.Manager = this;
             if (!keepExistingId || instance.InstanceID == Guid.Empty)
@@ -316,7 +323,7 @@ namespace InstanceManagerPlugin
             if (!string.IsNullOrWhiteSpace(licenceKey))
                 instance.ProvisionLicence = licenceKey;
             if (instances.Any(i => i.InstanceID == instance.InstanceID || i.InstanceName.Equals(instance.InstanceName, StringComparison.OrdinalIgnoreCase)))
-                return Task.FromResult(ActionResult.FailureReason($"An instance named {instance.InstanceName} or with ID {instance.InstanceID} is already registered."));
+                return Fail($"An instance named {instance.InstanceName} or with ID {instance.InstanceID} is already registered.");
             instance.WriteConfig();
             instances.Add(instance);
             Save();

@@ -79,7 +79,7 @@ public static class Utilities
         return RunUtility(UnixUtils.unzip, $"-qq -o {QuoteArgument(ArchivePath)}", Destination);
     }
 
-    private static string QuoteArgument(string? value)
+    public static string QuoteArgument(string? value)
     {
         var quoted = new StringBuilder("\"");
         int backslashes = 0;

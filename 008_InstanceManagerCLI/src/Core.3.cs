@@ -442,9 +442,9 @@ namespace InstanceManagerCLI
                 return -1;
             }
 
-            // The paths are wrapped in quotes and the password is escaped, because the whole
-            // command is passed to OpenSSL as a single argument string.
-            string options = $"pkcs12 -export -in \"{CertFile}\" -inkey \"{KeyFile}\" -out \"{PfxOutputFile}\" -name \"{CertificateName}\" -passout pass:{AMPProcess.UnixEscapeParameter(OutputPassword)}";
+            // The paths and the password are wrapped in quotes, because the whole command is
+            // passed to OpenSSL as a single argument string (split as a command line, not by a shell).
+            string options = $"pkcs12 -export -in \"{CertFile}\" -inkey \"{KeyFile}\" -out \"{PfxOutputFile}\" -name \"{CertificateName}\" -passout {Utilities.QuoteArgument("pass:" + OutputPassword)}";
 
             int result = await Utilities.RunUtilityAsync(openSSLPath, options, Environment.CurrentDirectory, null, false);
 

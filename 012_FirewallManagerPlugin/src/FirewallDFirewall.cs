@@ -2,7 +2,9 @@ using InstanceManagerPlugin;
 using ModuleShared;
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace FirewallManagerPlugin
@@ -20,6 +22,7 @@ namespace FirewallManagerPlugin
         /// </summary>
         private readonly List<FirewallRule> existingRules = [];
         private readonly string utilPath;
+        private readonly SemaphoreSlim gate = new(1, 1);
         private const string dataPath = "/etc/ampfirewall.json";
 
         public string Name => "FirewallD";
@@ -46,9 +49,22 @@ namespace FirewallManagerPlugin
             }
         }
 
-        private async Task SaveRulesAsync()
+        /// <summary>
+        /// Rules are added and deleted by concurrent calls, so the list is changed and written out
+        /// by one call at a time.
+        /// </summary>
+        private async Task SaveRulesAsync(Action change)
         {
-            await File.WriteAllTextAsync(dataPath, JsonConvert.SerializeObject(existingRules));
+            await gate.WaitAsync();
+            try
+            {
+                change();
+                await File.WriteAllTextAsync(dataPath, JsonConvert.SerializeObject(existingRules));
+            }
+            finally
+            {
+                gate.Release();
+            }
         }
 
         /// <summary>
@@ -94,8 +110,7 @@ namespace FirewallManagerPlugin
             }
 
             // The rule is recorded and saved whether or not firewall-cmd succeeded.
-            existingRules.Add(new FirewallRule(Protocol, Port, NetProtocol.IPv4, Comment, "", effectiveRange));
-            await SaveRulesAsync();
+            await SaveRulesAsync(() => existingRules.Add(new FirewallRule(Protocol, Port, NetProtocol.IPv4, Comment, "", effectiveRange)));
 
             return result == 0
                 ? ActionResult.Success
@@ -128,8 +143,7 @@ namespace FirewallManagerPlugin
 
             // Removes every stored rule matching port, effective range, protocol and comment,
             // including duplicates, regardless of the command's result.
-            existingRules.RemoveAll(r => r.Port == Port && r.Range == effectiveRange && r.Protocol == Protocol && r.Comment == Comment);
-            await SaveRulesAsync();
+            await SaveRulesAsync(() => existingRules.RemoveAll(r => r.Port == Port && r.Range == effectiveRange && r.Protocol == Protocol && r.Comment == Comment));
 
             return result == 0
                 ? ActionResult.Success

@@ -56,8 +56,9 @@ namespace FirewallManagerPlugin
 				{
 					foreach (var port in instance.CustomPorts)
 					{
-						// Custom ports are tagged with the instance's application address before
-						// being added, and they skip the firewall-target filter.
+						// Custom ports are tagged with their instance and its application address
+						// before being added, and they skip the firewall-target filter.
+						port.ByInstance = instance;
 						port.AssociatedAddress = instance.ApplicationIPAddress;
 						desired.Add(port);
 					}

@@ -85,11 +85,11 @@ namespace FirewallManagerPlugin
             return await DeleteRule(rule.Protocol, rule.Port, rule.Comment, rule.Range);
         }
 
-        public async Task<ActionResult> DeleteRule(PortProtocol Protocol, int Port, string Comment = "", int Range = 1)
+        public Task<ActionResult> DeleteRule(PortProtocol Protocol, int Port, string Comment = "", int Range = 1)
         {
             if (string.IsNullOrWhiteSpace(utilPath))
             {
-                return ActionResult.FailureReason("UFW is not installed.");
+                return Task.FromResult(ActionResult.FailureReason("UFW is not installed."));
             }
 
             int normalizedRange = Range < 1 ? 1 : Range;
@@ -98,10 +98,11 @@ namespace FirewallManagerPlugin
                 : Port.ToString();
 
             // Deletion matches on port and protocol only, so the comment plays no part in it.
-            // Unlike AddRule, this passes Both straight through as "both".
+            // Unlike AddRule, this passes Both straight through as "both". Like AddRule, it waits
+            // for ufw to finish, so rules deleted together are deleted one at a time.
             string args = $"delete allow from any to any port {target} proto {Protocol.ToString().ToLower()}";
-            int result = await Utilities.RunUtilityAsync(utilPath, args);
-            return result == 0 ? ActionResult.Success : ActionResult.FailureReason($"ufw delete failed with return code {result}");
+            int result = Utilities.RunUtility(utilPath, args, "", null, false, null, default);
+            return Task.FromResult(result == 0 ? ActionResult.Success : ActionResult.FailureReason($"ufw delete failed with return code {result}"));
         }
 
         public IEnumerable<FirewallRule> GetFirewallRules()

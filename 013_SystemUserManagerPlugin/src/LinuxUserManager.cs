@@ -139,7 +139,8 @@ namespace SystemUserManagerPlugin
                 {
                     Delimiter = Delimiter,
                     MissingFieldFound = null, // Avoid throwing errors on missing fields
-                    HasHeaderRecord = false
+                    HasHeaderRecord = false,
+                    Mode = CsvMode.NoEscape // passwd and group fields are never quoted; a '"' is plain text
                 };
 
                 using (var reader = new StreamReader(Filename))

@@ -54,6 +54,7 @@ public class FirewallTests
     public void ThePlanSplitsBothKeepsCoveredRulesAndRemovesStaleOnes()
     {
         var instance = Instance("Game01", 8081, "0.0.0.0", ("GameModule.Game.TCPUDPPort", 27015));
+        instance.CustomPorts.Add(new PortUsage { PortNumber = 28000, Protocol = PortProtocol.UDP, ProvisionNodeName = "Custom.Port" });
         var desired = FirewallSync.BuildDesiredUsages([instance, Instance("Local", 8082, "127.0.0.1", ("GameModule.Game.UDPPort", 27030))]);
         var existing = new List<FirewallRule>
         {
@@ -63,7 +64,7 @@ public class FirewallTests
 
         var plan = FirewallRuleSync.ComputePlan(existing, desired, supportsNativePortRanges: true, supportsBothProtocolsInSingleRule: false);
 
-        Assert.Equal(["27015/TCP AMP:Game01:GameModule.Game.TCPUDPPort", "27015/UDP AMP:Game01:GameModule.Game.TCPUDPPort"],
+        Assert.Equal(["27015/TCP AMP:Game01:GameModule.Game.TCPUDPPort", "27015/UDP AMP:Game01:GameModule.Game.TCPUDPPort", "28000/UDP AMP:Game01:Custom.Port"],
             plan.RulesToAdd.Select(r => $"{r.Port}/{(r.Protocol == PortProtocol.UDP ? "UDP" : "TCP")} {r.Comment}").Order());
         Assert.Equal(9000, Assert.Single(plan.RulesToRemove).Port);
         Assert.Null(FirewallSync.FindProhibitedRule(plan));

@@ -16,6 +16,17 @@ public class ListTests : CliRun
         Assert.Contains($"http://127.0.0.1:{Port}/", info.Output);
         Assert.Contains($"│ Minecraft  │ 127.0.0.1       │ {Port} │", table.Output);
         Assert.Equal(10, Run("info", "Nobody").Code);
+        Assert.Contains("is already registered", Run("AttachInstance", InstanceDir).Output);
+    }
+
+    [Fact]
+    public void RepairAttachesTheInstanceDirectoriesOfTheDataStore()
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Home, ".ampdata", "instances", Name)).FullName;
+        File.WriteAllText(Path.Combine(dir, "AMPConfig.conf"), $"Meta.InstanceName={Name}\nMeta.Module=Minecraft\n");
+
+        Assert.Equal(0, Run("--advanced", "repair").Code);
+        Assert.Contains($"Instance Name      │ {Name}", Run("list").Output);
     }
 }
 

@@ -56,9 +56,9 @@ public class CertificateTests : CliRun
     {
         Process.Start("openssl", ["req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", $"{Home}/key.pem", "-out", $"{Home}/cert.pem", "-subj", "/CN=game.test", "-days", "1"])!.WaitForExit();
 
-        Assert.Equal(0, Run("--advanced", "convcert", $"{Home}/cert.pem", $"{Home}/key.pem", "game.test", $"{Home}/out.pfx", "pfxpass").Code);
+        Assert.Equal(0, Run("--advanced", "convcert", $"{Home}/cert.pem", $"{Home}/key.pem", "game.test", $"{Home}/out.pfx", "Pfx#Pass !2").Code);
 
-        var read = Process.Start(new ProcessStartInfo("openssl", ["pkcs12", "-in", $"{Home}/out.pfx", "-passin", "pass:pfxpass", "-nokeys"]) { RedirectStandardOutput = true })!;
+        var read = Process.Start(new ProcessStartInfo("openssl", ["pkcs12", "-in", $"{Home}/out.pfx", "-passin", "pass:Pfx#Pass !2", "-nokeys"]) { RedirectStandardOutput = true })!;
         Assert.Contains("friendlyName: game.test", read.StandardOutput.ReadToEnd());
         Assert.Equal(-1 & 0xFF, Run("--advanced", "convcert", $"{Home}/missing.pem", $"{Home}/key.pem", "x", $"{Home}/x.pfx", "p").Code & 0xFF);
     }
@@ -97,5 +97,10 @@ public class IsolatedTests : CliRun
 
         Assert.Equal(0, Run("--advanced", "ResetFirewall").Code);
         Assert.DoesNotContain("AMP:", Rules());
+
+        Process.Start("ufw", ["--force", "enable"])!.WaitForExit();
+        Assert.Contains("Using UFW firewall", Run("--advanced", "UpdateFirewall").Output);
+        Assert.Equal(0, Run("--advanced", "ResetFirewall").Code);
+        Assert.DoesNotContain("AMP:", Process.Start(new ProcessStartInfo("ufw", ["status"]) { RedirectStandardOutput = true })!.StandardOutput.ReadToEnd());
     }
 }

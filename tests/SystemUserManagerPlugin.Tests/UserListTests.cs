@@ -46,7 +46,7 @@ public class UserChangeTests
         var host = new Host(Directory.CreateTempSubdirectory("users").FullName, TextWriter.Null);
         await host.LoadAsync("ProductStockCheckerModule", "SystemUserManagerPlugin");
         var manager = host.Container.Resolve<IFeatureManager>().RequestFeature<IUserManager>();
-        var user = new SystemUser { Username = "amptest", FullName = "AMP Test User" };
+        var user = new SystemUser { Username = "amptest", FullName = "AMP \"Test\" User" };
 
         Assert.True(await manager.CreateUser(user));
         Assert.True(Directory.Exists("/home/amptest"));
