@@ -278,6 +278,14 @@ namespace TheForestModule
 		[ScheduleableTask( "" )]
 		public void Stop ()
 		{
+			// With no server process (never started, or already ended) there is nothing to stop,
+			// and the state is left stopped.
+			if ( ApplicationProcess == null || State == ApplicationState.Stopped )
+			{
+				State = ApplicationState.Stopped;
+				return;
+			}
+
 			State = ApplicationState.Stopping;
 
 			ApplicationProcess.Kill();

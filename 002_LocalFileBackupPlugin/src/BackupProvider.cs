@@ -185,7 +185,8 @@ namespace LocalFileBackupPlugin
                 }
                 finally
                 {
-                    if (!Local && File.Exists(archive))
+                    // Only a local backup that was stored keeps its archive.
+                    if (!manifest.StoredLocally && File.Exists(archive))
                         File.Delete(archive);
                     busy.Release();
                     if (stopped && wasReady)

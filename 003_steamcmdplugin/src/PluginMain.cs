@@ -82,11 +82,12 @@ namespace steamcmdplugin
             // "no update".
             try
             {
-                if (await plugin.CheckForUpdates())
+                var available = await plugin.CheckForUpdates();
+                if (available == true)
                 {
                     UpdateAvailable?.Invoke(this, EventArgs.Empty);
                 }
-                else
+                else if (available == false)
                 {
                     UpdateNotAvailable?.Invoke(this, EventArgs.Empty);
                 }

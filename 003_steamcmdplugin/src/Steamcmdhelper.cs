@@ -728,6 +728,7 @@ public sealed class Steamcmdhelper : IDisposable
             if (string.IsNullOrWhiteSpace(originalPassword))
             {
                 messages.Push("steam_NoUsernamePassword", 5);
+                UpdateProgressChange?.Invoke(this, new(0, false, true));
                 UpdateTask.End(TaskState.Cancelled, "Steam login required");
                 UpdateTask = null;
                 return ActionResult.Failure;
@@ -1062,21 +1063,24 @@ public sealed class Steamcmdhelper : IDisposable
         return Epoch.AddSeconds(seconds);
     }
 
-    public Task<bool> CheckForUpdates() => settings.SteamUpdateSettings.UpdateCheckMethod switch
+    /// <summary>
+    /// Null when the check failed, so a failure is not read as "no update".
+    /// </summary>
+    public Task<bool?> CheckForUpdates() => settings.SteamUpdateSettings.UpdateCheckMethod switch
     {
         SteamCMDSettings.UpdateCheckMethod.ByTimestamp => CheckForUpdatesByUpdateDate(),
         SteamCMDSettings.UpdateCheckMethod.ByBuildID => CheckForUpdatesByBuildID(),
-        _ => Task.FromResult(false)
+        _ => Task.FromResult<bool?>(null)
     };
 
-    public async Task<bool> CheckForUpdatesByUpdateDate()
+    public async Task<bool?> CheckForUpdatesByUpdateDate()
     {
         try
         {
             if (CurrentApp == null)
             {
                 Logger.Error("CurrentApp is null. Cannot check for updates.");
-                return false;
+                return null;
             }
 
             Logger.Info($"Checking current version info for {CurrentApp.ID}...");
@@ -1084,7 +1088,7 @@ public sealed class Steamcmdhelper : IDisposable
             if (manifestJson == null)
             {
                 Logger.Error($"Failed to get current app manifest.");
-                return false;
+                return null;
             }
 
             // A missing LastUpdated field reads as 0 and is treated as a failure, not as "very
@@ -1093,7 +1097,7 @@ public sealed class Steamcmdhelper : IDisposable
             if (currentTimeUpdated == 0)
             {
                 Logger.Error($"Failed to retrieve current version info for {CurrentApp.ID}.");
-                return false;
+                return null;
             }
             var currentVersionTimestamp = UnixTimeToDateTime(currentTimeUpdated);
 
@@ -1105,7 +1109,7 @@ public sealed class Steamcmdhelper : IDisposable
             if (timeUpdated == 0)
             {
                 Logger.Error($"Failed to retrieve latest version info for {CurrentApp.ID}.");
-                return false;
+                return null;
             }
             var latestVersionTimestamp = UnixTimeToDateTime(timeUpdated);
 
@@ -1117,18 +1121,18 @@ public sealed class Steamcmdhelper : IDisposable
         catch (Exception ex)
         {
             Logger.Error($"An error occurred while checking for updates: {ex.Message}");
-            return false;
+            return null;
         }
     }
 
-    public async Task<bool> CheckForUpdatesByBuildID()
+    public async Task<bool?> CheckForUpdatesByBuildID()
     {
         try
         {
             if (CurrentApp == null)
             {
                 Logger.Error("CurrentApp is null. Cannot check for updates.");
-                return false;
+                return null;
             }
 
             Logger.Info($"Checking current version info for {CurrentApp.ID}...");
@@ -1136,13 +1140,13 @@ public sealed class Steamcmdhelper : IDisposable
             if (manifestJson == null)
             {
                 Logger.Error($"Failed to get current app manifest.");
-                return false;
+                return null;
             }
             var currentBuildId = Convert.ToInt32(manifestJson["AppState"]?["buildid"] ?? 0);
             if (currentBuildId == 0)
             {
                 Logger.Error("Current build ID is 0. Cannot check for updates.");
-                return false;
+                return null;
             }
 
             Logger.Debug($"BetaTag: {CurrentApp.BetaTag}");
@@ -1152,14 +1156,14 @@ public sealed class Steamcmdhelper : IDisposable
             if (appData == null)
             {
                 Logger.Error("Failed to get latest app manifest data.");
-                return false;
+                return null;
             }
 
             var latestBuildId = Convert.ToInt32(appData["data"]?[CurrentApp.ID.ToString()]?["depots"]?["branches"]?[CurrentApp.BetaTag ?? "public"]?["buildid"] ?? 0);
             if (latestBuildId == 0)
             {
                 Logger.Error("Latest build ID is 0. Cannot check for updates.");
-                return false;
+                return null;
             }
 
             Logger.Info($"Checked updates for {CurrentApp.ID} - current build is {currentBuildId} - latest build is {latestBuildId}");
@@ -1168,7 +1172,7 @@ public sealed class Steamcmdhelper : IDisposable
         catch (Exception ex)
         {
             Logger.Error($"An error occurred while checking for updates: {ex.Message}");
-            return false;
+            return null;
         }
     }
 

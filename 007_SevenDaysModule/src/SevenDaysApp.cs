@@ -265,7 +265,6 @@ namespace SevenDaysModule
                     State = ApplicationState.Failed;
                     return;
                 }
-                throw new IOException("Unable to connect.");
             } catch
             {
                 module.log.Warning("RCON connection failed, console write unavailable.");

@@ -148,7 +148,7 @@ namespace AnalyticsPlugin
                 TotalSessionTime = periodData.Count == 0 ? 0 : Math.Round(periodData.Sum(s => s.Length.TotalMinutes), 2),
                 BounceRate = periodData.Count == 0 ? 0 : Math.Round(periodData.Count(s => s.Length.TotalSeconds < settings.Privacy.UserBounceSessionTime) / (double)periodData.Count, 2) * 100, // bounce sessions are all sessions where the user left within the bounce time limit
                 AverageSessionDuration = periodData.Count == 0 ? 0 : Math.Round(periodData.Average(s => s.Length.TotalMinutes), 2),
-                AverageSessionsPerUser = periodData.Count == 0 ? 0 : Math.Floor(periodData.Count / (double)periodData.Select(s => s.UserId).Distinct().Count()),
+                AverageSessionsPerUser = periodData.Count == 0 ? 0 : periodData.Count / (double)periodData.Select(s => s.UserId).Distinct().Count(),
                 LongestSession = periodData.Count == 0 ? 0 : Math.Round(periodData.Max(s => s.Length.TotalMinutes), 2)
             };
 

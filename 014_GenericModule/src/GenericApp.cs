@@ -1557,6 +1557,14 @@ namespace GenericModule
             // treats the exit: restart, sleep or plain stop.
             if (State != ApplicationState.Stopped)
             {
+                // Without a process, no exit event will end the stop, so the state is set to
+                // Stopped directly.
+                if (ApplicationProcess == null)
+                {
+                    State = ApplicationState.Stopped;
+                    return;
+                }
+
                 State = andRestart
                     ? ApplicationState.Restarting 
                     : andSleep
@@ -2597,7 +2605,11 @@ namespace GenericModule
                     // set it again.
                     if (StartAfterUpdate)
                     {
-                        Start();
+                        // Nobody waits for this start's result, so a failure is logged here.
+                        if (Start().UnwrapTask() is { Status: false } started)
+                        {
+                            module.log.Error($"Unable to start the application after updating: {started.Reason}");
+                        }
                         StartAfterUpdate = false;
                     }
                 }
@@ -2733,6 +2745,7 @@ namespace GenericModule
 
             var task = module.taskManager.CreateTask("Downloading " + module.Settings.App.DisplayName);
 
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(savetarget)));
             var downloadResult = await Utilities.DownloadFileWithProgressAsync(info.UpdateSourceData, savetarget, task, false, "CaldaNix/AMP_DLM");
 
             // When extraction succeeds, the stage counts as a success whatever the download

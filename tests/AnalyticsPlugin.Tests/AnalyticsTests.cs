@@ -49,6 +49,8 @@ public class AnalyticsTests
         int previous = sessions.Count(s => s.Started >= start.AddDays(-7) && s.Started < start);
         Assert.Equal(previous, (int)total["PreviousValue"]!);
         Assert.Equal(Math.Round(((int)total["Value"]! - previous) / (double)previous * 100, 2), (double)total["Change"]!);
+        var current = sessions.Where(s => s.Started >= start).ToList();
+        Assert.Equal(current.Count / (double)current.Select(s => s.UserId).Distinct().Count(), (double)Entry(summary, "AverageSessionsPerUser")["Value"]!, 2);
         Assert.Equal(7 * 24 - 1, summary["TimeSplits"]!.Count());
     }
 

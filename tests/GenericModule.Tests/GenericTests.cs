@@ -105,6 +105,12 @@ public class GenericStartTests : GenericRun
         Assert.False(refused.Status);
         Assert.Equal(ApplicationState.Stopped, Host.App.State);
 
+        await LoadAsync(new { ExecutableLinux = "missing.py" });
+        await Host.CallAsync("Start", new JObject());
+        await Seen("\"NextState\":\"Failed\"");
+        await Host.CallAsync("Stop", new JObject());
+        Assert.Equal(ApplicationState.Stopped, Host.App.State);
+
         await LoadAsync(new { ApplicationReadyMode = "NoIndicator" }, new { AppReadyRegex = "^never$" });
         await StartAsync();
     }

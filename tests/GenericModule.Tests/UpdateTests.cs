@@ -62,7 +62,7 @@ public class GenericUpdateTests : GenericRun
                 Stage("CreateSymlink", new { UpdateSourceArgs = "data", UpdateSourceData = "current" }),
                 Stage("Bash", new { UpdateSourceArgs = "echo bash ran > bash.txt" }),
                 Stage("GitRepo", new { UpdateSourceData = $"{files}/repo", UpdateSourceTarget = "mods" }),
-                Stage("FetchURLfromJQ", new { UpdateSourceData = $"http://127.0.0.1:{port}/releases.json", UpdateSourceArgs = "$.latest.url", UnzipUpdateSource = true, UpdateSourceTarget = "mods" }),
+                Stage("FetchURLfromJQ", new { UpdateSourceData = $"http://127.0.0.1:{port}/releases.json", UpdateSourceArgs = "$.latest.url", UnzipUpdateSource = true, UpdateSourceTarget = "mods/latest" }),
                 Stage("DelegateToPlugin", new { }),
                 Stage("StartApplication", new { }),
                 // The server is Ready before the wait begins, which must not leave the wait hanging.
@@ -92,7 +92,7 @@ public class GenericUpdateTests : GenericRun
         Assert.Equal("data", new DirectoryInfo(root + "current").LinkTarget);
         Assert.Equal("bash ran", File.ReadAllText(root + "bash.txt").Trim());
         Assert.Equal("mod", File.ReadAllText(root + "mods/mod.txt").Trim());
-        Assert.Equal("game data", File.ReadAllText(root + "mods/game.dat"));
+        Assert.Equal("game data", File.ReadAllText(root + "mods/latest/game.dat"));
         Assert.Equal("My Server", provider.ServerName);
         Assert.Contains("console: [Server] updated", Output.ToString());
         Assert.Equal(ApplicationState.Stopped, Host.App.State);

@@ -165,6 +165,7 @@ public sealed class BackupTests : BackupRun
         Assert.Contains("limits have been reached", full.Reason);
         Assert.Contains("event BackupFailed", output.ToString());
         Assert.Contains("message: BackupFailed", output.ToString());
+        Assert.Single(Directory.GetFiles(Path.Combine(instance, "Backups"), "*.zip"));
 
         Assert.Contains("skipped", (await CallAsync("TakeBackup", new { Title = "Clean", Description = "", Sticky = false, DirtyOnly = true })).Reason);
         Assert.False((await CallAsync("TakeBackup", new { Title = "Cloud", Description = "", Sticky = false, S3 = true })).Status);

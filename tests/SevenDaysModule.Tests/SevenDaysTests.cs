@@ -107,6 +107,7 @@ public class SevenDaysStartTests : SevenDaysRun
         Assert.DoesNotContain("WebServicePort", properties.Keys);
         Assert.DoesNotContain("CustomTelnetPassword", properties.Keys);
         Assert.Contains("event StateChanged {\"PreviousState\":\"Starting\",\"NextState\":\"Ready\"}", Output.ToString());
+        Assert.DoesNotContain("RCON connection failed", Output.ToString());
     }
 }
 

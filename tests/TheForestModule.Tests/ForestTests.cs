@@ -50,6 +50,7 @@ public sealed class ForestTests : IDisposable
     public async Task UpdateInstallsTheServerThroughSteamcmdAndShowsProgress()
     {
         await StartHostAsync();
+        await host.CallAsync("Stop", new JObject());
 
         await InstallAsync();
 

@@ -155,6 +155,7 @@ public sealed class SteamcmdTests : IDisposable
     [InlineData(SteamCMDSettings.UpdateCheckMethod.ByBuildID, "7", "0", "event UpdateNotAvailable")]
     [InlineData(SteamCMDSettings.UpdateCheckMethod.ByTimestamp, "7", "2000000000", "event UpdateAvailable")]
     [InlineData(SteamCMDSettings.UpdateCheckMethod.ByTimestamp, "7", "1000", "event UpdateNotAvailable")]
+    [InlineData(SteamCMDSettings.UpdateCheckMethod.ByBuildID, "0", "0", "")]
     public async Task UpdateCheckComparesTheManifestWithTheInfoApi(SteamCMDSettings.UpdateCheckMethod method, string buildId, string timeUpdated, string expected)
     {
         await StartAsync(556450);
@@ -178,7 +179,7 @@ public sealed class SteamcmdTests : IDisposable
 
         await host.CallAsync("CheckForUpdates", new JObject());
 
-        Assert.Contains(expected, output.ToString());
+        Assert.Equal(expected, System.Text.RegularExpressions.Regex.Match(output.ToString(), "event Update\\w*").Value);
     }
 
     [Fact]
