@@ -79,10 +79,13 @@ namespace FiveMModule
 
         /// <summary>
         /// Setting Stopping first makes the Exited handler treat the exit as intended and skip
-        /// auto-restart.
+        /// auto-restart. Once the exit has set Stopped (the "Goodbye!" line can be read after
+        /// it), there is nothing to kill and the state stays Stopped.
         /// </summary>
         public void Kill()
         {
+            if (State == ApplicationState.Stopped)
+                return;
             State = ApplicationState.Stopping;
             ApplicationProcess?.Kill();
         }

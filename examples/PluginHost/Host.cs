@@ -39,7 +39,7 @@ public class Host
         Container.RegisterInstance<IPlatformInfo>(new MiniPlatformInfo());
         Container.RegisterInstance<IFeatureManager>(new EmbeddedFeatureManager(Container));
         Container.RegisterInstance<IRunningTasksManager>(new HostTaskManager());
-        Container.RegisterInstance<IConfigSerializer>(new JsonConfigSerializer(instanceDirectory));
+        Container.RegisterInstance<IConfigSerializer>(new JsonConfigSerializer(instanceDirectory, () => Container.Resolve<IAMPInstanceInfo>()));
         Container.RegisterInstance<IPluginMessagePusher>(new PrintingMessagePusher(output));
         Container.RegisterInstance<SylaLor.Authentication.IAuthenticationProvider>(new FileAuthenticationProvider(instanceDirectory));
         Container.RegisterInstance<IDataStoreProvider>(new SqliteDataStore(Path.Combine(instanceDirectory, "datastore.db")));

@@ -11,14 +11,21 @@ namespace PluginHost;
 
 /// <summary>
 /// One JSON file per settings store in the instance directory: defaults when it is absent,
-/// written when first loaded and again whenever a setting is modified.
+/// written when first loaded and again whenever a setting is modified. A setting marked
+/// [RequiresFeatures] keeps its default unless the instance has every feature it names.
 /// </summary>
-public class JsonConfigSerializer(string directory) : IConfigSerializer
+public class JsonConfigSerializer(string directory, Func<IAMPInstanceInfo> instance) : IConfigSerializer
 {
     public T Load<T>(string Name = "", bool ReadOnly = false) where T : SettingStore, new()
     {
         string file = Path.Combine(directory, (string.IsNullOrEmpty(Name) ? typeof(T).FullName : Name) + ".json");
-        var store = File.Exists(file) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(file)) ?? new T() : new T();
+        // Replace: a list in the file stands as written instead of being added to the defaults.
+        var store = File.Exists(file) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(file), new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace }) ?? new T() : new T();
+        var defaults = new T().Sections;
+        foreach (var (name, section) in store.Sections)
+            foreach (var field in section.GetType().GetFields())
+                if (field.GetCustomAttribute<RequiresFeaturesAttribute>() is { } gate && !gate.Features.All(instance().HasFeature))
+                    field.SetValue(section, field.GetValue(defaults[name]));
         if (!ReadOnly)
         {
             void Save() => File.WriteAllText(file, JsonConvert.SerializeObject(store, Formatting.Indented));

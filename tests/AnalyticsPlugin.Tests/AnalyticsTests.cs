@@ -78,12 +78,18 @@ public class AnalyticsTests
         var first = await StartAsync();
         var latest = Sessions(first).Max(s => s.Started);
         var cut = latest.AddDays(-10);
-        first.Container.Resolve<IDataStoreProvider>().DeleteRange<UserSession>(s => s.Started > cut);
+        var store = first.Container.Resolve<IDataStoreProvider>();
+        store.DeleteRange<UserSession>(s => s.Started > cut);
+        var expired = new UserSession { Started = DateTime.UtcNow.AddDays(-731) };
+        var kept = new UserSession { Started = DateTime.UtcNow.AddDays(-700) };
+        store.AddRange([expired, kept]);
 
+        // The retention period needs a licence feature this host does not grant: the default stands.
         var second = await StartAsync("{\"Privacy\":{\"DataRetentionPeriod\":30}}");
 
         var sessions = Sessions(second);
         Assert.True(sessions.Max(s => s.Started) > latest.AddDays(-3));
-        Assert.DoesNotContain(sessions, s => s.Started < DateTime.UtcNow.AddDays(-30));
+        Assert.DoesNotContain(sessions, s => s.Id == expired.Id);
+        Assert.Contains(sessions, s => s.Id == kept.Id);
     }
 }

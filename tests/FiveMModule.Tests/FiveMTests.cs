@@ -37,7 +37,7 @@ public sealed class FiveMTests : IDisposable
         }
         var instance = Directory.CreateTempSubdirectory("instance").FullName;
         File.WriteAllText(Path.Combine(instance, "FiveMModule.FiveMConfig.json"),
-            $"{{\"ServerSettings\":{{\"BaseDirectory\":\"{baseDir}/\",\"IPBinding\":\"127.0.0.1\",\"Port\":{Random.Shared.Next(20000, 32000)},\"LicenseKey\":\"{licenceKey}\",\"Hostname\":\"Test FiveM\",\"ConnectingBannerURL\":\"http://banner\",\"UpdateInfoURL\":\"{updateInfo}\"}}}}");
+            $"{{\"ServerSettings\":{{\"BaseDirectory\":\"{baseDir}/\",\"IPBinding\":\"127.0.0.1\",\"Port\":{Random.Shared.Next(20000, 32000)},\"LicenseKey\":\"{licenceKey}\",\"Hostname\":\"Test FiveM\",\"ConnectingBannerURL\":\"http://banner\",\"Tags\":[\"bar\",\"racing\"],\"UpdateInfoURL\":\"{updateInfo}\"}}}}");
         host = new Host(instance, output.Writer);
         await host.LoadAsync("FiveMModule", "RCONPlugin");
     }
@@ -60,6 +60,7 @@ public sealed class FiveMTests : IDisposable
         Assert.Contains("set mysetting 1", cfg);
         Assert.Contains("set sv_hostname \"Test FiveM\"", cfg);
         Assert.Contains("sets banner_connecting \"http://banner\"", cfg);
+        Assert.Contains("sets tags \"bar,racing\"", cfg);
         Assert.Contains(cfg, l => l.StartsWith("set udpLogAddress 127.0.0.1:"));
         Assert.Contains(cfg, l => System.Text.RegularExpressions.Regex.IsMatch(l, "^rcon_password [0-9a-f]{32}$"));
     }

@@ -4,7 +4,7 @@ using ModuleShared;
 namespace LocalFileBackupPlugin.Tests;
 
 /// <summary>
-/// Transfers against the npm package s3rver on loopback (installed into s3rver/ by .ci/run).
+/// Transfers against the npm package s3rver on loopback (installed into s3rver/ by the build).
 /// </summary>
 public sealed class S3Tests : BackupRun
 {
