@@ -17,7 +17,8 @@ public partial class AMPProcess : Process
 {
 	/// <summary>
 	/// On Linux this reports the current runtime's own bitness, not that of the monitored process;
-	/// elsewhere it returns the value written by IsWow64Process for the monitored handle.
+	/// elsewhere it is true on a 64-bit system unless IsWow64Process reports the monitored process as a
+	/// 32-bit one.
 	/// </summary>
 	public bool Is64BitProcess
 	{
@@ -28,7 +29,7 @@ public partial class AMPProcess : Process
 				return Environment.Is64BitProcess;
 			}
 			NativeMethods.IsWow64Process(MonitorProc.Handle, out var isWow64);
-			return isWow64;
+			return Environment.Is64BitOperatingSystem && !isWow64;
 		}
 	}
 
@@ -122,6 +123,8 @@ public partial class AMPProcess : Process
 			// the caller left it off.
 			proc.EnableRaisingEvents = true;
 			proc.Exited += handler;
+			if (proc.HasExited)
+				tcs.TrySetResult(true);
 
 			using var ts = new CancellationTokenSource(timeoutMs);
 			ts.Token.Register(() => tcs.TrySetCanceled());
@@ -647,7 +650,7 @@ public partial class AMPProcess : Process
 			string workDir = string.IsNullOrWhiteSpace(StartInfo.WorkingDirectory) ? Path.GetFullPath(Path.GetDirectoryName(StartInfo.FileName)!) : Path.GetFullPath(StartInfo.WorkingDirectory);
 
 			contents.AppendLine($"cd {(OperatingSystem.IsLinux() ? "" : "/d ")}\"{workDir}\"");
-			contents.AppendLine($"\"{fullFilename}\" {StartInfo.Arguments.RegexReplace(MatchGuidRegex, ReplacedGuid, RegexOptions.None)}");
+			contents.AppendLine($"\"{fullFilename}\" {StartInfo.Arguments.RegexReplace(MatchGuidRegex, ReplacedGuid, RegexOptions.IgnoreCase)}");
 
 			await File.WriteAllTextAsync(Filename, contents.ToString());
 
@@ -914,7 +917,7 @@ public partial class AMPProcess : Process
 			{
 				long readBytes = 0;
 				long writeBytes = 0;
-				var procIOPath = $"/proc/{Id}/io";
+				var procIOPath = $"/proc/{MonitorProc!.Id}/io";
 
 				if (!File.Exists(procIOPath))
 					return 0;

@@ -146,12 +146,17 @@ public abstract class AppServerBase {
 
         StateChanged += FnStateChange;
 
+        if(waitForState.Contains(State)) {
+            StateChanged -= FnStateChange;
+            tcs.TrySetResult(State);
+        }
+
         return tcs.Task;
         
         void FnStateChange(object sender, ApplicationStateChangeEventArgs e) {
             if(waitForState.Contains(e.NextState)) {
                 StateChanged -= FnStateChange;
-                tcs.SetResult(e.NextState);
+                tcs.TrySetResult(e.NextState);
             }
         }
     }

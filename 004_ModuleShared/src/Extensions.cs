@@ -204,8 +204,8 @@ public static partial class Extensions
             output.Append(": ");
             // A short final row is padded toward the full-row width so its ASCII column lines up
             // with the rows above.
-            if (stringBuilder.Length < 38)
-                stringBuilder.Append(new string(' ', 39 - stringBuilder.Length));
+            if (stringBuilder.Length < 40)
+                stringBuilder.Append(new string(' ', 40 - stringBuilder.Length));
             output.Append(stringBuilder);
             output.Append("  ");
             output.Append(sbc);

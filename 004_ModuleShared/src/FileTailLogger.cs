@@ -39,6 +39,9 @@ public sealed class FileTailLogger : IDisposable
     private MonitorMethod fl;
     private bool isRunning;
     private FileStream? fileStream;
+    // The file tailed before the current one, kept open with its read position.
+    private FileStream? previousStream;
+    private long previousPosition;
     private FileSystemWatcher? fileWatcher;
     private long lastPosition;
     private readonly string fullPath;
@@ -156,6 +159,8 @@ public sealed class FileTailLogger : IDisposable
         {
             fileStream?.Dispose();
             fileStream = null;
+            previousStream?.Dispose();
+            previousStream = null;
             currentFile = null;
         }
     }
@@ -290,28 +295,34 @@ public sealed class FileTailLogger : IDisposable
     }
 
     /// <summary>
-    /// Releases the current stream and opens the target from its start to collect the
-    /// next read. A null path just releases the stream.
+    /// Keeps the current stream as the previous one and opens the target from its start to
+    /// collect the next read, or from where it stopped when the target is the previous file
+    /// (two matches alternating as newest). A null path just releases the stream.
     /// </summary>
     private void SwitchTo(string? path)
     {
-        fileStream?.Dispose();
+        var abandoned = fileStream;
+        var abandonedPosition = lastPosition;
         fileStream = null;
         lastPosition = 0L;
         currentFile = path;
-        if (path == null)
-            return;
         try
         {
             // Sharing ReadWrite and Delete lets the writer keep appending and rotate or delete the
             // file while it stays open here.
-            fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            if (path != null)
+                fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         }
         catch
         {
             fileStream = null;
             currentFile = null;
         }
+        if (fileStream != null && previousStream != null && IsSameFile(previousStream.SafeFileHandle, fileStream.SafeFileHandle))
+            lastPosition = previousPosition;
+        previousStream?.Dispose();
+        previousStream = abandoned;
+        previousPosition = abandonedPosition;
     }
 
     /// <summary>
@@ -380,35 +391,30 @@ public sealed class FileTailLogger : IDisposable
         var lines = new List<string>();
         if (fileStream == null)
             return lines;
+        byte[] buffer;
         try
         {
             // A shrunk file was truncated in place; its writer restarted from the top.
             if (fileStream.Length < lastPosition)
                 lastPosition = 0L;
             fileStream.Seek(lastPosition, SeekOrigin.Begin);
+            buffer = new byte[fileStream.Length - lastPosition];
+            fileStream.ReadExactly(buffer);
         }
         catch
         {
+            // Includes Stop() releasing the stream between the null check above and the read.
             return lines;
         }
-        // leaveOpen keeps the shared stream alive after the reader is disposed; the encoding is
-        // re-detected from a byte order mark only when the read starts at it.
-        using var reader = new StreamReader(fileStream, Encoding.Default, detectEncodingFromByteOrderMarks: true, -1, leaveOpen: true);
+        // Only whole lines are read: a final line without its newline (and any character split
+        // with it) stays in the file until the writer ends it, and is raised then as one line.
+        int complete = Array.LastIndexOf(buffer, (byte)'\n') + 1;
+        // The encoding is re-detected from a byte order mark only when the read starts at it.
+        using var reader = new StreamReader(new MemoryStream(buffer, 0, complete), Encoding.Default, detectEncodingFromByteOrderMarks: true);
         string? line;
-        try
-        {
-            while ((line = reader.ReadLine()) != null)
-                lines.Add(line);
-        }
-        catch (ObjectDisposedException)
-        {
-            // Stop() released the stream between the null check above and the read.
-            return lines;
-        }
-        // The reader buffers ahead, but a ReadLine loop to null consumes the whole stream, so
-        // Position is the end of the file; a final line without a newline is raised now and not
-        // again.
-        lastPosition = fileStream.Position;
+        while ((line = reader.ReadLine()) != null)
+            lines.Add(line);
+        lastPosition += complete;
         return lines;
     }
 
@@ -423,7 +429,15 @@ public sealed class FileTailLogger : IDisposable
         try
         {
             foreach (var line in lines)
-                LineOutput?.Invoke(this, new EventArgs<string>(line));
+            {
+                // A handler that throws loses only its line: polling goes on, and Stop() still
+                // releases the file.
+                try
+                {
+                    LineOutput?.Invoke(this, new EventArgs<string>(line));
+                }
+                catch { }
+            }
         }
         finally
         {
@@ -437,6 +451,7 @@ public sealed class FileTailLogger : IDisposable
         isRunning = false;
         fileWatcher?.Dispose();
         fileStream?.Dispose();
+        previousStream?.Dispose();
         // Do not dispose from inside the observer callback, for the same reason the
         // logger task wait in Stop() is skipped there.
         if (!ReferenceEquals(raisingOnThisThread, this))

@@ -45,7 +45,8 @@ public class InMemoryCache<TKey, TValue> : IDisposable, ICacheProvider<TKey, TVa
             }
             else
             {
-                Invalidate(key);
+                // Removed only while it is still this expired item, not a value added since.
+                _cache.TryRemove(new KeyValuePair<TKey, CacheItem>(key, item));
             }
         }
 
@@ -65,10 +66,12 @@ public class InMemoryCache<TKey, TValue> : IDisposable, ICacheProvider<TKey, TVa
 
     private void ScrubCache(object state)
     {
-        var expiredKeys = _cache.Where(kvp => kvp.Value.ExpirationTime <= DateTime.UtcNow).Select(kvp => kvp.Key)
+        // Pairs are removed only while the key still holds the expired item, so a value added
+        // again in the meantime stays.
+        var expiredItems = _cache.Where(kvp => kvp.Value.ExpirationTime <= DateTime.UtcNow)
             .ToList();
-        foreach (var key in expiredKeys)
-            Invalidate(key);
+        foreach (var item in expiredItems)
+            _cache.TryRemove(item);
     }
 
     public void Dispose()

@@ -11,8 +11,10 @@ public sealed class MetricInfo : IEquatable<MetricInfo>
     {
         get
         {
-            if (RawValue <= 0 || MaxValue <= RawValue)
+            if (RawValue <= 0 || MaxValue <= 0)
                 return 0;
+            if (MaxValue <= RawValue)
+                return 100;
             return (int)(((float)RawValue / (float)MaxValue) * 100);
         }
     }

@@ -97,7 +97,7 @@ public sealed class MetricsInfoPacket : IEquatable<MetricsInfoPacket>
                     var m = reader.ReadBytes(5);
                     if (System.Text.Encoding.ASCII.GetString(m) != "AMP64")
                     {
-                        if (AllowLegacyPacketParsing)
+                        if (AllowLegacyPacketParsing && HMAKKeySource == null)
                         {
                             return Newtonsoft.Json.JsonConvert.DeserializeObject<MetricsInfoPacket>(
                                 System.Text.Encoding.UTF8.GetString(packet));
@@ -164,8 +164,11 @@ public sealed class MetricsInfoPacket : IEquatable<MetricsInfoPacket>
         if (other == null)
             return false;
 
-        if (ReferenceEquals(this, other) || this.InstanceID == other.InstanceID)
+        if (ReferenceEquals(this, other))
             return true;
+
+        if (this.InstanceID != other.InstanceID)
+            return false;
 
         if (this.State != other.State)
             return false;
@@ -179,7 +182,7 @@ public sealed class MetricsInfoPacket : IEquatable<MetricsInfoPacket>
         if (metricsCount1 != metricsCount2)
             return false;
 
-        foreach (var kvp in this.Metrics)
+        foreach (var kvp in this.Metrics ?? new Dictionary<string, MetricInfo>())
         {
             if (!other.Metrics.TryGetValue(kvp.Key, out var value) || !kvp.Value.Equals(value))
                 return false;

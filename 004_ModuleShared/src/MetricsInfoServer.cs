@@ -50,8 +50,15 @@ public sealed class MetricsInfoServer : IDisposable
         while (!token.IsCancellationRequested)
         {
             var result = await client.ReceiveAsync(token);
-            var p = MetricsInfoPacket.Parse(result.Buffer, keySource);
-            if (p != null) MetricsReceived?.Invoke(this, new(p));
+            try
+            {
+                var p = MetricsInfoPacket.Parse(result.Buffer, keySource);
+                if (p != null) MetricsReceived?.Invoke(this, new(p));
+            }
+            catch (Exception ex)
+            {
+                log.Error($"Metrics packet from {result.RemoteEndPoint} could not be handled: {ex.Message}");
+            }
             
         }
 

@@ -16,6 +16,8 @@ public class MiniPlatformInfo : IPlatformInfo
 
     public static SupportedOS GetOS()
     {
+        if (System.OperatingSystem.IsMacOS()) return SupportedOS.MacOS;
+        if (System.OperatingSystem.IsFreeBSD()) return SupportedOS.BSD;
         if (!System.OperatingSystem.IsLinux()) return SupportedOS.Windows;
         try
         {

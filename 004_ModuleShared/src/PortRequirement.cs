@@ -192,7 +192,7 @@ namespace ModuleShared
         /// </summary>
         public static IEnumerable<PortRequirement> Flatten(IEnumerable<PortRequirement> ports)
         {
-            // Only one level of children is emitted; grandchildren are not yielded.
+            // Children are flattened the same way, so grandchildren are yielded after their parent.
             foreach (var p in ports)
             {
                 if (p is null) continue;
@@ -201,7 +201,7 @@ namespace ModuleShared
 
                 if (p.ChildPorts is not null)
                 {
-                    foreach (var child in p.ChildPorts)
+                    foreach (var child in Flatten(p.ChildPorts))
                     {
                         if (child is not null)
                             yield return child;

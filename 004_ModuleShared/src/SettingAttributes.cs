@@ -222,9 +222,9 @@ namespace ModuleShared
             {
                 if (SettingsListCache == null)
                 {
-                    // GetFields returns public instance and static fields, so a public static
-                    // field is listed among the settings.
-                    SettingsListCache = GetType().GetFields().ToDictionary(f => f.Name, f => f);
+                    // Only public instance fields are settings; a public static field (such as a
+                    // legacy values dictionary) is skipped.
+                    SettingsListCache = GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).ToDictionary(f => f.Name, f => f);
                 }
                 return SettingsListCache;
             }
@@ -234,7 +234,7 @@ namespace ModuleShared
         /// Returns a list of just names and values from this setting section instance.
         /// </summary>
         [JsonIgnore, XmlIgnore]
-        public Dictionary<string, object> SettingValues => GetType().GetFields().Where(f => f.GetCustomAttribute<IgnoreSettingAttribute>() == null).ToDictionary(f => f.Name, f => f.FieldType.GetCustomAttribute<WriteAsStringAttribute>() == null ? (f.FieldType.IsEnum ? (int)f.GetValue(this) : f.GetValue(this)) : f.GetValue(this).ToString());
+        public Dictionary<string, object> SettingValues => GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).Where(f => f.GetCustomAttribute<IgnoreSettingAttribute>() == null).ToDictionary(f => f.Name, f => f.FieldType.GetCustomAttribute<WriteAsStringAttribute>() == null ? (f.FieldType.IsEnum ? (int)f.GetValue(this) : f.GetValue(this)) : f.GetValue(this).ToString());
 
         /// <summary>
         /// Gets a setting reference by name, don't try to getting settings by GetType().GetField("...") because of

@@ -8,6 +8,11 @@ public class SimpleTimespanJsonConverter : JsonConverter<SimpleTimespan>
         bool hasExistingValue,
         JsonSerializer serializer)
     {
+        if (reader.TokenType == JsonToken.Null)
+        {
+            return null;
+        }
+
         var stringValue = reader.Value as string;
         if (stringValue == null)
         {

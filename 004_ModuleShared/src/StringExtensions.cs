@@ -205,12 +205,11 @@ namespace ModuleShared
                 checkType = Nullable.GetUnderlyingType(intoType);
             }
 
-            // Compared with intoType, so a nullable bool does not take the GetBool path and goes
-            // through Convert instead.
+            // Compared with checkType, so a nullable bool takes the GetBool path too.
             if (intoType == typeof(string))
                 return source;
 
-            if (intoType == typeof(bool))
+            if (checkType == typeof(bool))
                 return GetBool(source);
 
             // For enums, checkType becomes the underlying integral type so numeric strings can be
@@ -226,9 +225,7 @@ namespace ModuleShared
                     if(!long.TryParse(match.Groups[1].Value, out long milisecs))
                         throw new ArgumentException(source + " is not a valid DateTime");
 
-                    // The captured number is added as seconds even though the variable is named
-                    // for milliseconds.
-                    DateTime result = DateTime.UnixEpoch.AddSeconds(milisecs).ToLocalTime();
+                    DateTime result = DateTime.UnixEpoch.AddMilliseconds(milisecs).ToLocalTime();
                     deserializedValue = result;
                 } else {
 

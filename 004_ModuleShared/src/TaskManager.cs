@@ -255,9 +255,7 @@ namespace ModuleShared
 
 		public static RunningTask FailureReason(RawString Reason)
 		{
-			// Passes the already-translated Value as a plain string, which the implicit conversion
-			// then translates again.
-			return new RunningTask(false, Reason.Value);
+			return new RunningTask(false, Reason);
 		}
 
 		public static RunningTask FailureReason(FormattableString Reason)
@@ -355,9 +353,11 @@ namespace ModuleShared
 					tcs.TrySetResult(e.NewState);
 			}
 
-			// A task that ends between the early check and this subscription is not seen, so the
-			// wait can miss its end.
+			// A task that ends between the early check and this subscription is caught by the
+			// second check.
 			TaskEnded += handler;
+			if (IsEndState(State))
+				tcs.TrySetResult(State);
 
 			try
 			{

@@ -25,6 +25,14 @@ public class TextWriterWrapper : TextWriter {
         LogSource.Debug(value);
     }
 
+    public override void Write(string value) {
+        LogSource.Debug(value);
+    }
+
+    public override void Write(char value) {
+        LogSource.Debug(value.ToString());
+    }
+
     /// <summary>
     /// string.Format throws if the format string refers to more arguments than were given.
     /// </summary>

@@ -366,20 +366,11 @@ namespace ModuleShared
             if (span.Length == 0)
                 return false;
 
-            // Value is UTC epoch; heuristic: >= 1e12 ms or long negative
+            // Value is UTC epoch milliseconds, negative before 1970.
             if (!long.TryParse(span, NumberStyles.Integer, Culture, out var value))
                 return false;
 
-            // Example: 1764374400000 has 13 digits and is read as milliseconds, while 1764374400
-            // is read as seconds; both give the same instant. A millisecond value below 1e12 is
-            // read as seconds.
-            DateTime utc;
-
-            // Heuristic: 13+ digits is ms; otherwise seconds. Handles negative (-1) too.
-            if (Math.Abs(value) >= 1_000_000_000_000)
-                utc = DateTime.UnixEpoch.AddMilliseconds(value);
-            else
-                utc = DateTime.UnixEpoch.AddSeconds(value);
+            DateTime utc = DateTime.UnixEpoch.AddMilliseconds(value);
 
             dt = utc.ToLocalTime();
             return true;

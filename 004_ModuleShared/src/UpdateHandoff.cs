@@ -154,7 +154,7 @@ namespace ModuleShared
                 var v = File.ReadAllText(p).Trim();
                 // Only names of known streams are returned, in their canonical spelling; unknown
                 // or unreadable content reads as no request.
-                return Enum.TryParse<AMPReleaseStreams>(v, true, out var s) ? s.ToString() : null;
+                return Enum.TryParse<AMPReleaseStreams>(v, true, out var s) && Enum.IsDefined(s) ? s.ToString() : null;
             } catch {
                 return null;
             }
@@ -168,7 +168,7 @@ namespace ModuleShared
         {
             // The name is checked before anything is written, so the file only ever holds a
             // canonical stream name.
-            if (!Enum.TryParse<AMPReleaseStreams>(releaseStream, true, out var stream))
+            if (!Enum.TryParse<AMPReleaseStreams>(releaseStream, true, out var stream) || !Enum.IsDefined(stream))
                 return false;
             try {
                 var p = StreamPathFor(storeDirectory);

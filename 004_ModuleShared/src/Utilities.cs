@@ -407,10 +407,11 @@ public static class Utilities
         }
         
         // e.Data is null when a stream closes; the handler forwards it as is, so OutputLine must
-        // accept null.
-        DataReceivedEventHandler outputHandler = (sender, e) => OutputLine!(e.Data!);
+        // accept null. Hidden output with no OutputLine is read and dropped, so a full pipe does
+        // not block the process.
+        DataReceivedEventHandler outputHandler = (sender, e) => OutputLine?.Invoke(e.Data!);
         
-        if (OutputLine is not null) {
+        if (procStartInfo.RedirectStandardOutput) {
             proc.OutputDataReceived += outputHandler;
             proc.ErrorDataReceived += outputHandler;
             proc.BeginErrorReadLine();
@@ -432,7 +433,7 @@ public static class Utilities
         proc.WaitForExit();
         // Handlers are removed only after WaitForExit; asynchronous reads may still deliver
         // buffered lines just before this point.
-        if (OutputLine is not null) {
+        if (procStartInfo.RedirectStandardOutput) {
             proc.OutputDataReceived -= outputHandler;
             proc.ErrorDataReceived -= outputHandler;
         }
@@ -538,9 +539,11 @@ public static class Utilities
         // passed as shown.
         AMPProcess proc = AMPProcess.Start(utilProc, RunAsUser, false, SensitiveArgs);
         
-        DataReceivedEventHandler outputHandler = (sender, e) => outputLine!(e.Data!);
+        // Hidden output with no outputLine is read and dropped, so a full pipe does not block the
+        // process.
+        DataReceivedEventHandler outputHandler = (sender, e) => outputLine?.Invoke(e.Data!);
         
-        if (outputLine is not null) {
+        if (utilProc.RedirectStandardOutput) {
             proc.OutputDataReceived += outputHandler;
             proc.ErrorDataReceived += outputHandler;
             proc.BeginErrorReadLine();
@@ -556,6 +559,7 @@ public static class Utilities
                     // On timeout the process tree is killed; without throwOnTimeout the method
                     // continues and returns the killed process's exit code.
                     proc.Kill(true);
+                    await ((Process)proc).WaitForExitAsync();
                     if (throwOnTimeout)
                         throw new TimeoutException("The process failed to exit in the expected time period.");
                 }
@@ -593,6 +597,10 @@ public static class Utilities
         
         try {
             using AMPProcess proc = AMPProcess.Start(procStartInfo, RunAsUser);
+            // Output is read while the process runs, so one that fills its stdout pipe is not
+            // blocked until timeoutMs.
+            var outputRead = proc.StandardOutput.ReadToEndAsync();
+            var errorRead = IncludeStdErr ? proc.StandardError.ReadToEndAsync() : null;
             if (input != null) {
                 proc.StandardInput.Write(input);
                 proc.StandardInput.Flush();
@@ -604,11 +612,9 @@ public static class Utilities
             if (timeoutMs > 0 && !proc.HasExited) {
                 proc.Kill();
             }
-            // Output is read only after the wait; a process filling its stdout pipe before exiting
-            // blocks until timeoutMs, then is killed and only what was buffered is returned.
-            string output = proc.StandardOutput.ReadToEnd();
+            string output = outputRead.GetAwaiter().GetResult();
             // Stderr is appended after stdout rather than interleaved.
-            if (IncludeStdErr) output += proc.StandardError.ReadToEnd();
+            if (IncludeStdErr) output += errorRead!.GetAwaiter().GetResult();
             return output.Trim();
         } catch (Exception e) {
             DefaultLogger.Warning($"Unable to run {ExecutableFile} - {e.Message}");
@@ -633,6 +639,8 @@ public static class Utilities
         LogProcArgs(procStartInfo);
         
         using AMPProcess proc = AMPProcess.Start(procStartInfo, RunAsUser);
+        var outputRead = proc.StandardOutput.ReadToEndAsync();
+        var errorRead = proc.StandardError.ReadToEndAsync();
         if (input != null) {
             await proc.StandardInput.WriteAsync(input);
             await proc.StandardInput.FlushAsync();
@@ -642,8 +650,8 @@ public static class Utilities
         if (timeoutMs > 0 && !proc.HasExited) {
             proc.Kill();
         }
-        string output = await proc.StandardOutput.ReadToEndAsync();
-        if (IncludeStdErr) output += await proc.StandardError.ReadToEndAsync();
+        string output = await outputRead;
+        if (IncludeStdErr) output += await errorRead;
         return output.Trim();
     }
     

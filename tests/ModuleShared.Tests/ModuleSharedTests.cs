@@ -181,3 +181,99 @@ public class PortTests
         Assert.False(range.Contains(101));
     }
 }
+
+public class MetricsTests
+{
+    [Fact]
+    public async Task PacketsAreSignedComparedByContentAndKeepArrivingAfterAFailingSubscriber()
+    {
+        var id = Guid.NewGuid();
+        var full = new Dictionary<string, MetricInfo> { ["RAM"] = new() { RawValue = 4096, MaxValue = 4096 } };
+        var packet = new MetricsInfoPacket(id, ApplicationState.Ready, full, SimpleTimespan.FromTimespan(TimeSpan.FromMinutes(5)));
+        Assert.Equal(100, packet.Metrics["RAM"].Percent);
+        Assert.NotEqual(packet, new MetricsInfoPacket(id, ApplicationState.Stopped, full, packet.Uptime));
+
+        Assert.Equal(packet, MetricsInfoPacket.Parse(packet.GetBytes("key"), _ => "key"));
+        Assert.Null(MetricsInfoPacket.Parse(packet.GetBytes("other"), _ => "key"));
+        var unsigned = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(packet));
+        Assert.Null(MetricsInfoPacket.Parse(unsigned, _ => "key"));
+
+        int port;
+        using (var probe = new System.Net.Sockets.UdpClient(0)) port = ((System.Net.IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        using var server = new MetricsInfoServer(port, NullLogger.Default, _ => "key");
+        var received = new List<ApplicationState>();
+        server.MetricsReceived += (_, e) => { lock (received) received.Add(e.Data.State); if (e.Data.State == ApplicationState.Starting) throw new InvalidOperationException(); };
+        Assert.True(await server.InitAsync());
+        using var sender = new System.Net.Sockets.UdpClient();
+        foreach (var state in new[] { ApplicationState.Starting, ApplicationState.Ready })
+        {
+            var bytes = new MetricsInfoPacket(id, state, full, packet.Uptime).GetBytes("key");
+            await sender.SendAsync(bytes, bytes.Length, "127.0.0.1", port);
+            for (int i = 0; i < 50 && !received.Contains(state); i++) await Task.Delay(100);
+        }
+        Assert.Equal([ApplicationState.Starting, ApplicationState.Ready], received);
+    }
+}
+
+public class CoercionTests
+{
+    [Fact]
+#pragma warning disable CS0618
+    public void BoolWordsAndMillisecondDatesAreReadAndANullTimespanStaysNull()
+    {
+        Assert.Equal(true, "yes".CoerceIntoOLD(typeof(bool?)));
+        var local = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime();
+        Assert.Equal(local, "Date(946684800000)".CoerceIntoOLD(typeof(DateTime)));
+        Assert.Equal(local, TypeCoercion.CoerceOrNull("/Date(946684800000)/", typeof(DateTime)));
+        Assert.Null(Newtonsoft.Json.JsonConvert.DeserializeObject<SimpleTimespan>("null", new SimpleTimespanJsonConverter()));
+    }
+#pragma warning restore CS0618
+}
+
+public class FileTailTests
+{
+    private static async Task WaitFor(List<string> lines, string line)
+    {
+        for (int i = 0; i < 50; i++)
+        {
+            lock (lines) if (lines.Contains(line)) return;
+            await Task.Delay(100);
+        }
+    }
+
+    [Fact]
+    public async Task LinesAreRaisedWholeAndOnceAcrossAlternatingFilesAndAFailingHandler()
+    {
+        var dir = Directory.CreateTempSubdirectory("tail").FullName;
+        string a = Path.Combine(dir, "a.log"), b = Path.Combine(dir, "b.log");
+        File.WriteAllText(a, "a1\n");
+        File.SetLastWriteTimeUtc(a, DateTime.UtcNow.AddMinutes(-1));
+        var lines = new List<string>();
+        var tail = new FileTailLogger(Path.Combine(dir, "*.log"), MonitorMethod.Polling) { RetargetInterval = 100 };
+        tail.LineOutput += (_, e) => { lock (lines) lines.Add(e.Data); if (e.Data == "boom") throw new IOException(); };
+        tail.Start();
+
+        File.WriteAllText(b, "b1\nboom\nhal");
+        await WaitFor(lines, "boom");
+        await Task.Delay(300);
+        File.AppendAllText(b, "f done\n");
+        await WaitFor(lines, "half done");
+        File.AppendAllText(a, "a2\n");
+        await WaitFor(lines, "a2");
+        tail.Stop();
+
+        Assert.Equal(["a1", "b1", "boom", "half done", "a2"], lines);
+    }
+}
+
+public class UtilityTests
+{
+    [Fact]
+    public void OutputLargerThanAPipeNeitherBlocksNorIsCut()
+    {
+        Assert.EndsWith("\n50000", Utilities.GetUtilityOutput("seq", "1 50000"));
+        var hidden = Task.Run(() => Utilities.RunUtility("seq", "1 50000", Hidden: true));
+        Assert.True(hidden.Wait(10000));
+        Assert.Equal(0, hidden.Result);
+    }
+}
