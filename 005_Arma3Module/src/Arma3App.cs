@@ -149,7 +149,12 @@ namespace Arma3Module
             if (State != ApplicationState.Stopped)
             {
                 State = andRestart ? ApplicationState.Restarting : ApplicationState.Stopping;
-                WriteLine("#shutdown");
+                // Until RCON is logged in the shutdown cannot be sent, so the process is ended
+                // instead; the Exited handler still restarts it.
+                if (rcon?.StartupCheck != true)
+                    ApplicationProcess?.Kill();
+                else
+                    WriteLine("#shutdown");
 
             }
         }
@@ -256,8 +261,9 @@ namespace Arma3Module
                 // their own one.
                 File.WriteAllText(bePathOld, confTextPassword);
                 File.WriteAllText(bePath64Bit, confTextPassword);
-                // The ban list is emptied at every start.
-                File.WriteAllText(banTxtPath, string.Empty);
+                // The ban list is created empty once and kept across starts.
+                if (!File.Exists(banTxtPath))
+                    File.WriteAllText(banTxtPath, string.Empty);
             }
             catch (System.Exception ex)
             {
@@ -483,15 +489,17 @@ namespace Arma3Module
                 }
 
                 // The server is marked Ready whether or not the connection succeeded; only console
-                // commands are lost on failure.
-                State = ApplicationState.Ready;
+                // commands are lost on failure. A server stopped in the meantime stays as it is.
+                if (State == ApplicationState.Starting)
+                    State = ApplicationState.Ready;
             }
             catch (Exception ex)
             {
                 module.log.Warning("RCON connection error, console write unavailable.");
                 module.log.Warning(ex.Message);
                 module.log.WriteExceptionDebug(ex);
-                State = ApplicationState.Ready;
+                if (State == ApplicationState.Starting)
+                    State = ApplicationState.Ready;
             }
         }
 

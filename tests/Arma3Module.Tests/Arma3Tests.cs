@@ -22,7 +22,7 @@ public abstract class Arma3Run : IDisposable
         try { Host?.App.Kill(); } catch { }
     }
 
-    protected async Task StartAsync()
+    protected async Task StartAsync(bool waitForReady = true)
     {
         var stubs = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(stubs, "stubs", "steamcmd"))) stubs = Path.GetDirectoryName(stubs)!;
@@ -38,7 +38,8 @@ public abstract class Arma3Run : IDisposable
         var update = (RunningTask)(await Host.CallAsync("Update", new JObject()))!;
         Assert.Equal(TaskState.Finished, await update.WaitForCompletionAsync(30000));
         await Host.CallAsync("Start", new JObject());
-        Assert.Equal(ApplicationState.Ready, await Host.App.WaitForStateAsync(ApplicationState.Ready).WaitAsync(TimeSpan.FromSeconds(60)));
+        if (waitForReady)
+            Assert.Equal(ApplicationState.Ready, await Host.App.WaitForStateAsync(ApplicationState.Ready).WaitAsync(TimeSpan.FromSeconds(60)));
     }
 
     protected async Task Seen(string text)
@@ -96,6 +97,8 @@ public class Arma3StopTests : Arma3Run
 
         Host.Tick();
         await Seen("RCON keep-alive received");
+        var bans = Path.Combine(Steam, "233780", "A3Master", "battleye", "bans.txt");
+        File.WriteAllText(bans, "0123456789abcdef0123456789abcdef -1 cheating\n");
         await Host.CallAsync("Restart", new JObject());
         await Seen("Server shutting down");
         for (int i = 0; i < 600 && Host.App.State != ApplicationState.Ready; i++) await Task.Delay(100);
@@ -104,5 +107,19 @@ public class Arma3StopTests : Arma3Run
 
         Assert.Equal(ApplicationState.Stopped, await Host.App.WaitForStateAsync(ApplicationState.Stopped).WaitAsync(TimeSpan.FromSeconds(20)));
         Assert.Equal(2, Output.ToString().Split("Server shutting down").Length - 1);
+        Assert.Equal("0123456789abcdef0123456789abcdef -1 cheating\n", File.ReadAllText(bans));
+    }
+
+    [Fact]
+    public async Task AStopBeforeRconIsUpEndsTheServerAndItStaysStopped()
+    {
+        await StartAsync(waitForReady: false);
+        var process = ((AppServerBase)Host.App).ApplicationProcess;
+        await Host.CallAsync("Stop", new JObject());
+
+        Assert.Equal(ApplicationState.Stopped, await Host.App.WaitForStateAsync(ApplicationState.Stopped).WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.True(process.HasExited);
+        await Task.Delay(2000);
+        Assert.Equal(ApplicationState.Stopped, Host.App.State);
     }
 }
