@@ -97,8 +97,12 @@ namespace FiveMModule
         public void Restart()
         {
             State = ApplicationState.Restarting;
-            // Goes over RCON, so this throws if no RCON client is connected yet.
-            WriteLine("shutdown \"Server restarting...\"");
+            // Goes over RCON; before the Ready line there is no RCON client, so the process is
+            // ended instead and its exit starts it again.
+            if (rconClient is null)
+                ApplicationProcess?.Kill();
+            else
+                WriteLine("shutdown \"Server restarting...\"");
         }
 
         public Task<ActionResult> Sleep() => throw new NotSupportedException();
@@ -134,7 +138,13 @@ namespace FiveMModule
             SetupUDPLogger();
             var res = WriteConfig();
             if (!res.Status)
+            {
+                // Nothing was started: the listener is closed and a later Start is allowed.
+                udpLogger?.Dispose();
+                udpLogger = null;
+                State = ApplicationState.Stopped;
                 return res;
+            }
 
             StartTime = DateTime.UtcNow;
             SetupProcess();
@@ -161,7 +171,7 @@ namespace FiveMModule
             // Inserted at position 0 because the loader's own options must come before "--" and
             // the FXServer path, ahead of all server arguments.
             if (OperatingSystem.IsLinux())
-                args.Insert(0, $"--library-path \"{FullBaseDir}alpine/usr/lib/v8:{FullBaseDir}server-bin/alpine/lib/:{FullBaseDir}server-bin/alpine/usr/lib/\" -- \"{LinuxBasePath}/FXServer\"");
+                args.Insert(0, $"--library-path \"{FullBaseDir}server-bin/alpine/usr/lib/v8:{FullBaseDir}server-bin/alpine/lib/:{FullBaseDir}server-bin/alpine/usr/lib/\" -- \"{LinuxBasePath}/FXServer\"");
 
             // The OneSync variables are only passed when OneSync is on; the Infinity and Beyond
             // flags have no effect otherwise.
@@ -477,6 +487,13 @@ namespace FiveMModule
         [ScheduleableTask("Stop the Server")] 
         public void Stop()
         {
+            // Before the Ready line there is no RCON client to send the shutdown, so the process
+            // is killed instead.
+            if (rconClient is null)
+            {
+                Kill();
+                return;
+            }
             State = ApplicationState.Stopping;
 
             WriteLine("shutdown \"Server shutting down\"");

@@ -211,10 +211,12 @@ namespace FiveMModule
                             // of the 7-Zip process.
                             var result = await Utilities.RunUtilityAsync(exePath, $"x \"{targetFile.FullName}\"", Path.GetFullPath(binDir), null, false, null, -1, false);
 
-                            // The task is ended as Failed here, but execution carries on to delete
-                            // the archive and run git.
+                            // The archive is kept, as on Linux, so the next run retries the unpack.
                             if (result != 0)
+                            {
                                 task.End(TaskState.Failed, $"7zip extract failed with code {result}");
+                                return;
+                            }
                         }
                         else
                         {
@@ -232,9 +234,9 @@ namespace FiveMModule
                 {
                     log.WriteException(ex);
 
-                    // After this failure, execution still goes on to delete the archive and fetch
-                    // data.
+                    // The update ends here; the archive is kept for the next run.
                     task.End(TaskState.Failed, ex.Message);
+                    return;
                 }
             }
             else

@@ -63,6 +63,24 @@ public sealed class FiveMTests : IDisposable
         Assert.Contains("sets tags \"bar,racing\"", cfg);
         Assert.Contains(cfg, l => l.StartsWith("set udpLogAddress 127.0.0.1:"));
         Assert.Contains(cfg, l => System.Text.RegularExpressions.Regex.IsMatch(l, "^rcon_password [0-9a-f]{32}$"));
+        Assert.Contains($"{baseDir}/server-bin/alpine/usr/lib/v8:", ((AppServerBase)host.App).ApplicationProcess.StartInfo.Arguments);
+    }
+
+    [Fact]
+    public async Task AConfigThatCannotBeWrittenFailsTheStartAndAStopBeforeReadyKillsTheServer()
+    {
+        await StartAsync();
+        var cfg = Path.Combine(baseDir, "server-data", "server.cfg");
+        Directory.CreateDirectory(cfg);
+        Assert.False(((ActionResult)(await host.CallAsync("Start", new JObject()))!).Status);
+        Assert.Equal(ApplicationState.Stopped, host.App.State);
+
+        Directory.Delete(cfg);
+        Assert.True(((ActionResult)(await host.CallAsync("Start", new JObject()))!).Status);
+        var process = ((AppServerBase)host.App).ApplicationProcess;
+        await host.CallAsync("Stop", new JObject());
+        Assert.Equal(ApplicationState.Stopped, await host.App.WaitForStateAsync(ApplicationState.Stopped).WaitAsync(TimeSpan.FromSeconds(20)));
+        Assert.True(process.WaitForExit(5000));
     }
 
     [Fact]
