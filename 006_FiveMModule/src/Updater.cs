@@ -228,7 +228,7 @@ namespace FiveMModule
                         }
                     }
                     else
-                        await Utilities.ExtractZipArchiveAsync(targetFile.FullName, binDir, extractTask: task);
+                        await Utilities.ExtractZipArchiveAsync(targetFile.FullName, binDir, extractTask: task, throwOnError: true);
                 }
                 catch (Exception ex)
                 {

@@ -347,7 +347,7 @@ namespace GenericModule
         private bool UserLeave(Match match)
         {
             // The leaving user is looked up by name, then user id, then session id. A group that
-            // is absent gives an empty string, which can match only a user whose field is empty.
+            // is absent gives an empty string, which matches no user.
             SimpleUser u = FindUser(match.Groups["username"].Value) ?? FindUser(match.Groups["userid"].Value) ?? FindUser(match.Groups["sessionid"].Value);
 
             if (u != null)
@@ -367,7 +367,7 @@ namespace GenericModule
 
         private SimpleUser FindUser(string query)
         {
-            if (query == null)
+            if (string.IsNullOrEmpty(query))
             {
                 return null;
             }
@@ -2601,16 +2601,16 @@ namespace GenericModule
                     //Prune out one-shots
                     module.Settings.App.UpdateSources.RemoveAll(stage => stage.OneShot);
 
-                    // The flag is cleared after Start, because Start can itself call Update and
-                    // set it again.
+                    // The flag is cleared before Start, because Start can itself call Update and
+                    // set it again for that update.
                     if (StartAfterUpdate)
                     {
+                        StartAfterUpdate = false;
                         // Nobody waits for this start's result, so a failure is logged here.
                         if (Start().UnwrapTask() is { Status: false } started)
                         {
                             module.log.Error($"Unable to start the application after updating: {started.Reason}");
                         }
-                        StartAfterUpdate = false;
                     }
                 }
                 finally
@@ -2749,7 +2749,7 @@ namespace GenericModule
             var downloadResult = await Utilities.DownloadFileWithProgressAsync(info.UpdateSourceData, savetarget, task, false, "CaldaNix/AMP_DLM");
 
             // When extraction succeeds, the stage counts as a success whatever the download
-            // reported. A failed extraction is followed by the download's own result.
+            // reported. A failed extraction fails the stage.
             if (info.UnzipUpdateSource)
             {
                 //This is a simple action, no need to track within a specific child task.
@@ -2758,6 +2758,8 @@ namespace GenericModule
                 if (!extract.Status)
                 {
                     task.End(TaskState.Failed, extract.Reason);
+
+                    return extract;
                 }
                 else
                 {
@@ -2795,7 +2797,7 @@ namespace GenericModule
                 case ".zip":
                     try
                     {
-                        await Utilities.ExtractZipArchiveAsync(archiveFilename, destination, overwriteExisting: info.OverwriteExistingFiles);
+                        await Utilities.ExtractZipArchiveAsync(archiveFilename, destination, overwriteExisting: info.OverwriteExistingFiles, throwOnError: true);
                     }
                     catch (Exception ex)
                     {

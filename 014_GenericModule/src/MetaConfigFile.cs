@@ -60,7 +60,7 @@ public class MetaConfigFile
     {
         // A file name with no extension yields an empty string here, so the fallback slice below
         // returns an empty type; a null ConfigFile also yields an empty extension.
-        var extension = Path.GetExtension(this.ConfigFile).ToLower();
+        var extension = (Path.GetExtension(this.ConfigFile) ?? "").ToLower();
         if (this.ConfigType == "auto")
         {
             // Unlisted extensions become the type name minus the dot, e.g. ".xml" gives "xml".
@@ -69,7 +69,7 @@ public class MetaConfigFile
                 ".json" => "jsonkvp",
                 ".properties" => "kvp",
                 ".ini" => "ini",
-                _ => extension[1..],
+                _ => extension.TrimStart('.'),
             };
         }
         // Any explicit type other than "auto" is returned as given, unchecked.

@@ -132,6 +132,9 @@ public class GenericConsoleTests : GenericRun
         Assert.Equal(20, tps.RawValue);
         await Host.CallAsync("WriteLine", JObject.Parse("{\"message\":\"secret\"}"));
         await Host.CallAsync("WriteLine", JObject.Parse("{\"message\":\"say hi\"}"));
+        await Host.CallAsync("WriteLine", JObject.Parse("{\"message\":\"kick Zed\"}"));
+        await Seen("console: Zed left");
+        Assert.Single(((IHasSimpleUserList)Host.App).Users);
         await Host.CallAsync("WriteLine", JObject.Parse("{\"message\":\"kick Alice\"}"));
         await Seen("event LastUserLeaves");
 

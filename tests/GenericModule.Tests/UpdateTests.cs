@@ -73,7 +73,7 @@ public class GenericUpdateTests : GenericRun
             }
         }, register: host => host.Container.Resolve<IFeatureManager>().RegisterFeature<IUpdateProvider>(provider));
         File.WriteAllText(Path.Combine(Instance, "GenericModule.MetaConfigs.json"), """
-            [ { "ConfigFile": "server.properties", "AutoMap": true },
+            [ { "ConfigFile": "server.properties", "AutoMap": true }, { "ConfigFile": "motd", "AutoMap": true },
               { "ConfigFile": "server.ini", "Subsections": [ { "Heading": "Server", "SettingMappings": { "Name": "GenericModule.App.ServerName" } } ] },
               { "ConfigFile": "server.json", "Subsections": [ { "Heading": "server", "SettingMappings": { "name": "GenericModule.App.ServerName" } } ] } ]
             """);
@@ -97,6 +97,7 @@ public class GenericUpdateTests : GenericRun
         Assert.Contains("console: [Server] updated", Output.ToString());
         Assert.Equal(ApplicationState.Stopped, Host.App.State);
         Assert.Equal("name=My Server", File.ReadAllText(root + "server.properties").Trim());
+        Assert.Equal("name=My Server", File.ReadAllText(root + "motd").Trim());
         Assert.Equal("[Server]\nName=My Server", File.ReadAllText(root + "server.ini").Trim());
         Assert.Equal("My Server", (string)JObject.Parse(File.ReadAllText(root + "server.json"))["server"]!["name"]!);
         Assert.Contains("*.log", File.ReadAllLines(root + ".autoExclude"));
@@ -148,6 +149,35 @@ public class GenericUpdateTests : GenericRun
             UpdateSources = new[]
             {
                 JObject.FromObject(new { UpdateSource = "Bash", UpdateSourceArgs = "exit 3" }),
+                JObject.FromObject(new { UpdateSource = "CreateFile", UpdateSourceArgs = "{$FullRootDir}after.txt", UpdateSourceData = "x" })
+            }
+        });
+
+        var update = (RunningTask)(await Host.CallAsync("Update", new JObject()))!;
+
+        Assert.Equal(TaskState.Failed, await update.WaitForCompletionAsync(30000));
+        Assert.False(File.Exists(root + "after.txt"));
+    }
+
+    [Fact]
+    public async Task ADownloadThatCannotBeUnpackedFailsTheUpdate()
+    {
+        int port = Random.Shared.Next(20000, 32000);
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await http.GetContextAsync();
+            await context.Response.OutputStream.WriteAsync("not a zip"u8.ToArray());
+            context.Response.Close();
+        });
+        var root = Path.Combine(Instance, "generic") + "/";
+        await LoadAsync(new
+        {
+            UpdateSources = new[]
+            {
+                JObject.FromObject(new { UpdateSource = "FetchURL", UpdateSourceData = $"http://127.0.0.1:{port}/server.zip", UnzipUpdateSource = true }),
                 JObject.FromObject(new { UpdateSource = "CreateFile", UpdateSourceArgs = "{$FullRootDir}after.txt", UpdateSourceData = "x" })
             }
         });
