@@ -50,7 +50,7 @@ namespace steamcmdplugin
                     return null;
                 return new SteamProfile
                 {
-                    SteamID64 = steamIdOrName,
+                    SteamID64 = profile["steamID64"].InnerText,
                     SteamID = profile["steamID"].InnerText,
                     OnlineState = profile["onlineState"].InnerText,
                     PrivacyState = profile["privacyState"].InnerText,

@@ -752,6 +752,7 @@ public sealed class Steamcmdhelper : IDisposable
                 UpdateProgressChange?.Invoke(this, new(0, false, true));
 
                 UpdateTask?.End(TaskState.Failed);
+                UpdateTask = null;
                 Logger.Error("Could not download SteamCMD.");
                 return ActionResult.FailureReason("Could not download SteamCMD");
             }
@@ -780,7 +781,8 @@ public sealed class Steamcmdhelper : IDisposable
             Password = originalPassword;
         }
 
-        if (!toolDownload && workshopItems.Any() && !SuppressModDownloads)
+        // An aborted base update (Abort clears UpdateTask) downloads no workshop items.
+        if (!toolDownload && workshopItems.Any() && !SuppressModDownloads && UpdateTask is not null)
         {
             Logger.Info("Downloading steam workshop items...");
             UpdateTask.Name = "Installing Workshop Items...";

@@ -73,6 +73,11 @@ namespace steamcmdplugin
                 {
                     break;
                 }
+                catch (ObjectDisposedException)
+                {
+                    // The socket is gone, so no further receive can succeed.
+                    break;
+                }
                 catch
                 {
                     // Ignore any exceptions and keep the loop going.
@@ -82,8 +87,11 @@ namespace steamcmdplugin
 
         public void Dispose()
         {
+            // Cancelled first, so the receive loop ends instead of failing on the disposed socket.
+            tokensource?.Cancel();
             client?.Dispose();
             tokensource?.Dispose();
+            tokensource = null;
         }
     }
 }

@@ -195,5 +195,10 @@ public sealed class SteamcmdTests : IDisposable
         Assert.StartsWith("AMP Sleep Mode", info.ServerName);
         Assert.Equal(SteamServerType.Dedicated, info.ServerType);
         Assert.Equal(0, players.NumberOfPlayers);
+
+        server.Dispose();
+        var cpu = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime;
+        await Task.Delay(1000);
+        Assert.True(System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime - cpu < TimeSpan.FromMilliseconds(500));
     }
 }
