@@ -179,14 +179,28 @@ public class PluginMain : AMPPlugin, IUpdateInterval
             DateTime lastMonth = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(-1); // GeoIP data url seems to be based on last month
             var task = tasks.CreateTask("Downloading GeoIP database", "Analyics will be available shortly", false, true);
             // Download the DB... This _does_ take some time
-            await Utilities.DownloadFileWithProgressAsync($"https://download.db-ip.com/free/dbip-country-lite-{lastMonth.Year}-{lastMonth.Month:00}.mmdb.gz", GeoIPDataFile, null);
-            task.End(TaskState.Finished);
+            try
+            {
+                var downloaded = await Utilities.DownloadFileWithProgressAsync($"https://download.db-ip.com/free/dbip-country-lite-{lastMonth.Year}-{lastMonth.Month:00}.mmdb.gz", GeoIPDataFile, null);
+                task.End(downloaded ? TaskState.Finished : TaskState.Failed);
+            }
+            catch (Exception ex)
+            {
+                task.End(TaskState.Failed, ex.Message);
+            }
         }
 
-        // The reader is built from the decompressed stream, and the stream is disposed when this
-        // method returns.
-        await using var stream = new GZipStream(File.OpenRead(GeoIPDataFile), CompressionMode.Decompress);
-        geoip_reader = new Reader(stream);
+        // The reader is built from the decompressed stream, and the stream is disposed once it is
+        // read. A missing or unreadable database is logged and lookups stay unknown.
+        try
+        {
+            await using var stream = new GZipStream(File.OpenRead(GeoIPDataFile), CompressionMode.Decompress);
+            geoip_reader = new Reader(stream);
+        }
+        catch (Exception ex)
+        {
+            log.Error($"Unable to load the GeoIP database: {ex.Message}");
+        }
     }
 
     private string GetCountryFromIP(IPAddress? address)

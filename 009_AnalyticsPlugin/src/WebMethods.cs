@@ -95,16 +95,17 @@ namespace AnalyticsPlugin
             // into that range.
             PeriodDays = Math.Max(0, Math.Min(365, PeriodDays));
 
-            // The current period is everything from PeriodDays before StartDate onward. No upper
-            // bound is applied, so sessions after StartDate are counted too.
+            // The current period runs from PeriodDays before StartDate up to StartDate, like the
+            // previous one; the 24 hour view runs up to now.
             var startTime = PeriodDays == 0 ? DateTime.UtcNow.Date : StartDate.Value.AddDays(-PeriodDays);
+            var endTime = PeriodDays == 0 ? DateTime.MaxValue : StartDate.Value;
             // The previous period is the same length and ends where the current one starts. For
             // example, 7 days from the 15th gives a current start of the 8th and a previous start
             // of the 1st.
             var previousPeriodStartTime = PeriodDays == 0 ? startTime.AddDays(-1) : StartDate.Value.AddDays(-PeriodDays * 2);
 
             // grab a chunk of all time for quick filtering
-            var periodData = datastore.Table<UserSession>().Where(s => s.Started >= startTime).ToList();
+            var periodData = datastore.Table<UserSession>().Where(s => s.Started >= startTime && s.Started < endTime).ToList();
             var previousPeriodData = datastore.Table<UserSession>().Where(s => s.Started >= previousPeriodStartTime && s.Started < startTime).ToList();
 
             // if this server doesn't have a paid for licence, use the demo data
@@ -116,9 +117,9 @@ namespace AnalyticsPlugin
 
             // Filters apply only to the current period, so the previous-period figures and the
             // change percentages are worked out on unfiltered data. Each key is read as a property
-            // name of UserSession by reflection.
+            // name of UserSession by reflection; an unknown name or a null value matches nothing.
             if(Filters?.Any() ?? false)
-                periodData = periodData.Where(s => Filters.All(f => s.GetType().GetProperty(f.Key).GetValue(s).ToString() == f.Value)).ToList();
+                periodData = periodData.Where(s => Filters.All(f => s.GetType().GetProperty(f.Key)?.GetValue(s)?.ToString() == f.Value)).ToList();
 
             // the period to split the data into (per hour for day, per day for week, per week for month/year)
             PeriodDays = Math.Max(1, Math.Min(365, PeriodDays));

@@ -45,11 +45,11 @@ public class AnalyticsTests
         var start = DateTime.UtcNow.Date.AddDays(-7);
         Assert.True((bool)summary["Demo"]!);
         var total = Entry(summary, "TotalSessions");
-        Assert.Equal(sessions.Count(s => s.Started >= start), (int)total["Value"]!);
+        var current = sessions.Where(s => s.Started >= start && s.Started < DateTime.UtcNow.Date).ToList();
+        Assert.Equal(current.Count, (int)total["Value"]!);
         int previous = sessions.Count(s => s.Started >= start.AddDays(-7) && s.Started < start);
         Assert.Equal(previous, (int)total["PreviousValue"]!);
         Assert.Equal(Math.Round(((int)total["Value"]! - previous) / (double)previous * 100, 2), (double)total["Change"]!);
-        var current = sessions.Where(s => s.Started >= start).ToList();
         Assert.Equal(current.Count / (double)current.Select(s => s.UserId).Distinct().Count(), (double)Entry(summary, "AverageSessionsPerUser")["Value"]!, 2);
         Assert.Equal(7 * 24 - 1, summary["TimeSplits"]!.Count());
     }
@@ -63,13 +63,39 @@ public class AnalyticsTests
         var filtered = Summary(host, $"{{\"PeriodDays\":30,\"Filters\":{{\"Country\":\"{country["Country"]}\"}}}}");
         Assert.Equal((int)country["SessionCount"]!, (int)Entry(filtered, "TotalSessions")["Value"]!);
         Assert.Equal((string)country["Country"]!, (string)Assert.Single(filtered["Countries"]!)["Country"]!);
-        await Assert.ThrowsAsync<TargetInvocationException>(() => host.CallAsync("GetAnalyticsSummary", JObject.Parse("{\"Filters\":{\"NoSuchField\":\"x\"}}")));
+        Assert.Equal(0, (int)Entry(Summary(host, "{\"Filters\":{\"NoSuchField\":\"x\"}}"), "TotalSessions")["Value"]!);
+
+        var today = DateTime.UtcNow.Date;
+        var past = Summary(host, $"{{\"PeriodDays\":7,\"StartDate\":\"{today.AddDays(-7):O}\"}}");
+        Assert.Equal(Sessions(host).Count(s => s.Started >= today.AddDays(-14) && s.Started < today.AddDays(-7)), (int)Entry(past, "TotalSessions")["Value"]!);
 
         var empty = Summary(host, $"{{\"PeriodDays\":7,\"StartDate\":\"{DateTime.UtcNow.Date.AddDays(8):O}\"}}");
         var total = Entry(empty, "TotalSessions");
         Assert.Equal(0, (int)total["Value"]!);
         Assert.True((int)total["PreviousValue"]! > 0);
         Assert.Equal(0, (double)total["Change"]!);
+    }
+
+    [Fact]
+    public async Task AnUnreadableGeoIPDatabaseIsLogged()
+    {
+        var good = File.ReadAllBytes("geoip-data.mmdb.gz");
+        File.WriteAllText("geoip-data.mmdb.gz", "not a database");
+        var console = Console.Out;
+        try
+        {
+            var output = new SharedLog();
+            Console.SetOut(output.Writer);
+            await StartAsync();
+            for (int i = 0; i < 50 && !output.ToString().Contains("Unable to load the GeoIP database"); i++) await Task.Delay(100);
+            Assert.Contains("Unable to load the GeoIP database", output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+            File.WriteAllBytes("geoip-data.mmdb.gz", good);
+            File.SetLastWriteTime("geoip-data.mmdb.gz", DateTime.Now);
+        }
     }
 
     [Fact]
