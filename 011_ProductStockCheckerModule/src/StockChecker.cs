@@ -21,10 +21,10 @@ namespace ProductStockCheckerModule
         private readonly HttpClient client;
         public event EventHandler<EventArgs<StockCheckHistory>> StockStatusChange;
         /// <summary>
-        /// Each read queries the datastore again, so the lock below and the ForEach each see a
-        /// different enumerable.
+        /// Each read queries the datastore again, so passes lock on passLock instead.
         /// </summary>
         private IEnumerable<StockCheckTask> Tasks => datastore.Get<StockCheckTask>();
+        private readonly object passLock = new();
 
         public StockChecker(IDataStoreProvider datastore, ILogger log, IPluginMessagePusher messages)
         {
@@ -41,7 +41,7 @@ namespace ProductStockCheckerModule
         {
             // Runs the searches in parallel and blocks on each async check, so a pass returns only
             // when every page is done.
-            lock (Tasks)
+            lock (passLock)
             Parallel.ForEach(Tasks, (t) =>
             {
                 ProcessChanges(ProcessTask(t).UnwrapTask());
@@ -58,13 +58,14 @@ namespace ProductStockCheckerModule
 
         private async Task<IEnumerable<StockCheckHistory>> ProcessTask(StockCheckTask t)
         {
+            // Kept outside the try, so listings stored before a failure still report their history.
+            List<StockCheckHistory> historyItems = new List<StockCheckHistory>();
             try
             {
                 // Set before the fetch so that checkTime covers the request and the page read.
                 t.LastChecked = DateTime.UtcNow;
                 var result = GetAllListings(await client.GetStringAsync(t.StockCheckURL), t);
                 int checkTime = (int)DateTime.UtcNow.Subtract(t.LastChecked.Value).TotalMilliseconds;
-                List<StockCheckHistory> historyItems = new List<StockCheckHistory>();
                 foreach (var item in result)
                 {
                     // Matches on product id first and falls back to the description, which stops a
@@ -132,11 +133,13 @@ namespace ProductStockCheckerModule
             }
             catch (WebException ex)
             {
-                return Array.Empty<StockCheckHistory>();
+                log.Warning($"Stock check of {t.StockCheckURL} failed: {ex.Message}");
+                return historyItems;
             }
             catch (Exception ex)
             {
-                return Array.Empty<StockCheckHistory>();
+                log.Warning($"Stock check of {t.StockCheckURL} failed: {ex.Message}");
+                return historyItems;
             }
         }
 

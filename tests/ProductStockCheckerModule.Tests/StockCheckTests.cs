@@ -64,8 +64,7 @@ public sealed class StockCheckTests : IDisposable
         var (host, store, raised) = await StartAsync("en-GB");
         page = Card("1", "Big  TV", "£1,299.00", true) + Card("2", "Radio", "£25.50", false);
 
-        host.Tick();
-        host.Tick();
+        await Task.WhenAll(Task.Run(host.Tick), Task.Run(host.Tick));
         var items = store.Get<StockCheckItem>().OrderBy(i => i.Id).ToList();
         Assert.Equal(2, items.Count);
         Assert.Equal(("1", "Big TV", 1299.00m, true), (items[0].VendorProductId, items[0].Descripton, items[0].LastPrice, items[0].LastAvailability));
@@ -89,7 +88,7 @@ public sealed class StockCheckTests : IDisposable
     [Fact]
     public async Task PricesParseInTheTaskCultureAndABrokenCardStopsThePage()
     {
-        var (host, store, _) = await StartAsync("de-DE");
+        var (host, store, raised) = await StartAsync("de-DE");
         string broken = """<article class="product"><div class="productWrapper"><header class="productTitle"><a href="/x">No prices</a></header></div></article>""";
         page = Card("7", "Kühlschrank", "1.299,00 €", true) + broken + Card("8", "Later", "5,00 €", true);
 
@@ -98,5 +97,6 @@ public sealed class StockCheckTests : IDisposable
         var item = Assert.Single(store.Get<StockCheckItem>());
         Assert.Equal(1299.00m, item.LastPrice);
         Assert.Equal("/p/7", item.ProductURL);
+        Assert.Equal(item.Id, Assert.Single(raised).ItemId);
     }
 }
