@@ -109,8 +109,9 @@ namespace FirewallManagerPlugin
                 result |= await Utilities.RunUtilityAsync(utilPath, "--reload", "");
             }
 
-            // The rule is recorded and saved whether or not firewall-cmd succeeded.
-            await SaveRulesAsync(() => existingRules.Add(new FirewallRule(Protocol, Port, NetProtocol.IPv4, Comment, "", effectiveRange)));
+            // Only a rule that firewall-cmd applied is recorded and saved.
+            if (result == 0)
+                await SaveRulesAsync(() => existingRules.Add(new FirewallRule(Protocol, Port, NetProtocol.IPv4, Comment, "", effectiveRange)));
 
             return result == 0
                 ? ActionResult.Success
@@ -122,6 +123,14 @@ namespace FirewallManagerPlugin
 
         public async Task<ActionResult> DeleteRule(PortProtocol Protocol, int Port, string Comment = "", int Range = 1)
         {
+            // AddRule stored Both as a TCP rule and a UDP rule, so both are deleted.
+            if (Protocol == PortProtocol.Both)
+            {
+                var r1 = await DeleteRule(PortProtocol.TCP, Port, Comment, Range);
+                var r2 = await DeleteRule(PortProtocol.UDP, Port, Comment, Range);
+                return r1.Status ? r2 : r1;
+            }
+
             if (string.IsNullOrWhiteSpace(utilPath))
             {
                 return ActionResult.FailureReason("firewall-cmd is not installed.");

@@ -61,6 +61,12 @@ namespace FirewallManagerPlugin
 
 		public async Task<ActionResult> DeleteRule(PortProtocol Protocol, int Port, string Comment = "", int Range = 1)
 		{
+			if (Protocol is PortProtocol.Both)
+			{
+				// AddRule split Both into a TCP rule and a UDP rule, so both are deleted.
+				return await BothProtocolHandler(async p => await DeleteRule(p, Port, Comment, Range));
+			}
+
 			if (string.IsNullOrWhiteSpace(utilPath))
 			{
 				return ActionResult.FailureReason("IPTables is not installed.");

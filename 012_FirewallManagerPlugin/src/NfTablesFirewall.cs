@@ -79,15 +79,22 @@ namespace FirewallManagerPlugin
 
 		public async Task<ActionResult> DeleteRule(PortProtocol Protocol, int Port, string Comment = "", int Range = 1)
 		{
+			// AddRule split Both into a TCP rule and a UDP rule, so both are deleted.
+			if (Protocol == PortProtocol.Both)
+			{
+				var tcpResult = await DeleteRule(PortProtocol.TCP, Port, Comment, Range);
+				return tcpResult.Status ? await DeleteRule(PortProtocol.UDP, Port, Comment, Range) : tcpResult;
+			}
+
 			if (string.IsNullOrWhiteSpace(utilPath))
 				return ActionResult.FailureReason("nft is not installed.");
 
 			int range = Range < 1 ? 1 : Range;
 			// nft deletes by handle, so the handle is looked up from the live rule list. The first
-			// rule matching protocol, start port, range length and exact comment is used. Both
-			// never matches a parsed rule, so it always fails here.
+			// rule matching protocol, start port, range length and the comment as AddRule stored
+			// it is used.
 			var matchingRule = GetFirewallRules().FirstOrDefault(r =>
-				r.Protocol == Protocol && r.Port == Port && r.Range == range && r.Comment == Comment);
+				r.Protocol == Protocol && r.Port == Port && r.Range == range && r.Comment == SanitizeComment(Comment));
 
 			if (matchingRule == null)
 				return ActionResult.FailureReason($"No rule could be found that matched {Protocol} {Port}{(range > 1 ? $"-{Port + range - 1}" : "")} {Comment}");

@@ -20,10 +20,10 @@ namespace FirewallManagerPlugin
 		public event EventHandler<EventArgs> DiscoveryComplete;
 
 		/// <summary>
-		/// This handle is static, so one successful discovery marks every instance as available.
-		/// Being manual-reset, it stays set once set.
+		/// Each instance has its own handle, set when its own discovery found a device. Being
+		/// manual-reset, it stays set once set.
 		/// </summary>
-		static readonly EventWaitHandle Wait = new(false, EventResetMode.ManualReset);
+		readonly EventWaitHandle Wait = new(false, EventResetMode.ManualReset);
 
 		private readonly int discoveryTimeout = 3000;
 

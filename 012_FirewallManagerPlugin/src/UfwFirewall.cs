@@ -87,6 +87,13 @@ namespace FirewallManagerPlugin
 
         public Task<ActionResult> DeleteRule(PortProtocol Protocol, int Port, string Comment = "", int Range = 1)
         {
+            if (Protocol == PortProtocol.Both)
+            {
+                // AddRule put Both in as a TCP rule and a UDP rule, so both are deleted.
+                var tcpResult = DeleteRule(PortProtocol.TCP, Port, Comment, Range).Result;
+                return tcpResult.Status ? DeleteRule(PortProtocol.UDP, Port, Comment, Range) : Task.FromResult(tcpResult);
+            }
+
             if (string.IsNullOrWhiteSpace(utilPath))
             {
                 return Task.FromResult(ActionResult.FailureReason("UFW is not installed."));
@@ -98,8 +105,8 @@ namespace FirewallManagerPlugin
                 : Port.ToString();
 
             // Deletion matches on port and protocol only, so the comment plays no part in it.
-            // Unlike AddRule, this passes Both straight through as "both". Like AddRule, it waits
-            // for ufw to finish, so rules deleted together are deleted one at a time.
+            // Like AddRule, it waits for ufw to finish, so rules deleted together are deleted one
+            // at a time.
             string args = $"delete allow from any to any port {target} proto {Protocol.ToString().ToLower()}";
             int result = Utilities.RunUtility(utilPath, args, "", null, false, null, default);
             return Task.FromResult(result == 0 ? ActionResult.Success : ActionResult.FailureReason($"ufw delete failed with return code {result}"));

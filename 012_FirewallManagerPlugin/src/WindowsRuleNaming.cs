@@ -40,7 +40,7 @@ namespace FirewallManagerPlugin
             }
 
             // The search runs from the end so that separators inside the comment are left alone. A
-            // separator at index 0 means an empty comment, which counts as not encoded.
+            // protocol separator at index 0 means an empty comment, as Encode writes it.
             int portsStart = name.LastIndexOf(Separator);
             if (portsStart <= 0)
             {
@@ -48,7 +48,7 @@ namespace FirewallManagerPlugin
             }
 
             int protocolStart = name.LastIndexOf(Separator, portsStart - 1);
-            if (protocolStart <= 0)
+            if (protocolStart < 0)
             {
                 return false;
             }

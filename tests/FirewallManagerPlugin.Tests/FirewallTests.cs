@@ -48,6 +48,11 @@ public class FirewallTests
 
         Assert.True((await firewall.DeleteRule(rule)).Status);
         Assert.Empty(store.Rules);
+
+        Assert.True((await firewall.AddRule(PortProtocol.TCP, 8080)).Status);
+        Assert.Equal("", Assert.Single(firewall.GetFirewallRules()).Comment);
+        Assert.True((await firewall.DeleteRule(PortProtocol.TCP, 8080)).Status);
+        Assert.Empty(store.Rules);
     }
 
     [Fact]

@@ -38,6 +38,10 @@ public class NamespaceTests
 
         Assert.True((await firewall.DeleteRule(rule)).Status);
         Assert.DoesNotContain(firewall.GetFirewallRules(), r => r.Comment == "AMP:Game01:Game.Port");
+
+        Assert.True((await firewall.AddRule(PortProtocol.Both, 8081, "AMP:Game01:Web.Port")).Status);
+        Assert.True((await firewall.DeleteRule(PortProtocol.Both, 8081, "AMP:Game01:Web.Port")).Status);
+        Assert.DoesNotContain(firewall.GetFirewallRules(), r => r.Comment == "AMP:Game01:Web.Port");
     }
 
     [Fact]
@@ -79,8 +83,9 @@ public class NamespaceTests
         Assert.True((await firewall.AddRule(PortProtocol.Both, 27015, "AMP:Game01:Game.Port", 3)).Status);
         Assert.Equal(["27015-27017/tcp", "27015-27017/udp"], File.ReadAllLines(Path.Combine(bin, "ports")));
         Assert.Equal(2, new FirewallDFirewall().GetFirewallRules().Count(r => r.Comment == "AMP:Game01:Game.Port"));
-        Assert.True((await firewall.DeleteRule(PortProtocol.TCP, 27015, "AMP:Game01:Game.Port", 3)).Status);
-        Assert.Equal(["27015-27017/udp"], File.ReadAllLines(Path.Combine(bin, "ports")));
+        Assert.True((await firewall.DeleteRule(PortProtocol.Both, 27015, "AMP:Game01:Game.Port", 3)).Status);
+        Assert.Empty(File.ReadAllLines(Path.Combine(bin, "ports")));
+        Assert.Empty(new FirewallDFirewall().GetFirewallRules());
     }
 
     [Fact]
