@@ -180,6 +180,7 @@ namespace InstanceManagerCLI
             if (NewInstance.Module == "GenericModule" && NewInstance.MatchVersion && !string.IsNullOrWhiteSpace(ProvisionSettings.ValueOrDefault("GenericModule.Meta.MinAMPVersion")) && ampVersion < new Version(ProvisionSettings.ValueOrDefault("GenericModule.Meta.MinAMPVersion")))
             { 
                 Log.Error($"The instance version {ampVersion} is lower than the minimum version of {ProvisionSettings.ValueOrDefault("GenericModule.Meta.MinAMPVersion")} for this template");
+                InstanceManager.CreateInstanceStateChanged -= IM_CreateInstanceStateChanged;
                 return;
             }
 
@@ -524,7 +525,7 @@ namespace InstanceManagerCLI
             var wasRunning = InstanceManager.Instances.Where(i => i.Running).ToList();
             Parallel.ForEach(wasRunning, i =>
             {
-                i.Stop();
+                i.Stop().UnwrapTask();
             });
 
             // do the upgrades
@@ -540,7 +541,7 @@ namespace InstanceManagerCLI
             {
                 Parallel.ForEach(wasRunning.Where(i => i.Module == "ADS"), i =>
                 {
-                    i.Start();
+                    i.Start().UnwrapTask();
                 });
             }
         }

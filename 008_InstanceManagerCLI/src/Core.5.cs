@@ -215,7 +215,7 @@ namespace InstanceManagerCLI
                 }
 
                 // tail -f alternative for Windows using PowerShell's Get-Content -Wait
-                Process.Start("powershell.exe", $"-command {{Get-Content '{latestLog.FullName.Replace("'", "''")}' -Wait -ErrorAction SilentlyContinue}}");
+                Process.Start("powershell.exe", $"-command \"Get-Content '{latestLog.FullName.Replace("'", "''")}' -Wait -ErrorAction SilentlyContinue\"").WaitForExit();
             }
 
             Console.Clear();

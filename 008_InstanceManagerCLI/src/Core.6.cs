@@ -22,11 +22,11 @@ namespace InstanceManagerCLI
 				dynamic subFolder;
 				try
 				{
-					// GetFolder throws COMException when the folder is absent, so the folder is
-					// created on first run.
+					// GetFolder throws when the folder is absent (its not-found result arrives as a
+					// FileNotFoundException), so the folder is created on first run.
 					subFolder = rootFolder.GetFolder("CaldaNix");
 				}
-				catch (COMException)
+				catch (Exception ex) when (ex is COMException or FileNotFoundException)
 				{
 					subFolder = rootFolder.CreateFolder("CaldaNix", Missing.Value);
 				}

@@ -96,8 +96,7 @@ public partial class Core : IDisposable
 
         // The first CTRL+C is swallowed so that a user copying the setup URL does not abort setup.
         // The handler then unsubscribes itself, so a second CTRL+C terminates normally. It also
-        // cancels the token, so the delay before waiting for exit throws and ends up in the outer
-        // catch.
+        // cancels the token, which only cuts short the pause before waiting for exit.
         void Console_CancelKeyPress(object? sender, ConsoleCancelEventArgs e)
         {
             e.Cancel = true;
@@ -316,8 +315,13 @@ public partial class Core : IDisposable
 
             Log.Info((ModuleShared.RawString)"Waiting for user to complete first-time setup in browser...");
             // The 5-second pause happens before waiting for the instance to exit. It is the only
-            // step that observes cancellation, because the exit wait receives a default token.
-            await Task.Delay(5000, quickStartCancellation.Token);
+            // step that observes cancellation, because the exit wait receives a default token; a
+            // cancelled pause just ends early.
+            try
+            {
+                await Task.Delay(5000, quickStartCancellation.Token);
+            }
+            catch (OperationCanceledException) { }
             // The instance is expected to exit once first-time setup completes in the browser,
             // after which it is started again.
             ActionResult WaitResult = await InstanceManager.WaitForInstanceToExit(NewInstance, default);

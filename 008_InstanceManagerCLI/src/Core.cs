@@ -190,9 +190,8 @@ public partial class Core : IDisposable
             }
             string Arg = cmdArgs[i];
             Arg = DecodeBase64Arg(Arg);
-            // The prefix test runs on the decoded argument, but the value is taken from the raw
-            // next argument. The value is also skipped on the next pass so it is never parsed as a
-            // flag.
+            // The prefix test runs on the decoded argument, and the value is decoded the same way.
+            // The value is also skipped on the next pass so it is never parsed as a flag.
             if (Arg.StartsWith('+')) // Anything starting with '+' and is between the operation and the end of the string is a key value pair of arguments
             {
                 // A trailing "+Name" with nothing after it is dropped silently.
@@ -200,7 +199,7 @@ public partial class Core : IDisposable
                 {
                     // Dictionary.Add throws on a repeated key, so supplying the same +Name twice
                     // fails here.
-                    Args.Add(Arg.Substring(1), cmdArgs[i + 1]);
+                    Args.Add(Arg.Substring(1), DecodeBase64Arg(cmdArgs[i + 1]));
                     skipNextArg = true;
                 }
             }

@@ -90,7 +90,7 @@ public class ReconfigureTests : CliRun
     {
         Attach();
 
-        Run("reconfigure", Name, "+Minecraft.Game.UDPPort", "27020");
+        Run("reconfigure", Name, "+Minecraft.Game.UDPPort", "base64:" + Convert.ToBase64String("27020"u8));
         Run("RebindInstance", Name, "127.0.0.2", (Port + 5).ToString());
         Attach(name: Name + "-2");
         Run("--advanced", "ReconfigureMultiple", Name + "-*", "+Minecraft.Game.TCPPort", "25565", "+Minecraft.Limits.MaxPlayers", "@20");
