@@ -503,6 +503,8 @@ public sealed class BattlEyeClient : IRconClient, IDisposable
 
     public void Dispose()
     {
+        // A second Dispose has nothing left to release.
+        if (_disposed) return;
         Disconnect();
         // Set after Disconnect so that call still runs; later Disconnect calls return at once.
         _disposed = true;

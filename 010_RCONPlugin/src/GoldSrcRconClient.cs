@@ -156,11 +156,12 @@ namespace RCONPlugin
                 log.Info($"GoldSrc RCON disconnecting...");
                 this.Disconnecting = true;
                 
-                // Cancelling here ends a pending ReceiveAsync in the loop. The socket is dropped
-                // but not disposed.
+                // Cancelling here ends a pending ReceiveAsync in the loop. The socket is then
+                // disposed.
                 internalTokenSource?.Cancel();
                 
                 this.Connected = false;
+                this.client?.Dispose();
                 this.client = null;
 
                 this.RConDisconnected?.Invoke(this, EventArgs.Empty);
@@ -262,7 +263,9 @@ namespace RCONPlugin
                     return false;
                 }
 
-                // Receive login response
+                // Receive login response; a challenge reply that does not come within five seconds
+                // fails the login like a refused one.
+                linkedCts.CancelAfter(5000);
                 var loginResultRaw = await client!.ReceiveAsync(linkedCts.Token);
                 var loginResult = GoldSrcRconPacket.Parse(loginResultRaw.Buffer);
 
@@ -272,8 +275,8 @@ namespace RCONPlugin
                 if (loginResult != null)
                 {
                     // Slices the challenge value out of the reply text. The slice assumes at least
-                    // 17 characters. A shorter reply throws, which falls into the catch below and
-                    // queues a reconnect.
+                    // 17 characters. A shorter reply throws, which falls into the catch below, and
+                    // Connect then queues a reconnect.
                     Challenge = loginResult.Body[15..^2];
                     log.Info($"GoldSrc RCON login successful. Challenge: {Challenge}");
                     return true;
@@ -286,9 +289,9 @@ namespace RCONPlugin
             }
             catch (Exception e)
             {
+                // Connect queues the reconnect for a failed login, so none is queued here.
                 log.Error($"GoldSrc RCON failed to connect:\n{e.Message}.");
                 log.WriteException(e);
-                _ = Task.Run(Reconnect, startupToken);
             }
             return false;
         }
@@ -366,12 +369,12 @@ namespace RCONPlugin
 
         public void Dispose()
         {
+            if (_disposed) return;
+            // Disconnect runs first, before the flag that makes it return at once is set: it
+            // cancels the internal token, so a pending receive or Reconnect then stops instead of
+            // reconnecting to a server that is gone, and raises RConDisconnected.
+            Disconnect();
             _disposed = true;
-            // Disconnect runs in the background, but the token sources and socket are disposed
-            // right away. The early return on _disposed inside Disconnect can make it do nothing,
-            // so the internal token is cancelled here: a pending receive or Reconnect then stops
-            // instead of reconnecting to a server that is gone.
-            _ = Task.Run(Disconnect);
             this.internalTokenSource?.Cancel();
             this.internalTokenSource?.Dispose();
             this.startupTokenSource?.Dispose();

@@ -24,6 +24,7 @@ namespace RCONPlugin
                     IPBinding = IPAddress.Parse(settings.Server.ServerIPBinding),
                     Port = settings.Server.ServerPort,
                     EnableRCONS = settings.Server.UseRCONSecureExtension,
+                    RequireSecureConnection = settings.Server.RequireSecureConnection,
                     RCONSCertificatePath = settings.Server.RCONSCertificatePath,
                     RCONSCertificatePassword = settings.Server.RCONSCertificatePassword,
                     

@@ -237,9 +237,10 @@ public sealed class QuakeRconClient : IRconClient, IDisposable
     
     public void Dispose()
     {
-        // Set first so the Disconnect call below, and any later one, returns immediately.
-        _disposed = true;
+        // Disconnect runs before the flag is set, so it still cancels, closes and reports; any
+        // later call returns immediately.
         Disconnect();
+        _disposed = true;
         internalTokenSource?.Dispose();
         startupTokenSource?.Dispose();
         client?.Dispose();

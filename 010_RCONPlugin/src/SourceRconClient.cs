@@ -35,6 +35,8 @@ namespace RCONPlugin
         private CancellationToken internalToken;
         private CancellationTokenSource? startupTokenSource;
         private CancellationToken startupToken;
+        // The caller's own token, which Reconnect links again instead of nesting linked sources.
+        private CancellationToken callerStartupToken;
         private DateTime lastPacketTime = DateTime.MinValue;
 
         public bool Connected => client?.Connected ?? false;
@@ -83,8 +85,8 @@ namespace RCONPlugin
                     throw new ArgumentOutOfRangeException(nameof(port), "Port must be between 1 and 65535");
                 }
 
-                // The linked source is cancelled when the caller's token is. Reconnect reuses the
-                // stored startupToken, so a caller cancellation stops the whole reconnect chain.
+                // The linked source is cancelled when the caller's token is. Reconnect passes the
+                // caller's token again, so a caller cancellation stops the whole reconnect chain.
                 newStartupTokenSource = CancellationTokenSource.CreateLinkedTokenSource(startupCancelToken);
                 CancellationToken connectStartupToken = newStartupTokenSource.Token;
 
@@ -106,6 +108,10 @@ namespace RCONPlugin
                     Host = remoteAddress ?? throw new ArgumentNullException(nameof(remoteAddress));
                     Port = port;
                     Password = password;
+                    // The sources of the previous connection are replaced, so they are disposed.
+                    startupTokenSource?.Dispose();
+                    internalTokenSource?.Dispose();
+                    callerStartupToken = startupCancelToken;
                     startupTokenSource = newStartupTokenSource;
                     startupToken = connectStartupToken;
                     internalTokenSource = newInternalTokenSource;
@@ -184,10 +190,14 @@ namespace RCONPlugin
                     loginSuccess = await Login();
                 }
 
-                if (!loginSuccess && !connectStartupToken.IsCancellationRequested && !connectInternalToken.IsCancellationRequested)
+                // A failed login never counts as logged in; it is retried unless cancelled.
+                if (!loginSuccess)
                 {
-                    log.Warning("Source RCON failed to login.");
-                    _ = Task.Run(Reconnect, connectStartupToken);
+                    if (!connectStartupToken.IsCancellationRequested && !connectInternalToken.IsCancellationRequested)
+                    {
+                        log.Warning("Source RCON failed to login.");
+                        _ = Task.Run(Reconnect, connectStartupToken);
+                    }
                     return;
                 }
 
@@ -271,19 +281,19 @@ namespace RCONPlugin
                 tokenSource?.Cancel();
                 Thread.Sleep(1000);
 
-                // RConDisconnected is raised only if the socket was connected when the state was
-                // captured, so repeated calls do not raise it twice.
+                // The old socket is always closed. RConDisconnected is raised only if the socket was
+                // connected when the state was captured, so repeated calls do not raise it twice.
+                try
+                {
+                    networkStream?.Close();
+                    tcpClient?.Close();
+                }
+                catch
+                {
+                    log.Error("Source RCON failed to disconnect");
+                }
                 if (wasConnected)
                 {
-                    try
-                    {
-                        networkStream?.Close();
-                        tcpClient?.Close();
-                    }
-                    catch
-                    {
-                        log.Error("Source RCON failed to disconnect");
-                    }
                     RConDisconnected?.Invoke(this, EventArgs.Empty);
                 }
 
@@ -317,7 +327,7 @@ namespace RCONPlugin
                 if (!Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested)
                 {
                     Disconnect();
-                    await Connect(Host!, Port, Password!, startupToken);
+                    await Connect(Host!, Port, Password!, callerStartupToken);
                 }
             }
             catch (OperationCanceledException)

@@ -101,6 +101,8 @@ public sealed class SourceRconServer :
         /// </summary>
         private Stream WriteStream { get; set; }
 
+        private readonly object writeLock = new();
+
         /// <summary>
         /// Gets the TcpClient associated with this server.
         /// </summary>
@@ -190,7 +192,10 @@ public sealed class SourceRconServer :
             var bytes = Packet.GetBytes();
             try
             {
-                WriteStream.Write(bytes, 0, bytes.Length);
+                // One write at a time: broadcasts from other threads and replies from the read
+                // thread share this stream.
+                lock (writeLock)
+                    WriteStream.Write(bytes, 0, bytes.Length);
             }
             catch(Exception e)
             {
@@ -422,7 +427,9 @@ public sealed class SourceRconServer :
         }
         catch(Exception e)
         {
+            // Only this client is lost; the next accept is armed as usual.
             log.Error($"Unable to accept RCON client : {e.Message}");
+            WaitNextClient();
             return;
         }
         // The next accept is armed before this client's read loop, which blocks this callback
@@ -558,10 +565,11 @@ public sealed class SourceRconServer :
         // apply to the next session.
         var certificate = new X509Certificate(this.RCONSCertificatePath, this.RCONSCertificatePassword);
         
-        // This blocks the session's read thread until the handshake finishes or fails. A failure
-        // throws out of the read loop and ends the session.
-        ssl_stream.AuthenticateAsServer(certificate);
+        // The acceptance notice goes out in plain text first, since the client waits for it before
+        // it starts the handshake. The handshake then blocks the session's read thread until it
+        // finishes or fails; a failure throws out of the read loop and ends the session.
         session.Upgrade(ssl_stream);
+        ssl_stream.AuthenticateAsServer(certificate);
         return ssl_stream;
     }
 
@@ -606,7 +614,6 @@ public sealed class SourceRconServer :
     /// </summary>
     public void Stop()
     {
-        if(_disposed) return;
         // Stops new accepts and makes every read loop exit after its next packet. Open client
         // sockets are not closed here.
         if(!listening) return;
@@ -617,7 +624,8 @@ public sealed class SourceRconServer :
     }
     public void Dispose()
     {
-        _disposed = true;
+        if(_disposed) return;
         this.Stop();
+        _disposed = true;
     }
 }

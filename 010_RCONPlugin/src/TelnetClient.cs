@@ -249,9 +249,16 @@ public sealed class TelnetClient : IRconClient, IDisposable
                 try
                 {
                     string packet = await sr.ReadLineAsync(startupToken);
-                    // A null line means end of stream. The loop goes on until Connected turns
-                    // false.
-                    if (null == packet) { continue; }
+                    // A null line means end of stream: the server closed the connection, so the
+                    // client reconnects as after a read error.
+                    if (null == packet)
+                    {
+                        if (!Disconnecting && !startupToken.IsCancellationRequested && !internalToken.IsCancellationRequested)
+                        {
+                            _ = Task.Run(Reconnect, startupToken);
+                        }
+                        return;
+                    }
                     RConDataReceived?.Invoke(this, new EventArgs<IRconPacket>(new TelnetRconPacket(packet)));
                     hasData = true;
                 }
@@ -317,20 +324,22 @@ public sealed class TelnetClient : IRconClient, IDisposable
             // is closed.
             Thread.Sleep(1000); // Give some time for Wait/Read Input to exit
 
+            // The old socket is always closed; RConDisconnected is raised only for a connection
+            // that was up.
+            try
+            {
+                if (localStream != null)
+                {
+                    localStream.Close();
+                }
+                localClient?.Close();
+            }
+            catch
+            {
+                log.Error("Telnet failed to disconnect");
+            }
             if (wasConnected)
             {
-                try
-                {
-                    if (localStream != null)
-                    {
-                        localStream.Close();
-                    }
-                    localClient?.Close();
-                }
-                catch
-                {
-                    log.Error("Telnet failed to disconnect");
-                }
                 RConDisconnected?.Invoke(this, EventArgs.Empty);
             }
             // Cleared at the end so a later Connect from Reconnect is not refused.

@@ -231,6 +231,11 @@ namespace RCONPlugin
                     {
                         var result = await localSocket.ReceiveAsync(buffer, startupToken);
 
+                        // A close from the server ends the loop like a receive error: Reconnect
+                        // completes the close, reports the disconnect and connects again.
+                        if (result.MessageType == WebSocketMessageType.Close)
+                            throw new WebSocketException("The server closed the connection.");
+
                         messageBuffer.Write(buffer.Array, 0, result.Count);
 
                         if (result.EndOfMessage)

@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Net.Security;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ModuleShared;
 using Newtonsoft.Json.Linq;
@@ -63,6 +66,48 @@ public class PassthroughTests
             Assert.False(refused.StartupCheck);
         }
     }
+
+    private static async Task<SourceRconPacket> ReadPacket(Stream stream)
+    {
+        var size = new byte[4];
+        await stream.ReadExactlyAsync(size);
+        var data = new byte[BitConverter.ToInt32(size)];
+        await stream.ReadExactlyAsync(data);
+        Assert.True(SourceRconPacket.TryParse(data, out var packet));
+        return packet;
+    }
+
+    [Fact]
+    public async Task ASecureOnlyServerRefusesPlainLoginsAndAcceptsThemAfterTheUpgrade()
+    {
+        int port = Loopback.Port();
+        var instance = Directory.CreateTempSubdirectory("rcons").FullName;
+        using var rsa = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        File.WriteAllBytes(Path.Combine(instance, "rcons.pfx"), certificate.Export(X509ContentType.Pfx, "pw"));
+        File.WriteAllText(Path.Combine(instance, "RCONPlugin.PluginSettings.json"),
+            $"{{\"Server\":{{\"EnableRCONPassthrough\":true,\"UseRCONSecureExtension\":true,\"RequireSecureConnection\":true,\"RCONSCertificatePath\":\"{instance}/rcons.pfx\",\"RCONSCertificatePassword\":\"pw\",\"ServerIPBinding\":\"127.0.0.1\",\"ServerPort\":{port}}}}}");
+        File.WriteAllLines(Path.Combine(instance, "users.txt"), ["admin:tok123:RCONPassthruPermissions.Connect"]);
+        var host = new Host(instance, TextWriter.Null);
+        await host.LoadAsync("TheForestModule", "steamcmdplugin", "RCONPlugin");
+
+        using var plain = new TcpClient();
+        await plain.ConnectAsync(IPAddress.Loopback, port);
+        await plain.GetStream().WriteAsync(new SourceRconPacket { Type = SourceRconPacket.PacketType.Auth, Body = "admin:tok123" }.GetBytes());
+        Assert.Equal(0, await plain.GetStream().ReadAsync(new byte[4]).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(IPAddress.Loopback, port);
+        var stream = tcp.GetStream();
+        await stream.WriteAsync(new SourceRconPacket { Type = SourceRconPacket.PacketType.Upgrade_Connection, Body = "" }.GetBytes());
+        Assert.Equal(SourceRconPacket.PacketType.Upgrade_Accepted, (await ReadPacket(stream).WaitAsync(TimeSpan.FromSeconds(10))).Type);
+        using var tls = new SslStream(stream, false, (_, _, _, _) => true);
+        await tls.AuthenticateAsClientAsync("localhost").WaitAsync(TimeSpan.FromSeconds(10));
+        var login = new SourceRconPacket { Type = SourceRconPacket.PacketType.Auth, Body = "admin:tok123" };
+        await tls.WriteAsync(login.GetBytes());
+        var reply = await ReadPacket(tls).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((login.ID, SourceRconPacket.PacketType.ExecCommandOrAuthResponse), (reply.ID, reply.Type));
+    }
 }
 
 public class SourceRconTests
@@ -85,6 +130,9 @@ public class SourceRconTests
         using var wrong = new SourceRconClient { ConnectWaitDelayMs = 0 };
         await wrong.Connect(IPAddress.Loopback, port, "nope", new CancellationTokenSource(3000).Token);
         Assert.False(wrong.StartupCheck);
+
+        server.Dispose();
+        await Assert.ThrowsAnyAsync<SocketException>(() => new TcpClient().ConnectAsync(IPAddress.Loopback, port));
     }
 }
 
@@ -119,6 +167,10 @@ public class UdpPeerTests
         await client.SendMessage("status");
 
         Assert.Equal("print rcon secret status", await Loopback.WaitFor(seen, _ => true));
+        bool disconnected = false;
+        client.RConDisconnected += (_, _) => disconnected = true;
+        client.Dispose();
+        Assert.True(disconnected);
     }
 
     [Fact]
@@ -134,6 +186,25 @@ public class UdpPeerTests
         await client.SendMessage("status");
 
         Assert.StartsWith("lrcon 424242 \"secret\" status", await Loopback.WaitFor(seen, b => b.StartsWith("lrcon")));
+        bool disconnected = false;
+        client.RConDisconnected += (_, _) => disconnected = true;
+        client.Dispose();
+        Assert.True(disconnected);
+    }
+
+    [Fact]
+    public async Task AGoldSrcChallengeThatIsNeverAnsweredFailsTheLogin()
+    {
+        var (peer, port) = await Peer(_ => null);
+        using var _ = peer;
+        using var cancel = new CancellationTokenSource();
+        using var client = new GoldSrcRconClient();
+
+        var connect = client.Connect(IPAddress.Loopback, port, "secret", cancel.Token);
+
+        Assert.Same(connect, await Task.WhenAny(connect, Task.Delay(15000)));
+        Assert.False(client.StartupCheck);
+        cancel.Cancel();
     }
 
     [Fact]
@@ -231,6 +302,32 @@ public class TelnetTests
         Assert.Contains("Please enter password:", seen);
         listener.Stop();
     }
+
+    [Fact]
+    public async Task AServerThatClosesTheConnectionIsDialledAgain()
+    {
+        int port = Loopback.Port();
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            foreach (var banner in new[] { "Please enter password:", "Welcome back" })
+            {
+                using var socket = await listener.AcceptTcpClientAsync();
+                using var writer = new StreamWriter(socket.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                await writer.WriteLineAsync(banner);
+                await Task.Delay(500);
+            }
+        });
+
+        using var client = new TelnetClient { LoginFormat = "{0}", LineEnding = "\r\n" };
+        var seen = Loopback.Bodies(client);
+        await client.Connect(IPAddress.Loopback, port, "secret", CancellationToken.None);
+
+        Assert.Equal("Welcome back", await Loopback.WaitFor(seen, b => b == "Welcome back", 30));
+        client.Disconnect();
+        listener.Stop();
+    }
 }
 
 public class WebRconTests
@@ -265,6 +362,32 @@ public class WebRconTests
 
         Assert.Equal("ran status", await Loopback.WaitFor(seen, b => b == "ran status"));
         Assert.Equal("/secret", path);
+    }
+
+    [Fact]
+    public async Task AClosingServerIsReportedAndConnectedAgain()
+    {
+        int port = Loopback.Port();
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            var first = (await (await http.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            await first.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+            var second = (await (await http.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            var hello = new JObject { ["Message"] = "back again", ["Identifier"] = 0, ["Type"] = "Generic", ["Name"] = "WebRcon" };
+            await second.SendAsync(Encoding.UTF8.GetBytes(hello.ToString()), WebSocketMessageType.Text, true, CancellationToken.None);
+        });
+
+        using var client = new WebRconClient();
+        var seen = Loopback.Bodies(client);
+        bool disconnected = false;
+        client.RConDisconnected += (_, _) => disconnected = true;
+        await client.Connect(IPAddress.Loopback, port, "secret", CancellationToken.None);
+
+        Assert.Equal("back again", await Loopback.WaitFor(seen, b => b == "back again"));
+        Assert.True(disconnected);
     }
 }
 
