@@ -196,9 +196,12 @@ public sealed class SteamcmdTests : IDisposable
         Assert.Equal(SteamServerType.Dedicated, info.ServerType);
         Assert.Equal(0, players.NumberOfPlayers);
 
+        int failedReceives = 0;
+        EventHandler<System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs> count = (_, e) => { if (e.Exception is ObjectDisposedException) Interlocked.Increment(ref failedReceives); };
+        AppDomain.CurrentDomain.FirstChanceException += count;
         server.Dispose();
-        var cpu = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime;
         await Task.Delay(1000);
-        Assert.True(System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime - cpu < TimeSpan.FromMilliseconds(500));
+        AppDomain.CurrentDomain.FirstChanceException -= count;
+        Assert.InRange(failedReceives, 0, 100);
     }
 }
