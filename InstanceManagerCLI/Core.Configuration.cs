@@ -50,9 +50,9 @@ namespace InstanceManagerCLI
             if (failed.Count > 0)
             {
                 Log.Error($"{failed.Count} instance(s) were not switched: {string.Join(", ", failed)}");
-                return -1;
+                return ReturnCodes.ERROR;
             }
-            return 0;
+            return ReturnCodes.SUCCESS;
         }
 
         private void PrintInstance(AMPInstanceBase Instance)
@@ -249,7 +249,7 @@ namespace InstanceManagerCLI
 		/// never incremented; a value that parses as an int gets offset added, so with offset 4
 		/// "8080" becomes "8084"; any other value is kept as is.
 		/// </summary>
-		private static void IncremementArguments(int offset, Dictionary<string, string> IncProvision)
+		private static void IncrementArguments(int offset, Dictionary<string, string> IncProvision)
         {
             // ToList snapshots the entries so that assigning IncProvision[k.Key] inside the loop
             // doesn't modify the dictionary being enumerated, which would throw.
@@ -295,7 +295,7 @@ namespace InstanceManagerCLI
                 // A suffix too long for an int fails TryParse, and that instance gets the template
                 // values with no increment.
                 if (m.Success && int.TryParse(m.Groups[1].Value, out int num))
-                    IncremementArguments(num - 1, ProvisionArgs);
+                    IncrementArguments(num - 1, ProvisionArgs);
                 await ReconfigureInstance(instance.InstanceName, ProvisionArgs);
             }
         }

@@ -293,11 +293,11 @@ namespace InstanceManagerCLI
             bool restartIfRunning = true)
         {
             // Only local instances can be upgraded here. A missing name or an instance of another
-            // type returns exit code 0x0A.
+            // type returns NO_SUCH_INSTANCE.
             if (GetInstance(InstanceName) is not LocalAMPInstance instance)
             {
                 Log.Error($"No such instance matching name: '{InstanceName}'");
-                return 0x0A;
+                return ReturnCodes.NO_SUCH_INSTANCE;
             }
 
             // Shared instances are skipped with code 0, so UpgradeAll does not treat them as
@@ -305,7 +305,7 @@ namespace InstanceManagerCLI
             if (instance.IsSharedInstance)
             {
                 Log.Info($"{instance.InstanceName} is shared instance. Skipping...");
-                return 0;
+                return ReturnCodes.SUCCESS;
             }
 
             if (instance.Module == "GenericModule")
@@ -314,7 +314,7 @@ namespace InstanceManagerCLI
                 // Generic instances are only flagged to update on their next start, and the
                 // command returns success without upgrading anything now.
                 InstanceManager.SetInstanceMustUpdate(instance.InstanceID);
-                return 0;
+                return ReturnCodes.SUCCESS;
             }
 
             Log.Info($"Upgrading instance {instance.InstanceName}");
@@ -407,7 +407,7 @@ namespace InstanceManagerCLI
             }
             catch
             {
-                return -1;
+                return ReturnCodes.ERROR;
             }
         }
 
@@ -428,19 +428,19 @@ namespace InstanceManagerCLI
             if (!File.Exists(openSSLPath))
             {
                 Log.Error("OpenSSL is not installed or could not be found. Unable to convert certificate.");
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             if (!File.Exists(CertFile))
             {
                 Log.Error($"Specified pem file '{CertFile}' could not be found.");
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             if (!File.Exists(KeyFile))
             {
                 Log.Error($"Specified key file '{KeyFile}' could not be found.");
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             // The paths and the password are wrapped in quotes, because the whole command is
@@ -460,12 +460,12 @@ namespace InstanceManagerCLI
             if (!File.Exists(PfxOutputFile))
             {
                 Log.Error($"OpenSSL completed, but {PfxOutputFile} could not be found.");
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             Log.Info($"Certificate converted OK, saved to {PfxOutputFile}");
 
-            return 0;
+            return ReturnCodes.SUCCESS;
         }
 
         [ConsoleTask("Upgrade all AMP instances", "", "p", "updateall")]
@@ -721,7 +721,7 @@ namespace InstanceManagerCLI
             if (!await WaitForProcessExit(WaitForPid, TimeSpan.FromMinutes(2)))
             {
                 Log.Error($"Process {WaitForPid} did not exit within 120 seconds. Instance {instance.InstanceName} was left as-is.");
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             await Task.Delay(2000);
@@ -733,7 +733,7 @@ namespace InstanceManagerCLI
             if (!File.Exists(exitCodeFile))
             {
                 Log.Info($"No pending action found for instance {instance.InstanceName}.");
-                return 0;
+                return ReturnCodes.SUCCESS;
             }
 
             // An unparsable file is deleted so that a later run does not fail on it again. The
@@ -751,7 +751,7 @@ namespace InstanceManagerCLI
                     // ignore - nothing useful to do if we can't clean this up
                 }
 
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             // The file is removed only when the action reports success. On failure it stays, so
@@ -767,14 +767,14 @@ namespace InstanceManagerCLI
                     // ignore - the action succeeded, file just lingers
                 }
 
-                return 0;
+                return ReturnCodes.SUCCESS;
             }
 
             // Reached only when the upgrade for an update code failed. The instance is stopped and
             // LastExitCode is still in place.
             Log.Error($"Instance {instance.InstanceName} has been left stopped. Run 'ampinstmgr upgrade {instance.InstanceName}' followed by 'ampinstmgr start {instance.InstanceName}' manually.");
 
-            return -1;
+            return ReturnCodes.ERROR;
         }
     }
 }

@@ -8,7 +8,7 @@ using ModuleShared;
 namespace InstanceManagerCLI;
 
 /// <summary>
-/// Core's members that the other pieces use but none of them declares.
+/// Core's fields that its commands share.
 /// </summary>
 public partial class Core : IDisposable
 {

@@ -143,7 +143,7 @@ namespace InstanceManagerCLI
             if (firewall == null || firewall is NullFirewall)
             {
                 Log.Error("No firewall manager available.");
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             Log.Info($"Using {firewall.Name} firewall.");
@@ -183,7 +183,7 @@ namespace InstanceManagerCLI
             if (firewall == null || firewall is NullFirewall)
             {
                 Log.Info("No firewall manager available. No rules to sync.");
-                return 0;
+                return ReturnCodes.SUCCESS;
             }
 
             Log.Info($"Using {firewall.Name} firewall.");
@@ -293,7 +293,7 @@ namespace InstanceManagerCLI
 
             if (DryRun)
             {
-                return 0;
+                return ReturnCodes.SUCCESS;
             }
 
             var outcome = await FirewallSync.ApplyPlanAsync(firewall, plan);

@@ -280,9 +280,7 @@ namespace InstanceManagerCLI
                 if (!StopResult)
                 {
                     Log.Error($"{instance.InstanceName} did not stop.");
-                    // -1 is returned directly rather than through ExitCode, as in RestartInstance
-                    // and DeleteInstance.
-                    return -1;
+                    return ReturnCodes.ERROR;
                 }
             }
             else
@@ -290,7 +288,7 @@ namespace InstanceManagerCLI
                 Log.Notice($"{instance.InstanceName} is already stopped.");
             }
 
-            return 0;
+            return ReturnCodes.SUCCESS;
         }
 
         [ConsoleTask("Restart a running AMP instance. If the instance is already stopped it will be started.", "", "r", "restart")]
@@ -316,7 +314,7 @@ namespace InstanceManagerCLI
                 if (!StopResult)
                 {
                     Log.Error($"{instance.InstanceName} did not stop, so it was not restarted.");
-                    return -1;
+                    return ReturnCodes.ERROR;
                 }
             }
 
@@ -326,10 +324,10 @@ namespace InstanceManagerCLI
             if (!StartResult.Status)
             {
                 Log.Error($"{instance.InstanceName} failed to start: {StartResult.Reason}");
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
-            return 0;
+            return ReturnCodes.SUCCESS;
         }
 
         [ConsoleTask("Restart all AMP instances", "Retarts the specified instances, or all instances if none are specified.", "", "restartall")]
@@ -398,7 +396,7 @@ namespace InstanceManagerCLI
             if (dependents.Any())
             {
                 Log.Error($"This instance cannot be deleted because the following instances depend on it: {string.Join(",", dependents)}");
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             if (!SkipVerification)
@@ -418,8 +416,7 @@ namespace InstanceManagerCLI
                 if (Console.ReadLine() != instance.InstanceName)
                 {
                     Console.WriteLine("Confirmation text didn't match, aborting.");
-                    // 90 is a literal exit code not listed in ExitCode.
-                    return 90;
+                    return ReturnCodes.USER_CONFIRMATION_FAILED;
                 }
             }
 
@@ -436,12 +433,12 @@ namespace InstanceManagerCLI
             if (!await InstanceManager.RemoveInstance(instance.InstanceID))
             {
                 Log.Error($@"Failed to delete instance '{instance.InstanceName}'. See the log above for the reason.");
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             Log.Info("Instance deleted.");
 
-            return 0;
+            return ReturnCodes.SUCCESS;
         }
 
         [ConsoleTask("Detach an AMP instance", "Remove an AMP instance from the datastore without deleting it's on-disk contents")]

@@ -21,10 +21,8 @@ public partial class Core : IDisposable
         AMPInstanceBase? Instance = GetInstance(InstanceName, false);
         if (Instance == null)
         {
-            // Exit code 10 means the named instance was not found. Other failures return -1, and
-            // success, including "already on that stream", returns 0.
             Log.Error(System.Runtime.CompilerServices.FormattableStringFactory.Create("No such instance matching name: '{0}'", InstanceName));
-            return 10;
+            return ReturnCodes.NO_SUCH_INSTANCE;
         }
 
         // "dev" is accepted as shorthand for the "development" enum member. Parsing is
@@ -42,13 +40,13 @@ public partial class Core : IDisposable
             {
                 Log.Error((ModuleShared.RawString)"An instance should not normally be switched to a slower-tier release stream than it is currently on.");
                 Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("If you want to do this anyway, run: ampinstmgr switch {0} {1} true", InstanceName, ReleaseStream));
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             if (Stream == Instance.ReleaseStream)
             {
                 Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("This instance is already on the {0} release stream.", (object)Stream));
-                return 0;
+                return ReturnCodes.SUCCESS;
             }
             // Generic instances are not upgraded here. They are only marked as needing an update,
             // which happens on their next start.
@@ -72,16 +70,16 @@ public partial class Core : IDisposable
                     InstanceManager.SetInstanceReleaseStream(Instance.InstanceID, OldStream);
                     Log.Error(System.Runtime.CompilerServices.FormattableStringFactory.Create("Stream switch failed: {0}", result.Reason));
                     Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("{0} has been left on the {1} stream.", Instance.InstanceName, OldStream));
-                    return -1;
+                    return ReturnCodes.ERROR;
                 }
             }
         }
         else
         {
             Log.Error(System.Runtime.CompilerServices.FormattableStringFactory.Create("{0} is not a valid release stream name.", ReleaseStream));
-            return -1;
+            return ReturnCodes.ERROR;
         }
-        return 0;
+        return ReturnCodes.SUCCESS;
     }
 
     #region Installation Procedures
@@ -89,7 +87,7 @@ public partial class Core : IDisposable
     {
         if (!MayPerformModifications())
         {
-            return 30;
+            return ReturnCodes.MAY_NOT_MODIFY;
         }
 
         using CancellationTokenSource quickStartCancellation = new CancellationTokenSource();
@@ -138,7 +136,7 @@ public partial class Core : IDisposable
                 catch (Exception ex)
                 {
                     Log.Error(System.Runtime.CompilerServices.FormattableStringFactory.Create("Could not read the password from '{0}': {1}", PasswordFile, ex.Message));
-                    return -1;
+                    return ReturnCodes.ERROR;
                 }
             }
             else
@@ -221,14 +219,14 @@ public partial class Core : IDisposable
 
                 if (!Result.Status)
                 {
-                    return -1;
+                    return ReturnCodes.ERROR;
                 }
             }
             catch (Exception e)
             {
                 Log.Info((ModuleShared.RawString)"Instance creation failed.");
                 Log.WriteException(e);
-                return -1;
+                return ReturnCodes.ERROR;
             }
 
             // The normal URL output is suppressed because this method prints its own setup links
@@ -344,7 +342,7 @@ public partial class Core : IDisposable
             Log.Error((ModuleShared.RawString)e.Message);
             Log.Error((ModuleShared.RawString)"Instance creation failed.");
             Log.Error((ModuleShared.RawString)e.StackTrace);
-            return -1;
+            return ReturnCodes.ERROR;
         }
     }
 }

@@ -13,6 +13,7 @@ using Newtonsoft.Json;
 using CaldaNix.AMP.CLI;
 
 using ModuleShared;
+using SylaLor;
 using SystemUserManagerPlugin;
 using FirewallManagerPlugin;
 using InstanceManagerPlugin;
@@ -54,17 +55,17 @@ namespace InstanceManagerCLI
 			var BetaOptedOut = UpdateHandoff.ToolsReleaseStream != null && !UpdateHandoff.ToolsReleaseStream.Equals(AMPReleaseStreams.ALPHA.ToString(), StringComparison.OrdinalIgnoreCase);
 			var BuiltIn = Assembly.GetExecutingAssembly().GetName().Version;
 
-			var Decision = UpdateHandoff.DecideToolsUpdate(BuiltIn, "20261028.1", Release.Version, Release.LatestBuild, BetaOptedOut);
+			var Decision = UpdateHandoff.DecideToolsUpdate(BuiltIn, Build.BuildNumber, Release.Version, Release.LatestBuild, BetaOptedOut);
 
 			if(Decision == UpdateHandoff.ToolsUpdateDecision.UpToDate)
 			{
-				Log.Info($"AMP tools are up to date (v{BuiltIn}{(string.IsNullOrWhiteSpace("20261028.1") ? "" : " build 20261028.1")}).");
+				Log.Info($"AMP tools are up to date (v{BuiltIn}{(string.IsNullOrWhiteSpace(Build.BuildNumber) ? "" : $" build {Build.BuildNumber}")}).");
 				return ReturnCodes.SUCCESS;
 			}
 
 			if(Decision == UpdateHandoff.ToolsUpdateDecision.BuildRefresh)
 			{
-				Log.Info($"AMP tools are on v{Release.Version} build 20261028.1; {StreamName} has build {Release.LatestBuild}.");
+				Log.Info($"AMP tools are on v{Release.Version} build {Build.BuildNumber}; {StreamName} has build {Release.LatestBuild}.");
 			}
 
 			if(!RunningWithAdminRights)

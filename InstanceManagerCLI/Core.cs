@@ -17,6 +17,7 @@ using CubeCoders.LicencingClient;
 using InstanceManagerPlugin;
 using Microsoft.Win32;
 using ModuleShared;
+using SylaLor;
 using SystemUserManagerPlugin;
 using Unity;
 using static InstanceManagerPlugin.LocalInstanceManager;
@@ -122,7 +123,7 @@ public partial class Core : IDisposable
 
         // Anything written to stderr goes through the console logger, so it follows the same log
         // levels and formatting.
-        Console.SetError(new TextWriterWrapper((ILogger)Log));
+        Console.SetError(new TextWriterWrapper(Log));
 
         Utilities.SetDefaultLogger(Log);
 
@@ -137,9 +138,9 @@ public partial class Core : IDisposable
 
         if (printBanner)
         {
-            Log.Info($"AMP Instance Manager v{ApplicationVersion}{(string.IsNullOrWhiteSpace("20261028.1") ? "" : " build " + "20261028.1")} built {"28/10/2026 16:49"}");
+            Log.Info($"AMP Instance Manager v{ApplicationVersion}{(string.IsNullOrWhiteSpace(Build.BuildNumber) ? "" : " build " + Build.BuildNumber)} built {Build.Timestamp}");
 
-            Log.Info($"Stream: {AMPReleaseStreams.Continuous} / {"Release"} - built by {"BUILDHOST/buildbot"} on {"BUILD-HOST"}");
+            Log.Info($"Stream: {AMPReleaseStreams.Continuous} / {Build.BuildSpec} - built by {"BUILDHOST/buildbot"} on {"BUILD-HOST"}");
         }
 
         EmbeddedFeatureManager FeatureManager = new EmbeddedFeatureManager(null);
@@ -239,7 +240,7 @@ public partial class Core : IDisposable
                     // The banner, which carries the version, has already been printed by this
                     // point. Returning 0 here ends the run before any plugins or instances are
                     // loaded.
-                    case "version": return 0;
+                    case "version": return ReturnCodes.SUCCESS;
                     case "--debug": Log.MinLogLevel = LogLevels.LogDebug; continue;
                     case "BASHAUTOCOMPLETE": ShowAutocompleteList = true; continue;
                     case "would":
@@ -290,7 +291,7 @@ public partial class Core : IDisposable
             await UserManagerPlugin.PostInitAsync();
         }
 
-        InstanceManager = new LocalInstanceManager(Log, Log, platform, new ConsoleTaskManager(), (IFeatureManager)FeatureManager, null, null)
+        InstanceManager = new LocalInstanceManager(Log, Log, platform, new ConsoleTaskManager(), FeatureManager, null, null)
         {
             DefaultReleaseStream = defaultStream,
             PrintDownloadProgressToConsole = true,
@@ -339,7 +340,7 @@ public partial class Core : IDisposable
         if (Params.Count < 1 || TaskMethod == null)
         {
             Help();
-            return 0;
+            return ReturnCodes.SUCCESS;
         }
 
         if (TaskMethod!.GetCustomAttribute<RequiresAdminAccessAttribute>() != null)
@@ -348,7 +349,7 @@ public partial class Core : IDisposable
             {
                 Console.WriteLine(AdminMessage);
                 Console.WriteLine("You must run this command with root or administrator access.");
-                return -1;
+                return ReturnCodes.ERROR;
             }
         }
 
@@ -469,18 +470,18 @@ public partial class Core : IDisposable
 
                 case Task task:
                     await task;
-                    return 0;
+                    return ReturnCodes.SUCCESS;
 
                 // Void methods return null from Invoke and end up here with exit code 0.
                 default:
-                    return 0;
+                    return ReturnCodes.SUCCESS;
             }
         }
         catch (Exception ex)
         {
             Log.Error($"IM was unable to execute the requested command.");
             Log.WriteException(ex);
-            return -1;
+            return ReturnCodes.ERROR;
         }
     }
 
@@ -712,11 +713,10 @@ public partial class Core : IDisposable
         if (instance == null)
         {
             Log.Error($"No such instance matching name: '{InstanceName}'");
-            // Exit code 10 tells callers that no instance matched the given name.
-            return 10;
+            return ReturnCodes.NO_SUCH_INSTANCE;
         }
         PrintInstance(instance);
 
-        return 0;
+        return ReturnCodes.SUCCESS;
     }
 }

@@ -18,6 +18,6 @@ namespace SylaLor
         /// other form throws on first access.
         /// </summary>
         public static DateTime BuildDate { get; } = DateTime.ParseExact(
-            Timestamp,(@"dd/MM/yyyy HH:mm"),CultureInfo.InvariantCulture);
+            Timestamp,@"dd/MM/yyyy HH:mm",CultureInfo.InvariantCulture);
     }
 }
