@@ -24,7 +24,7 @@ public static class ExtNetworkInfo
         "https://v4.ident.me/"
     };
 
-    private static readonly System.Net.Http.HttpClient wc = new System.Net.Http.HttpClient()
+    private static readonly System.Net.Http.HttpClient httpClient = new System.Net.Http.HttpClient()
     {
         Timeout = TimeSpan.FromSeconds(2)
     };
@@ -60,7 +60,7 @@ public static class ExtNetworkInfo
                 {
                     try
                     {
-                        string retStr = wc.GetStringAsync(wan_addr_resolver).UnwrapTask();
+                        string retStr = httpClient.GetStringAsync(wan_addr_resolver).UnwrapTask();
 
                         if (IPAddress.TryParse(retStr, out IPAddress? address))
                         {

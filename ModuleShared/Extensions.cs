@@ -61,9 +61,9 @@ public static partial class Extensions
             if (genericTypeDefinition == typeof(Task<>) || t.BaseType == typeof(Task))
                 return t.GenericTypeArguments.FirstOrDefault()?.GetFriendlyTypeName(DynamicForComplex) ?? "void";
             var name = t.Name;
-            var s = name.Substring(0, name.Length - 2);
-            var s1 = string.Join(", ", t.GenericTypeArguments.Select(a => a.GetFriendlyTypeName(DynamicForComplex)).ToArray());
-            return s + "<" + s1 + ">";
+            var baseName = name.Substring(0, name.Length - 2);
+            var typeArguments = string.Join(", ", t.GenericTypeArguments.Select(a => a.GetFriendlyTypeName(DynamicForComplex)).ToArray());
+            return baseName + "<" + typeArguments + ">";
         }
         // Types from the ActionResult assembly and simple types keep their own name; other types
         // read "JObject" only when DynamicForComplex is set.
@@ -118,20 +118,17 @@ public static partial class Extensions
     /// </summary>
     public static string MergeMembersIntoFormat(this object source, string format, bool htmlEncode = false)
     {
-        string input = MergeMembersRegex().Replace(format, match =>
+        return MergeMembersRegex().Replace(format, match =>
         {
-            var str1 = "";
             string name = match.Groups[1].Value;
             Type type = source.GetType();
             FieldInfo field = type.GetField(name);
             PropertyInfo property = type.GetProperty(name);
-            string str2 = ((field != null) ? field.GetValue(source)?.ToString() : null) ?? property?.GetValue(source)?.ToString() ?? "";
-            str1 = str2;
+            string value = field?.GetValue(source)?.ToString() ?? property?.GetValue(source)?.ToString() ?? "";
             if (htmlEncode)
-                str1 = WebUtility.HtmlEncode(str1);
-            return str1;
-        }, -1, 0);
-        return input;
+                value = WebUtility.HtmlEncode(value);
+            return value;
+        });
     }
 
     /// <summary>
@@ -179,38 +176,38 @@ public static partial class Extensions
         StringBuilder output = new StringBuilder();
         byte[] buffer = new byte[16];
         int count;
-        int num = 0;
+        int offset = 0;
         do
         {
             count = stream.Read(buffer, 0, 16);
-            StringBuilder stringBuilder = new StringBuilder();
-            StringBuilder sbc = new StringBuilder();
-            bool flag = false;
+            StringBuilder hex = new StringBuilder();
+            StringBuilder ascii = new StringBuilder();
+            bool secondOfPair = false;
             for (int index = 0; index < count; ++index)
             {
-                byte num1 = buffer[index];
-                stringBuilder.Append(num1.ToString("x2"));
+                byte b = buffer[index];
+                hex.Append(b.ToString("x2"));
                 // A space follows every second byte, so a full row of hex is 16*2 + 8 = 40
                 // characters wide.
-                if (flag)
-                    stringBuilder.Append(' ');
-                char c = (char)num1;
+                if (secondOfPair)
+                    hex.Append(' ');
+                char c = (char)b;
                 if (c < ' ' || c > '~')
                     c = '.';
-                sbc.Append(c);
-                flag = !flag;
+                ascii.Append(c);
+                secondOfPair = !secondOfPair;
             }
-            output.Append(num.ToString("x7"));
+            output.Append(offset.ToString("x7"));
             output.Append(": ");
             // A short final row is padded toward the full-row width so its ASCII column lines up
             // with the rows above.
-            if (stringBuilder.Length < 40)
-                stringBuilder.Append(new string(' ', 40 - stringBuilder.Length));
-            output.Append(stringBuilder);
+            if (hex.Length < 40)
+                hex.Append(new string(' ', 40 - hex.Length));
+            output.Append(hex);
             output.Append("  ");
-            output.Append(sbc);
+            output.Append(ascii);
             output.AppendLine();
-            num += count;
+            offset += count;
         }
         while (count == 16);
         return output.ToString();
@@ -222,12 +219,12 @@ public static partial class Extensions
     public static DateTime RetrieveLinkerTimestamp(this Assembly asm)
     {
         string location = asm.Location;
-        byte[] numArray = new byte[2048];
+        byte[] buffer = new byte[2048];
         FileStream fileStream = null;
         try
         {
             fileStream = new FileStream(location, FileMode.Open, FileAccess.Read);
-            fileStream.Read(numArray, 0, 2048);
+            fileStream.Read(buffer, 0, 2048);
         }
         finally
         {
@@ -236,8 +233,8 @@ public static partial class Extensions
         }
         // The four bytes at offset 60 locate the PE header, and the linker timestamp sits 8 bytes
         // past it as seconds since the Unix epoch.
-        int num = BitConverter.ToInt32(numArray, 60);
-        DateTime dateTime = DateTime.UnixEpoch.AddSeconds((double)BitConverter.ToInt32(numArray, num + 8));
+        int peHeaderOffset = BitConverter.ToInt32(buffer, 60);
+        DateTime dateTime = DateTime.UnixEpoch.AddSeconds(BitConverter.ToInt32(buffer, peHeaderOffset + 8));
         // Shifts the UTC timestamp by the local UTC offset, so the returned value is local time.
         return dateTime.AddHours(TimeZoneInfo.Local.GetUtcOffset(dateTime).TotalHours);
     }

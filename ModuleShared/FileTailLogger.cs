@@ -36,7 +36,7 @@ public sealed class FileTailLogger : IDisposable
     /// </summary>
     public int RetargetInterval { get; set; }
 
-    private MonitorMethod fl;
+    private MonitorMethod monitorMethod;
     private bool isRunning;
     private FileStream? fileStream;
     // The file tailed before the current one, kept open with its read position.
@@ -59,7 +59,7 @@ public sealed class FileTailLogger : IDisposable
 
     public FileTailLogger(string filename, MonitorMethod monitorMethod)
     {
-        fl = monitorMethod;
+        this.monitorMethod = monitorMethod;
         Interval = 100;
         RetargetInterval = 1000;
         fullPath = Path.GetFullPath(filename);
@@ -169,7 +169,7 @@ public sealed class FileTailLogger : IDisposable
     {
         // Both monitor methods create a watcher; for Polling it adds prompt notifications on top
         // of the timed loop.
-        if (fl != MonitorMethod.FileSystemWatcher && fl != MonitorMethod.Polling)
+        if (monitorMethod != MonitorMethod.FileSystemWatcher && monitorMethod != MonitorMethod.Polling)
             return;
         if (fileWatcher != null || !Directory.Exists(TargetDirectory))
             return;

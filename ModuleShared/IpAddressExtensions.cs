@@ -43,9 +43,6 @@ public static class IPAddressExtensions
         }
 
         // Cross-address-family comparisons:
-        AddressFamily selfFamily = self.AddressFamily;
-        AddressFamily otherFamily = other.AddressFamily;
-
         // Not really meaningful / cannot occur with current model
         return false;
     }

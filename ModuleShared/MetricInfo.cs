@@ -15,7 +15,7 @@ public sealed class MetricInfo : IEquatable<MetricInfo>
                 return 0;
             if (MaxValue <= RawValue)
                 return 100;
-            return (int)(((float)RawValue / (float)MaxValue) * 100);
+            return (int)(((float)RawValue / MaxValue) * 100);
         }
     }
 

@@ -274,7 +274,7 @@ public static class PortAllocator
         {
             var r = unit.Standalone;
             var range = Math.Max(1, r.Range);
-            var eff = Eff(request, r.Protocol);
+            var eff = EffectiveProtocol(request, r.Protocol);
 
             // Unlike the group check, this only runs while reconfiguring. Outside reconfiguration
             // the current port is used only as the search anchor.
@@ -404,7 +404,7 @@ public static class PortAllocator
 
     private static bool IsGroupFree(int basePort, PortRequirement parent, PortAllocationRequest request, PortReservationSet reserved, bool requireAllocatable)
     {
-        if (!IsBlockFree(basePort, parent.Range, Eff(request, parent.Protocol), request, reserved, requireAllocatable))
+        if (!IsBlockFree(basePort, parent.Range, EffectiveProtocol(request, parent.Protocol), request, reserved, requireAllocatable))
         {
             return false;
         }
@@ -413,7 +413,7 @@ public static class PortAllocator
         {
             // Child blocks are checked at base plus offset with their own protocol and range. A
             // child that would pass MaxPort makes the base unusable.
-            if (!IsBlockFree(basePort + child.Offset, child.Range, Eff(request, child.Protocol), request, reserved, requireAllocatable))
+            if (!IsBlockFree(basePort + child.Offset, child.Range, EffectiveProtocol(request, child.Protocol), request, reserved, requireAllocatable))
             {
                 return false;
             }
@@ -456,13 +456,13 @@ public static class PortAllocator
         parent.Port = basePort;
         // Parent and child blocks are reserved one after another under the same rules IsGroupFree
         // already passed, so none of them overlap earlier units.
-        ReserveBlock(reserved, basePort, parent.Range, Eff(request, parent.Protocol));
+        ReserveBlock(reserved, basePort, parent.Range, EffectiveProtocol(request, parent.Protocol));
         assignments.Add(new PortAssignment(parent.Ref, parent.Node, basePort, Math.Max(1, parent.Range), kept));
 
         foreach (var child in parent.ChildPorts)
         {
             var childPort = basePort + child.Offset;
-            ReserveBlock(reserved, childPort, child.Range, Eff(request, child.Protocol));
+            ReserveBlock(reserved, childPort, child.Range, EffectiveProtocol(request, child.Protocol));
             assignments.Add(new PortAssignment(child.Ref, child.Node, childPort, Math.Max(1, child.Range), kept));
         }
     }
@@ -474,6 +474,6 @@ public static class PortAllocator
     /// When ProtocolAware is false every check and reservation uses Both, so TCP and UDP on the
     /// same number always conflict.
     /// </summary>
-    private static PortProtocol Eff(PortAllocationRequest request, PortProtocol protocol) =>
+    private static PortProtocol EffectiveProtocol(PortAllocationRequest request, PortProtocol protocol) =>
         request.ProtocolAware ? protocol : PortProtocol.Both;
 }

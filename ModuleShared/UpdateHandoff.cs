@@ -262,7 +262,7 @@ namespace ModuleShared
             if (!OperatingSystem.IsLinux()) return;
             // Files written by the amp user already belong to it.
             if (string.Equals(Environment.UserName, LinuxAMPUserName, StringComparison.Ordinal)) return;
-            if (AMPUser is not (var home, var uid, var gid)) return;
+            if (AMPUser is not (_, var uid, var gid)) return;
             // The return code is not checked; a failed chown leaves the file with the writing
             // user.
             try { chown(path, uid, gid); } catch { /* best effort */ }

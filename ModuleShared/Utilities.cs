@@ -554,7 +554,7 @@ public static class Utilities
         if (timeoutMs > 0) {
             using var cts = new CancellationTokenSource(timeoutMs);
                 try {
-                    await ((Process)proc).WaitForExitAsync(cts.Token);
+                    await proc.WaitForExitAsync(cts.Token);
                 } catch(OperationCanceledException) {
                     // On timeout the process tree is killed; without throwOnTimeout the method
                     // continues and returns the killed process's exit code.
@@ -572,7 +572,7 @@ public static class Utilities
             if (proc.HasExited) {
                 using var cts = new CancellationTokenSource(1000);
                 try {
-                    await ((Process)proc).WaitForExitAsync(cts.Token);
+                    await proc.WaitForExitAsync(cts.Token);
                 } catch(OperationCanceledException) { }
             }
             proc.OutputDataReceived -= outputHandler;
@@ -1134,7 +1134,7 @@ public static class Utilities
             var eta = new TimeSpan(0, 0, (int)estRemainingTime);
 
             // Clamped to 0..100, since files can grow after totalInputBytes was measured.
-            var progressPercent = Math.Max(0, Math.Min((int)((float)bytesWritten / (float)totalInputBytes * 100.0), 100));
+            var progressPercent = Math.Max(0, Math.Min((int)((float)bytesWritten / totalInputBytes * 100.0), 100));
             task.Speed = $"ETA {eta} @{downloadSpeed} - {GetFriendlyFileSize(bytesWritten, 2)} / {GetFriendlyFileSize(totalInputBytes, 2)}";
             if (progressPercent != task.ProgressPercent) {
                 task.ProgressPercent = progressPercent;
