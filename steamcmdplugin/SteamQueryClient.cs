@@ -345,8 +345,8 @@ namespace steamcmdplugin
                     NumberOfPlayers = sr.ReadByte(),
                     MaximuimPlayers = sr.ReadByte(),
                     NumberOfBots = sr.ReadByte(),
-                    ServerType = (SteamServerType)(sr.ReadByte() == 'd' ? SteamServerType.Dedicated : SteamServerType.NonDedicated),
-                    ServerOS = (SupportedOS)(sr.ReadByte() == 'l' ? SupportedOS.Linux : SupportedOS.Windows),
+                    ServerType = sr.ReadByte() == 'd' ? SteamServerType.Dedicated : SteamServerType.NonDedicated,
+                    ServerOS = sr.ReadByte() == 'l' ? SupportedOS.Linux : SupportedOS.Windows,
                     IsPrivateServer = sr.ReadBoolean(),
                     IsVACSecured = sr.ReadBoolean(),
                     GameServerVersion = sr.ReadUTF8NT()

@@ -1218,12 +1218,12 @@ public sealed class Steamcmdhelper : IDisposable
         if (CurrentApp is null)
             throw new InvalidOperationException("CurrentApp hasn't been set!");
 
-        HttpClient wc = new HttpClient();
+        HttpClient httpClient = new HttpClient();
 
         string SteamCMDAPI = $"{settings.SteamUpdateSettings.SteamCMDInfoAPI}{CurrentApp.ID}";
 
-        wc.DefaultRequestHeaders.Clear();
-        wc.DefaultRequestHeaders.Add("user-agent", "CaldaNix-AMP-SteamCMDPlugin");
+        httpClient.DefaultRequestHeaders.Clear();
+        httpClient.DefaultRequestHeaders.Add("user-agent", "CaldaNix-AMP-SteamCMDPlugin");
 
         // Up to three tries with a one-second pause after each one, then null. A reply whose
         // status is not "success" counts as a failed try.
@@ -1231,7 +1231,7 @@ public sealed class Steamcmdhelper : IDisposable
         {
             try
             {
-                var rawData = await wc.GetStringAsync(SteamCMDAPI).ConfigureAwait(continueOnCapturedContext: false);
+                var rawData = await httpClient.GetStringAsync(SteamCMDAPI).ConfigureAwait(continueOnCapturedContext: false);
                 Logger.Debug($"Got response from {SteamCMDAPI} - {rawData}");
                 var data = JsonConvert.DeserializeObject<JObject>(rawData);
                 if (!string.IsNullOrWhiteSpace(rawData) && (string)data!["status"]! == "success")
