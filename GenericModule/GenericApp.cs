@@ -667,18 +667,18 @@ namespace GenericModule
             string formattedParameters = string.Join(module.Settings.App.CommandLineParameterDelimiter,
                 module.DynamicSettingSpecs
                     .Where(s => s.IncludeInCommandLine)
-                    .Where(s => (!s.SkipIfEmpty) || !string.IsNullOrEmpty((module.Backing.TryGetValue(s.FieldName, out var value) ? value : s.FieldName) as string))
+                    .Where(s => (!s.SkipIfEmpty) || !string.IsNullOrEmpty(module.Backing.TryGetValue(s.FieldName, out var value) ? value : s.FieldName))
                     .Select(s =>
                     {
                         if (!s.IsFlagArgument)
                         {
                             return string.Format(module.Settings.App.CommandLineParameterFormat, s.ParamFieldName,
-                                module.Backing.TryGetValue(s.FieldName, out var param) ? param as string : "");
+                                module.Backing.TryGetValue(s.FieldName, out var param) ? param : "");
                         }
 
                         // A flag argument is emitted only when its stored value reads as true. It
                         // contributes FlagValue, or DefaultValue when FlagValue is null.
-                        if (!module.Backing.TryGetValue(s.FieldName, out var flag) || !((string)flag).GetBool())
+                        if (!module.Backing.TryGetValue(s.FieldName, out var flag) || !flag.GetBool())
                         {
                             return "";
                         }
