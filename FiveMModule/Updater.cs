@@ -72,7 +72,6 @@ namespace FiveMModule
                 return null;
 
             var url = match.Groups["url"].Value;
-            var name = match.Groups["name"].Value;
 
             // The href is relative, so it is appended to the listing page path.
             return $"https://runtime.fivem.net/artifacts/fivem/build_proot_linux/master/{url}";
