@@ -728,7 +728,7 @@ namespace InstanceManagerCLI
 
             // The exited instance leaves its requested action in this file. If it is missing,
             // there is nothing to do and the command returns 0.
-            string exitCodeFile = Path.Combine(instance.Path, "LastExitCode");
+            string exitCodeFile = Path.Combine(instance.Path, UpdateHandoff.LastExitCodeFileName);
 
             if (!File.Exists(exitCodeFile))
             {
