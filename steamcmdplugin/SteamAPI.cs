@@ -27,7 +27,7 @@ namespace steamcmdplugin
         /// <summary>
         /// One shared client for every lookup, so each request doesn't open its own connections.
         /// </summary>
-        private static readonly HttpClient cl = new HttpClient();
+        private static readonly HttpClient httpClient = new HttpClient();
         /// <summary>
         /// Returns null when the request fails, the reply is not XML, it has no profile element, or
         /// any listed field is missing.
@@ -41,7 +41,7 @@ namespace steamcmdplugin
 
             try
             {
-                var o = await cl.GetAsync(uri);
+                var o = await httpClient.GetAsync(uri);
                 var xml = await o.Content.ReadAsStringAsync();
                 var xmlDocument = new XmlDocument();
                 xmlDocument.LoadXml(xml);
@@ -81,7 +81,7 @@ namespace steamcmdplugin
 
             try
             {
-                var steam = await cl.GetAsync(steamUri);
+                var steam = await httpClient.GetAsync(steamUri);
                 var xml = await steam.Content.ReadAsStringAsync();
                 var xmlDocument = new XmlDocument();
                 xmlDocument.LoadXml(xml);
