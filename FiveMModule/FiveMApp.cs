@@ -31,7 +31,7 @@ namespace FiveMModule
         /// Counts exits that happen while still Starting; reset to zero only when the "[AMP] Ready"
         /// line is handled.
         /// </summary>
-        private int FailedStartAtttempts;
+        private int FailedStartAttempts;
         /// <summary>
         /// Regenerated on every Start and written into server.cfg, so a password from an earlier
         /// run never reaches a new process.
@@ -221,10 +221,10 @@ namespace FiveMModule
             if (needsRestart && settings.ServerSettings.AutoRestart)
             {
                 if (wasStarting)
-                    ++FailedStartAtttempts;
+                    ++FailedStartAttempts;
                 // After five exits during startup without a Ready line, auto-restart gives up
                 // until a successful start resets the count.
-                if (FailedStartAtttempts > 4)
+                if (FailedStartAttempts > 4)
                 {
                     log.Error("Too many failed startup attempts. Not restarting.");
                     return;
@@ -403,7 +403,7 @@ namespace FiveMModule
 
             State = ApplicationState.Ready;
             // A start that reaches Ready clears the failed-startup count.
-            FailedStartAtttempts = 0;
+            FailedStartAttempts = 0;
 
             return true;
         }
