@@ -7,11 +7,11 @@ namespace ProductStockCheckerModule
     /// </summary>
     class WebMethods : WebMethodsBase
     {
-        private readonly StockChecker sc;
+        private readonly StockChecker stockChecker;
 
-        public WebMethods(StockChecker sc)
+        public WebMethods(StockChecker stockChecker)
         {
-            this.sc = sc;
+            this.stockChecker = stockChecker;
         }
     }
 }
