@@ -76,8 +76,8 @@ namespace TheForestModule
 		}
 
 		/// <summary>
-		/// A finished update leaves the server NotRunning and ready to start. An error marks it
-		/// Faulted.
+		/// A finished update leaves the server Stopped and ready to start. An error marks it
+		/// Failed.
 		/// </summary>
 		private void Steamcmd_UpdateProgressChange ( object? sender, Steamcmdhelper.UpdateProgressChangedEventArgs e )
 		{
@@ -106,7 +106,7 @@ namespace TheForestModule
 		public void Kill ()
 		{
 			// Only a process that is starting, running or in some other non-idle state is marked
-			// Terminating. This makes its exit count as a normal stop.
+			// Stopping. This makes its exit count as a normal stop.
 			if ( State != ApplicationState.Stopped )
 			{
 				State = ApplicationState.Stopping;
@@ -135,8 +135,6 @@ namespace TheForestModule
 				Win32RequiresConsoleAssistant = true,
 				Win32CAUnityCompatibility = true
 			};
-
-			_ = CurrentApp.ID;
 
 			// Fixed options come first. Tagged settings are appended after them.
 			List<string> arguments =
@@ -305,9 +303,7 @@ namespace TheForestModule
 
 			State = ApplicationState.Updating;
 
-			var task = module.steamcmd.UpdateAndInstallApplication( ApplicationName );
-
-			return task;
+			return module.steamcmd.UpdateAndInstallApplication( ApplicationName );
 		}
 
 		static void InstallOxide ()
