@@ -82,7 +82,7 @@ namespace SystemUserManagerPlugin
                 return false;
             }
 
-            var arguments = ((DeleteFiles) ? "-r " : "") + "-- " + User.Username;
+            var arguments = (DeleteFiles ? "-r " : "") + "-- " + User.Username;
             if (await RunUtilityAsync("userdel", arguments) != 0)
             {
                 return false;

@@ -9,7 +9,7 @@ namespace SystemUserManagerPlugin
         private readonly IFeatureManager features;
         private readonly SupportedOS os;
 
-        public PluginMain(IFeatureManager features, ModuleShared.SupportedOS currentPlatform)
+        public PluginMain(IFeatureManager features, SupportedOS currentPlatform)
         {
             this.features = features;
             this.os = currentPlatform;
@@ -28,10 +28,10 @@ namespace SystemUserManagerPlugin
         {
             switch (os)
             {
-                case ModuleShared.SupportedOS.Windows:
+                case SupportedOS.Windows:
                     return new WindowsUserManager();
-                case ModuleShared.SupportedOS.Linux:
-                case ModuleShared.SupportedOS.LinuxDocker:
+                case SupportedOS.Linux:
+                case SupportedOS.LinuxDocker:
                     // Created with no home base, so useradd falls back to its own default home
                     // location.
                     return new LinuxUserManager();
