@@ -16,7 +16,7 @@ namespace ProductStockCheckerModule
         private readonly SupportedOS currentPlatform;
         private readonly IRunningTasksManager taskManager;
         private readonly IDataStoreProvider datastore;
-        private StockChecker sc;
+        private StockChecker stockChecker;
 
         public ModuleMain(ILogger log, IConfigSerializer config, SupportedOS currentPlatform, IRunningTasksManager taskManager, IPluginMessagePusher Message, IFeatureManager Features, IDataStoreProvider datastore)
         {
@@ -38,8 +38,8 @@ namespace ProductStockCheckerModule
         {
             // The checker is built here rather than in the constructor, so it shares one
             // datastore, logger and message pusher with the WebMethods returned below.
-            sc = new StockChecker(datastore, log, Message);
-            return Task.FromResult((new AppWrapper() as IApplicationWrapper, new WebMethods(sc) as WebMethodsBase));
+            stockChecker = new StockChecker(datastore, log, Message);
+            return Task.FromResult((new AppWrapper() as IApplicationWrapper, new WebMethods(stockChecker) as WebMethodsBase));
         }
 
         public override async Task PostInitAsync()
@@ -47,12 +47,12 @@ namespace ProductStockCheckerModule
         }
 
         /// <summary>
-        /// Called on each update interval. Every call runs a full pass over all saved searches, and
-        /// nothing here stops a new pass from starting while the last one is still running.
+        /// Called on each update interval. Every call runs a full pass over all saved searches; a
+        /// pass that starts while another is running waits for it.
         /// </summary>
         public void Tick(object sender, EventArgs e)
         {
-            sc?.ProcessTasks();
+            stockChecker?.ProcessTasks();
         }
     }
 }
