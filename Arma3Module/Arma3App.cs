@@ -277,7 +277,6 @@ namespace Arma3Module
             ApplicationProcess = new AMPProcess();
             string appPath = Path.Combine(module.settings.Arma3.SteamCMDPath, AppID.ToString());
             string kitPath = Path.GetFullPath(Path.Combine(appPath, "A3Master"));
-            string baseFilesPath = Path.GetFullPath(Path.Combine(appPath, "A3Files"));
             string bePath = Path.GetFullPath(Path.Combine(kitPath, "battleye"));
 
             // Must run before the process starts so the server reads the new password.
@@ -390,9 +389,6 @@ namespace Arma3Module
 
             string appPath = Path.Combine(module.settings.Arma3.SteamCMDPath, AppID.ToString());
             string appExe = Path.Combine(appPath, ServerAppPath[module.os]);
-            string kitPath = Path.GetFullPath(Path.Combine(appPath, "A3Master"));
-            string baseFilesPath = Path.GetFullPath(Path.Combine(appPath, "A3Files"));
-            string bePath = Path.GetFullPath(Path.Combine(kitPath, "battleye"));
 
             if (!File.Exists(appExe))
             {
