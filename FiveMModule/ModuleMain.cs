@@ -34,6 +34,6 @@ namespace FiveMModule
         /// <summary>
         /// Exposes the single loaded settings instance to the panel.
         /// </summary>
-        public override IEnumerable<SettingStore> SettingStores => new FiveMConfig[] { settings }.EnumerableFrom<FiveMConfig>();
+        public override IEnumerable<SettingStore> SettingStores => Utilities.EnumerableFrom(settings);
     }
 }
