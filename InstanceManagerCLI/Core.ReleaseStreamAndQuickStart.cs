@@ -21,7 +21,7 @@ public partial class Core : IDisposable
         AMPInstanceBase? Instance = GetInstance(InstanceName, false);
         if (Instance == null)
         {
-            Log.Error(System.Runtime.CompilerServices.FormattableStringFactory.Create("No such instance matching name: '{0}'", InstanceName));
+            Log.Error($"No such instance matching name: '{InstanceName}'");
             return ReturnCodes.NO_SUCH_INSTANCE;
         }
 
@@ -38,14 +38,14 @@ public partial class Core : IDisposable
             // refused unless Force is set.
             if (Stream < Instance.ReleaseStream && !Force)
             {
-                Log.Error((ModuleShared.RawString)"An instance should not normally be switched to a slower-tier release stream than it is currently on.");
-                Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("If you want to do this anyway, run: ampinstmgr switch {0} {1} true", InstanceName, ReleaseStream));
+                Log.Error("An instance should not normally be switched to a slower-tier release stream than it is currently on.");
+                Log.Info($"If you want to do this anyway, run: ampinstmgr switch {InstanceName} {ReleaseStream} true");
                 return ReturnCodes.ERROR;
             }
 
             if (Stream == Instance.ReleaseStream)
             {
-                Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("This instance is already on the {0} release stream.", (object)Stream));
+                Log.Info($"This instance is already on the {Stream} release stream.");
                 return ReturnCodes.SUCCESS;
             }
             // Generic instances are not upgraded here. They are only marked as needing an update,
@@ -54,7 +54,7 @@ public partial class Core : IDisposable
             {
                 InstanceManager.SetInstanceReleaseStream(Instance.InstanceID, Stream);
                 InstanceManager.SetInstanceMustUpdate(Instance.InstanceID);
-                Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("Generic instance {0} is now on the {1} stream. It must be updated by ADS and will update automatically the next time it is started.", Instance.InstanceName, Stream));
+                Log.Info($"Generic instance {Instance.InstanceName} is now on the {Stream} stream. It must be updated by ADS and will update automatically the next time it is started.");
             }
             else
             {
@@ -63,20 +63,20 @@ public partial class Core : IDisposable
                 // current stream.
                 AMPReleaseStreams OldStream = Instance.ReleaseStream;
                 InstanceManager.SetInstanceReleaseStream(Instance.InstanceID, Stream);
-                Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("Switching {0} to the {1} release stream...", Instance.InstanceName, Stream));
+                Log.Info($"Switching {Instance.InstanceName} to the {Stream} release stream...");
                 ActionResult result = await InstanceManager.UpgradeInstance(Instance.InstanceID, true);
                 if (!result.Status)
                 {
                     InstanceManager.SetInstanceReleaseStream(Instance.InstanceID, OldStream);
-                    Log.Error(System.Runtime.CompilerServices.FormattableStringFactory.Create("Stream switch failed: {0}", result.Reason));
-                    Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("{0} has been left on the {1} stream.", Instance.InstanceName, OldStream));
+                    Log.Error($"Stream switch failed: {result.Reason}");
+                    Log.Info($"{Instance.InstanceName} has been left on the {OldStream} stream.");
                     return ReturnCodes.ERROR;
                 }
             }
         }
         else
         {
-            Log.Error(System.Runtime.CompilerServices.FormattableStringFactory.Create("{0} is not a valid release stream name.", ReleaseStream));
+            Log.Error($"{ReleaseStream} is not a valid release stream name.");
             return ReturnCodes.ERROR;
         }
         return ReturnCodes.SUCCESS;
@@ -99,11 +99,11 @@ public partial class Core : IDisposable
         {
             e.Cancel = true;
             quickStartCancellation.Cancel();
-            Log.Info((ModuleShared.RawString)"-----------------------------------------------------------");
-            Log.Info((ModuleShared.RawString)" OOPS! Did you mean to hit CTRL+C and termiate this setup?");
-            Log.Info((ModuleShared.RawString)"   Or did you want to hit CTRL+INSERT to copy the URL?");
-            Log.Info((ModuleShared.RawString)"      Pressing CTRL+C a second time will terminate.");
-            Log.Info((ModuleShared.RawString)"-----------------------------------------------------------");
+            Log.Info("-----------------------------------------------------------");
+            Log.Info(" OOPS! Did you mean to hit CTRL+C and termiate this setup?");
+            Log.Info("   Or did you want to hit CTRL+INSERT to copy the URL?");
+            Log.Info("      Pressing CTRL+C a second time will terminate.");
+            Log.Info("-----------------------------------------------------------");
             Console.CancelKeyPress -= Console_CancelKeyPress;
         }
 
@@ -114,7 +114,7 @@ public partial class Core : IDisposable
 
         if (ExistingADSModule != null)
         {
-            Log.Info((ModuleShared.RawString)"An ADS instance has already been created! Starting that instead of re-running quickstart...");
+            Log.Info("An ADS instance has already been created! Starting that instead of re-running quickstart...");
             return await StartInstance(ExistingADSModule.InstanceName);
         }
 
@@ -135,7 +135,7 @@ public partial class Core : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(System.Runtime.CompilerServices.FormattableStringFactory.Create("Could not read the password from '{0}': {1}", PasswordFile, ex.Message));
+                    Log.Error($"Could not read the password from '{PasswordFile}': {ex.Message}");
                     return ReturnCodes.ERROR;
                 }
             }
@@ -160,7 +160,7 @@ public partial class Core : IDisposable
         // returning exit code 1.
         if (string.IsNullOrEmpty(Password))
         {
-            Log.Error((ModuleShared.RawString)"No password was specified. Supply one as an argument, or set AMP_ADMIN_PASSWORD_FILE or AMP_ADMIN_PASSWORD.");
+            Log.Error("No password was specified. Supply one as an argument, or set AMP_ADMIN_PASSWORD_FILE or AMP_ADMIN_PASSWORD.");
             return 1;
         }
 
@@ -173,10 +173,10 @@ public partial class Core : IDisposable
                 try
                 {
                     Client.Timeout = TimeSpan.FromSeconds(5);
-                    Log.Info((ModuleShared.RawString)"Resolving external IP...");
+                    Log.Info("Resolving external IP...");
                     string ResolvedIP = await Client.GetStringAsync("https://api.ipify.org/");
                     ExternalIP = ResolvedIP.Trim();
-                    Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("External IP: {0}", ExternalIP));
+                    Log.Info($"External IP: {ExternalIP}");
                 }
                 catch
                 {
@@ -215,7 +215,7 @@ public partial class Core : IDisposable
             try
             {
                 var Result = await InstanceManager.CreateInstance(NewInstance, PostCreateAppActions.None, null, SkipCache);
-                Log.Info((ModuleShared.RawString)(Result.Status ? "Instance created successfully!" : "Instance creation failed. Reason: \"" + Result.Reason + "\""));
+                Log.Info(Result.Status ? "Instance created successfully!" : "Instance creation failed. Reason: \"" + Result.Reason + "\"");
 
                 if (!Result.Status)
                 {
@@ -224,7 +224,7 @@ public partial class Core : IDisposable
             }
             catch (Exception e)
             {
-                Log.Info((ModuleShared.RawString)"Instance creation failed.");
+                Log.Info("Instance creation failed.");
                 Log.WriteException(e);
                 return ReturnCodes.ERROR;
             }
@@ -276,7 +276,7 @@ public partial class Core : IDisposable
                     }
                 }
 
-                Log.Info((ModuleShared.RawString)"## Please browse to the instance to complete first-time setup. ##");
+                Log.Info("## Please browse to the instance to complete first-time setup. ##");
 
                 // Both addresses are shown only when they differ and no external host is set.
                 // Otherwise a single URL is shown along with a QR code, if qrencode is available.
@@ -284,13 +284,13 @@ public partial class Core : IDisposable
                 {
                     string termUrlInternal = ModuleShared.Utilities.TerminalURL(InternalURL, null);
                     string termUrlExternal = ModuleShared.Utilities.TerminalURL(ExternalURL, null);
-                    Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("Please visit {0} (internal IP) or {1} (external IP) to continue setup.", termUrlInternal, termUrlExternal));
+                    Log.Info($"Please visit {termUrlInternal} (internal IP) or {termUrlExternal} (external IP) to continue setup.");
                 }
                 else
                 {
                     string termUrlExternal = ModuleShared.Utilities.TerminalURL(ExternalURL, null);
-                    Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("Please visit {0} to continue setup.", termUrlExternal));
-                    Log.Info((ModuleShared.RawString)"Or optionally, scan the below QR code to set up from a mobile device.");
+                    Log.Info($"Please visit {termUrlExternal} to continue setup.");
+                    Log.Info("Or optionally, scan the below QR code to set up from a mobile device.");
                     string? qrencodePath = null;
                     if (ModuleShared.Utilities.TryGetEnvPath("qrencode", out qrencodePath))
                     {
@@ -298,20 +298,20 @@ public partial class Core : IDisposable
                         Console.WriteLine(QRCode);
                     }
                 }
-                Log.Warning((ModuleShared.RawString)"-- Careful! Don't press CTRL+C to copy, that will abort the setup. Use Ctrl+Insert instead. --");
+                Log.Warning("-- Careful! Don't press CTRL+C to copy, that will abort the setup. Use Ctrl+Insert instead. --");
             }
 
             // When AMP_QUICK_NONINTERACTIVE is exactly "1", the method returns right after start
             // and never restarts ADS.
             if (Environment.GetEnvironmentVariable("AMP_QUICK_NONINTERACTIVE") == "1")
             {
-                Log.Info(System.Runtime.CompilerServices.FormattableStringFactory.Create("Setup is available at {0}", ModuleShared.Utilities.TerminalURL(ExternalURL, null)));
-                Log.Info((ModuleShared.RawString)"Running non-interactively, so not waiting for first-time setup to be completed.");
-                Log.Info((ModuleShared.RawString)"All done!");
+                Log.Info($"Setup is available at {ModuleShared.Utilities.TerminalURL(ExternalURL, null)}");
+                Log.Info("Running non-interactively, so not waiting for first-time setup to be completed.");
+                Log.Info("All done!");
                 return ResultCode;
             }
 
-            Log.Info((ModuleShared.RawString)"Waiting for user to complete first-time setup in browser...");
+            Log.Info("Waiting for user to complete first-time setup in browser...");
             // The 5-second pause happens before waiting for the instance to exit. It is the only
             // step that observes cancellation, because the exit wait receives a default token; a
             // cancelled pause just ends early.
@@ -325,23 +325,23 @@ public partial class Core : IDisposable
             ActionResult WaitResult = await InstanceManager.WaitForInstanceToExit(NewInstance, default);
             if (!WaitResult.Status)
             {
-                Log.Warning((ModuleShared.RawString)"Couldn't wait for instance, you will need to restart manually ADS after configuring it.");
-                Log.Warning((ModuleShared.RawString)WaitResult.Reason);
+                Log.Warning("Couldn't wait for instance, you will need to restart manually ADS after configuring it.");
+                Log.Warning(WaitResult.Reason);
             }
 
-            Log.Info((ModuleShared.RawString)"Restarting ADS...");
+            Log.Info("Restarting ADS...");
             // The restart runs even if the wait failed. Its result becomes the method's exit code.
             ResultCode = await StartInstance(NewInstance.InstanceName);
 
-            Log.Info((ModuleShared.RawString)"All done!");
+            Log.Info("All done!");
 
             return ResultCode;
         }
         catch (Exception e)
         {
-            Log.Error((ModuleShared.RawString)e.Message);
-            Log.Error((ModuleShared.RawString)"Instance creation failed.");
-            Log.Error((ModuleShared.RawString)e.StackTrace);
+            Log.Error(e.Message);
+            Log.Error("Instance creation failed.");
+            Log.Error(e.StackTrace);
             return ReturnCodes.ERROR;
         }
     }
