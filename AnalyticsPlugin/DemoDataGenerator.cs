@@ -209,14 +209,14 @@ internal class DemoDataGenerator
             DateTime globalDate = startDate.AddDays(Random.Next(1, daysSpan));
 
             // Generate session times based off date and weekend status, adjusted for country.
-            var session_times = GenerateSessionTimes(countryCode, globalDate, isWeekend);
+            var sessionTimes = GenerateSessionTimes(countryCode, globalDate, isWeekend);
 
             // FirstSession only checks this batch, not sessions already in the store.
             var session = new UserSession
             {
-                Started = session_times.started,
-                Ended = session_times.ended,
-                Length = session_times.length,
+                Started = sessionTimes.started,
+                Ended = sessionTimes.ended,
+                Length = sessionTimes.length,
 
                 // Most analytics are now user-specific, so include username and userId.
                 UserId = username,

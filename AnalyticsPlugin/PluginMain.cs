@@ -22,7 +22,7 @@ public class PluginMain : AMPPlugin, IUpdateInterval
     private readonly IAMPInstanceInfo info;
     private readonly IApplicationWrapper application;
 
-    private Reader? geoip_reader;
+    private Reader? geoIPReader;
 
     public PluginMain(ILogger log, IConfigSerializer config, IApplicationWrapper application, IDataStoreProvider datastore, IRunningTasksManager tasks, IAMPInstanceInfo info)
     {
@@ -60,7 +60,7 @@ public class PluginMain : AMPPlugin, IUpdateInterval
                 // session date.
                 DemoDataGenerator.PopulateDemoData(datastore);
             }
-            // Until this finishes, geoip_reader is null and lookups return "XX".
+            // Until this finishes, geoIPReader is null and lookups return "XX".
             _ = Task.Run(SetupGeoIP); // Do GeoIP setup concurrently
 
             return Task.FromResult((WebMethodsBase?)new WebMethods(datastore, _settings, info));
@@ -195,7 +195,7 @@ public class PluginMain : AMPPlugin, IUpdateInterval
         try
         {
             await using var stream = new GZipStream(File.OpenRead(GeoIPDataFile), CompressionMode.Decompress);
-            geoip_reader = new Reader(stream);
+            geoIPReader = new Reader(stream);
         }
         catch (Exception ex)
         {
@@ -220,14 +220,14 @@ public class PluginMain : AMPPlugin, IUpdateInterval
             {
                 return "XL"; // Localhost
             }
-            else if (geoip_reader is null)
+            else if (geoIPReader is null)
             {
                 return "XX"; // GeoIP Lookup Wasn't Ready...
             }
 
 #nullable disable
             // Lookup GeoIP for code.
-            return geoip_reader.Find<Dictionary<string, Dictionary<string, object>>>(address)["country"]["iso_code"].ToString();
+            return geoIPReader.Find<Dictionary<string, Dictionary<string, object>>>(address)["country"]["iso_code"].ToString();
 #nullable restore
         }
         catch
