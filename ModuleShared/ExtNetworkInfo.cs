@@ -56,11 +56,11 @@ public static class ExtNetworkInfo
                 if (!AttemptedExtIPFetch)
                     AttemptedExtIPFetch = true;
                 // Resolvers are tried in order and the first parseable answer wins.
-                foreach (var wan_addr_resolver in ipv4resolvers)
+                foreach (var resolver in ipv4resolvers)
                 {
                     try
                     {
-                        string retStr = httpClient.GetStringAsync(wan_addr_resolver).UnwrapTask();
+                        string retStr = httpClient.GetStringAsync(resolver).UnwrapTask();
 
                         if (IPAddress.TryParse(retStr, out IPAddress? address))
                         {
