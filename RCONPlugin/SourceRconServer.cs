@@ -559,7 +559,7 @@ public sealed class SourceRconServer :
     private SslStream UpgradeConnection(RconClientSession session, Stream OriginalStream)
     {
         // leaveInnerStreamOpen is set to true because the original stream will be closed by the client closing.
-        var ssl_stream = new SslStream(OriginalStream, leaveInnerStreamOpen: true);
+        var sslStream = new SslStream(OriginalStream, leaveInnerStreamOpen: true);
 
         // The certificate file is loaded again on every upgrade, so changes to path or password
         // apply to the next session.
@@ -568,9 +568,9 @@ public sealed class SourceRconServer :
         // The acceptance notice goes out in plain text first, since the client waits for it before
         // it starts the handshake. The handshake then blocks the session's read thread until it
         // finishes or fails; a failure throws out of the read loop and ends the session.
-        session.Upgrade(ssl_stream);
-        ssl_stream.AuthenticateAsServer(certificate);
-        return ssl_stream;
+        session.Upgrade(sslStream);
+        sslStream.AuthenticateAsServer(certificate);
+        return sslStream;
     }
 
     private void HandleExecCommand(SourceRconPacket packet, RconClientSession session)
