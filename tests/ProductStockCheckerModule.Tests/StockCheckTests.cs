@@ -53,7 +53,7 @@ public sealed class StockCheckTests : IDisposable
         store.Add(new StockCheckTask { Description = "TVs", StockCheckURL = url, CultureCode = culture });
 
         var raised = new List<StockCheckHistory>();
-        var checker = (StockChecker)typeof(ModuleMain).GetField("sc", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host.Parts[0])!;
+        var checker = (StockChecker)typeof(ModuleMain).GetField("stockChecker", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host.Parts[0])!;
         checker.StockStatusChange += (_, e) => raised.Add(e.Data);
         return (host, store, raised);
     }
