@@ -52,8 +52,7 @@ namespace ModuleShared
         {
             // Throws for every null result. That includes blank text for Nullable types and Uri,
             // and a null source when the target is string.
-            var coerced = CoerceOrNull(source, intoType) ?? throw new ArgumentException($"'{source}' is not a valid {intoType}.");
-            return coerced;
+            return CoerceOrNull(source, intoType) ?? throw new ArgumentException($"'{source}' is not a valid {intoType}.");
         }
 
         private static Func<string, object> BuildCoercer(Type intoType)
