@@ -326,8 +326,7 @@ public partial class Core : IDisposable
             Log.Info($"Using {InstanceManager.DefaultReleaseStream} builds.");
         }
 
-        var result = await ExecuteCommand(Params, Args);
-        return result;
+        return await ExecuteCommand(Params, Args);
     }
 
     private async Task<int> ExecuteCommand(List<string> Params, Dictionary<string, string> Args)
