@@ -259,6 +259,8 @@ public class FileTailTests
         File.AppendAllText(b, "f done\n");
         await WaitFor(lines, "half done");
         File.AppendAllText(a, "a2\n");
+        // Two writes a few milliseconds apart can share a modification time; a.log must be the newer.
+        File.SetLastWriteTimeUtc(a, File.GetLastWriteTimeUtc(b).AddSeconds(1));
         await WaitFor(lines, "a2");
         tail.Stop();
 
