@@ -760,9 +760,10 @@ public sealed class Steamcmdhelper : IDisposable
 
         try
         {
-            // Each run swaps in the credentials it needs, and the finally block always restores
-            // the caller's. This way an anonymous base download never leaks into, or wipes, a
-            // stored login.
+            // Each run swaps in the credentials it needs, and the finally block restores the
+            // caller's after an anonymous swap. This way an anonymous base download never leaks
+            // into, or wipes, a stored login, while credentials a login run forgot (a wrong
+            // password, a password typed in once) stay forgotten.
             Username = baseRequiresLogin ? originalUsername : "anonymous";
             Password = baseRequiresLogin ? originalPassword : "";
             updateResult = await UpdateApp(appName, betaTag, null);
@@ -777,8 +778,11 @@ public sealed class Steamcmdhelper : IDisposable
         }
         finally
         {
-            Username = originalUsername;
-            Password = originalPassword;
+            if (!baseRequiresLogin)
+            {
+                Username = originalUsername;
+                Password = originalPassword;
+            }
         }
 
         // An aborted base update (Abort clears UpdateTask) downloads no workshop items.

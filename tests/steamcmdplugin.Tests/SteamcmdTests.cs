@@ -126,9 +126,13 @@ public sealed class SteamcmdTests : IDisposable
         Depot("233780", "3", loginRequired: true);
         await host.CallAsync("SteamUsernamePassword", JObject.Parse("{\"username\":\"bob\",\"password\":\"wrong\"}"));
 
+        var ended = new TaskCompletionSource();
+        helper.UpdateProgressChange += (_, e) => { if (e.Error) ended.TrySetResult(); };
         var task = helper.UpdateAndInstallApplication("Arma 3");
 
         Assert.Equal(TaskState.Cancelled, await task.WaitForCompletionAsync(30000));
+        // The credentials are read once the run is over, after steamcmd has exited.
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal("anonymous", helper.Username);
         Assert.Null(helper.Password);
     }
